@@ -1,0 +1,3 @@
+namespace SmartClone.Protocol;
+
+public enum Sev { Info, Ok, Warn, Fail, Crit }
