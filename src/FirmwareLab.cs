@@ -260,6 +260,6 @@ namespace SmartClone.Protocol
     public class UartCmd
     {
         public string Label; public string Command; public bool Destructive;
-        public UartCmd(string l, string c, bool d = false) { Label = l; Command = c; Destructive = d; }
+        public UartCmd(string l, string c, bool warning = false) { Label = l; Command = c; Destructive = warning; }
     }
 }
