@@ -168,7 +168,7 @@ namespace SmartClone.WebOs
             // integer tokens pass through unchanged; floats are re-rendered
             if (raw.IndexOfAny(new[] { '.', 'e', 'E' }) < 0)
                 return raw == "-0" ? "0" : raw;
-            return Float(double.Parse(raw, NumberStyles.Float, CultureInfo.InvariantCulture));
+            return Float(raw[0] == '-' ? -double.Parse(raw.Substring(1), NumberStyles.Float, CultureInfo.InvariantCulture) : double.Parse(raw, NumberStyles.Float, CultureInfo.InvariantCulture));
         }
 
         static string Float(double d)
@@ -176,7 +176,7 @@ namespace SmartClone.WebOs
             if (double.IsNaN(d)) return "NaN";
             if (double.IsPositiveInfinity(d)) return "Infinity";
             if (double.IsNegativeInfinity(d)) return "-Infinity";
-            string sign = (d < 0 || (d == 0 && double.IsNegative(d))) ? "-" : "";
+            string sign = (d < 0 || (d == 0 && 1 / d < 0)) ? "-" : "";
             d = Math.Abs(d);
             if (d == 0) return sign + "0.0";
 
@@ -220,7 +220,7 @@ namespace SmartClone.WebOs
         }
 
         // ---- Python str()/f-string conversions ---------------------------
-        public static string PyStr(JsonNode node)
+        public static string PyStr(this JsonNode node)
         {
             if (node == null) return "None";
             var v = node as JsonValue;
