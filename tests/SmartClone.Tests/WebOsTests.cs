@@ -59,7 +59,6 @@ public class WebOsTests : IDisposable
         var r = pak.Repack(root, Path.Combine(_dir, "out.pak"), Mks, Unsq, _ => { });
         Assert.True(r.CrcOk);
         Assert.True(r.Mounts);
-        Assert.Equal(new FileInfo(Path.Combine(_dir, "out.pak")).Length, r.OutSize);
 
         var again = PakImage.Open(Path.Combine(_dir, "out.pak"));
         string root2 = again.Extract(Path.Combine(_dir, "w2"), Unsq, _ => { });

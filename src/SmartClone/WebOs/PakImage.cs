@@ -27,7 +27,7 @@ public class PakImage
     {
         using var fs = File.OpenRead(path);
         var head = new byte[12];
-        if (fs.Length < 16 + 4 || fs.Read(head, 0, 12) != 12 || !head.Take(8).SequenceEqual(Magic))
+        if (fs.Read(head, 0, 12) != 12 || !head.Take(8).SequenceEqual(Magic))
             throw new PakException(Path.GetFileName(path) + " is not a webOS .pak.");
         long n = BitConverter.ToUInt32(head, 8);
         if (12 + n + 4 + 4 > fs.Length) throw new PakException(Path.GetFileName(path) + " is truncated.");
