@@ -37,7 +37,7 @@ public partial class MainForm
         else { HxMsg("Give an end or a length", Theme.Warning); return; }
         s = Math.Max(0, Math.Min(s, doc.Length - 1));
         e = Math.Max(s, Math.Min(e, doc.Length - 1));
-        _hxView!.GotoOffset(s, keepSelection: true);
+        _hxView!.GotoOffset(s, true);
         _hxView.SetSelection(s, e);
         HxRefreshSide();
     }
@@ -125,7 +125,7 @@ public partial class MainForm
             var d = HxDoc; var qm = build();
             if (d == null || qm == null || qm[0].Length == 0) { res.Text = "Enter a valid search value"; return; }
             res.Text = "Searching…"; f.Enabled = false;
-            Task.Run(() => HexSearch.FindAll(d!, qm[0], qm[1], 100000)).ContinueWith(t => Ui(() =>
+            Task.Run(() => HexSearch.FindAll(d!, qm[0], qm[1], 100000, null, null)).ContinueWith(t => Ui(() =>
             {
                 f.Enabled = true;
                 if (t.IsFaulted) { res.Text = "Search error: " + t.Exception!.GetBaseException().Message; return; }
@@ -158,7 +158,7 @@ public partial class MainForm
         var doc = HxDoc; if (doc == null || i < 0 || i >= _hxHits.Count) return;
         _hxHitIdx = i;
         long off = _hxHits[i];
-        _hxView!.GotoOffset(off, keepSelection: true);
+        _hxView!.GotoOffset(off, true);
         _hxView.SetSelection(off, Math.Min(doc.Length - 1, off + _hxHitLen - 1));
         HxRefreshSide();
     }
@@ -227,7 +227,7 @@ public partial class MainForm
     private void HxBookmarkJump()
     {
         if (_hxBookmarks!.SelectedItem is not BmItem b || HxDoc == null) return;
-        _hxView!.GotoOffset(b.Off, keepSelection: true);
+        _hxView!.GotoOffset(b.Off, true);
         _hxView.Focus();
     }
 
@@ -303,7 +303,7 @@ public partial class MainForm
     {
         var doc = HxDoc; if (doc == null) return;
         var w = new AnalysisWindow(doc, doc.Name);
-        w.JumpTo += off => { if (HxDoc == doc) { _tabs!.SelectedTab = _hxPage; _hxView!.GotoOffset(off, keepSelection: true); } };
+        w.JumpTo += off => { if (HxDoc == doc) { _tabs!.SelectedTab = _hxPage; _hxView!.GotoOffset(off, true); } };
         w.Show(this);
     }
 

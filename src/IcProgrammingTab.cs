@@ -156,7 +156,7 @@ public partial class MainForm
         long pages = (_buffer.Length + 0x2000 - 1) / 0x2000;   // 8 KiB = 0x200 rows
         long cur = _hexView.TopRow * 16 / 0x2000;
         long target = Math.Max(0, Math.Min(pages - 1, cur + dir));
-        _hexView.SetTop(target * 0x2000 / 16, animate: true);
+        _hexView.SetTop(target * 0x2000 / 16, true);
         IcHexPageLabel();
     }
 
@@ -187,7 +187,7 @@ public partial class MainForm
         if (!TryParseOffset(s, _hexView.Caret, out long at) || at < 0 || at >= _buffer.Length)
         { Notice("Invalid offset", Theme.Warning); return; }
         ShowPage("IC PROGRAMMING");
-        _hexView.GotoOffset(at, animate: true);
+        _hexView.GotoOffset(at, true);
     }
 
     // ------------------------------------------------------------------ size picker
@@ -376,7 +376,7 @@ public partial class MainForm
     {
         if (_buffer.Length == 0) { Notice("Buffer empty — READ a chip or OPEN a file first", Theme.Warning); return; }
         var w = new SmartClone.Hex.AnalysisWindow(new SmartClone.Hex.ArraySource(_buffer), _bufferName ?? "buffer");
-        w.JumpTo += off => { _tabs.SelectedTab = _icPage; _hexView.GotoOffset(off, animate: true); };
+        w.JumpTo += off => { _tabs.SelectedTab = _icPage; _hexView.GotoOffset(off, true); };
         w.Show(this);
     }
 
