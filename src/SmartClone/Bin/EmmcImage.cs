@@ -1126,7 +1126,7 @@ namespace SmartClone.Bin
                 foreach (var bb in mm) cnt[bb]++;
                 double ent = 0;
                 foreach (var c in cnt)
-                    if (c != 0) { double q = (double)c / mm.Length; ent += q * Math.Log2(q); }
+                    if (c != 0) { double q = (double)c / mm.Length; ent += q * Math.Log(q, 2); }
                 ent = Math.Abs(-ent);
                 lines.Add("entropy of first 1 MB : " + Bs.PyFixed(ent, 2) + " / 8.00");
                 if (ent > 7.9) lines.Add("  -> very high: encrypted or compressed data");
