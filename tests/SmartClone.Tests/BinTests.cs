@@ -7,10 +7,11 @@ using SmartClone.Bin;
 
 namespace SmartClone.Tests;
 
-public class BinTests
+public class BinTests : IDisposable
 {
     // ------------------------------------------------ images the tests build
-    static string Tmp() { var d = Path.Combine(Path.GetTempPath(), "bintest_" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
+    readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bintest_" + Guid.NewGuid().ToString("N"))).FullName;
+    public void Dispose() => Directory.Delete(_dir, true);
 
     static void Put(byte[] b, int o, long v, int n) { for (int i = 0; i < n; i++) b[o + i] = (byte)(v >> 8 * i); }
 
@@ -94,9 +95,8 @@ public class BinTests
     [Fact]
     public void GptImage_LoadGetBrowseExtractReplaceErase()
     {
-        var dir = Tmp();
-        var ext = Ext4(dir);
-        var img = new EmmcImage(Gpt(Path.Combine(dir, "dump.bin"), 4 << 20,
+        var ext = Ext4(_dir);
+        var img = new EmmcImage(Gpt(Path.Combine(_dir, "dump.bin"), 4 << 20,
             ("boot", 2048, 1024, Encoding.ASCII.GetBytes("ANDROID!")), ("system", 3072, 2048, ext), ("userdata", 5120, 2048, null))).Load();
         Assert.Equal("GPT", img.Scheme);
         Assert.Equal(new[] { "boot", "system", "userdata" }, img.Partitions.Select(p => p.Name));
@@ -111,7 +111,7 @@ public class BinTests
         Assert.Equal("hello\n", Encoding.ASCII.GetString(fs.ReadFile(fs.Inode(hosts.Inode))));
         Assert.Equal("etc/hosts.txt", fs.ReadLink(fs.Inode(root["link"])));
 
-        string saved = Path.Combine(dir, "system.img"), small = Path.Combine(dir, "small.bin"), bak = Path.Combine(dir, "boot.bak");
+        string saved = Path.Combine(_dir, "system.img"), small = Path.Combine(_dir, "small.bin"), bak = Path.Combine(_dir, "boot.bak");
         Assert.Equal(1L << 20, img.Extract(sys, saved));
         Assert.Equal(ext, File.ReadAllBytes(saved));
         File.WriteAllBytes(small, new byte[] { 1, 2, 3 });
@@ -126,9 +126,8 @@ public class BinTests
     [Fact]
     public void GptImage_DiagnoseReportsAndRecoveryWithoutTable()
     {
-        var dir = Tmp();
-        var path = Gpt(Path.Combine(dir, "dump.bin"), 4 << 20,
-            ("boot", 2048, 1024, null), ("system", 3072, 2048, Ext4(dir)), ("userdata", 5120, 2048, null));
+        var path = Gpt(Path.Combine(_dir, "dump.bin"), 4 << 20,
+            ("boot", 2048, 1024, null), ("system", 3072, 2048, Ext4(_dir)), ("userdata", 5120, 2048, null));
         var img = new EmmcImage(path).Load();
         Assert.Contains("GPT header     1 hit(s): 0x200", img.Diagnose());
 
@@ -153,15 +152,14 @@ public class BinTests
     [Fact]
     public void MbrImage_PrimaryAndLogicalPartitions()
     {
-        var dir = Tmp();
         var d = new byte[4 << 20];
         foreach (var (i, type, start, count) in new[] { (0, 0x83, 2048, 2048), (1, 0x0C, 4096, 1024), (2, 0x05, 5120, 2048) })
         { d[446 + 16 * i + 4] = (byte)type; Put(d, 446 + 16 * i + 8, start, 4); Put(d, 446 + 16 * i + 12, count, 4); }
         d[5120 * 512 + 450] = 0x83; Put(d, 5120 * 512 + 454, 8, 4); Put(d, 5120 * 512 + 458, 1000, 4);
         d[510] = d[5120 * 512 + 510] = 0x55; d[511] = d[5120 * 512 + 511] = 0xAA;
-        Ext4(dir).CopyTo(d, 2048 * 512);
-        File.WriteAllBytes(Path.Combine(dir, "mbr.bin"), d);
-        var img = new EmmcImage(Path.Combine(dir, "mbr.bin")).Load();
+        Ext4(_dir).CopyTo(d, 2048 * 512);
+        File.WriteAllBytes(Path.Combine(_dir, "mbr.bin"), d);
+        var img = new EmmcImage(Path.Combine(_dir, "mbr.bin")).Load();
         Assert.Equal("MBR/DOS", img.Scheme);
         Assert.Equal(new[] { "partition1:Linux", "partition2:FAT32 LBA", "partition3:Extended", "logical1:Linux" },
                      img.Partitions.Select(p => p.Name + ":" + p.PType));
@@ -172,27 +170,26 @@ public class BinTests
     [Fact]
     public void SuperPartition_ListsLogicalPartitionsFromLpMetadata()
     {
-        var dir = Tmp();
         var sup = Super(2 << 20, ("system_a", new[] { 2048, 512 }), ("vendor_a", new[] { 2560, 64, 3000, 64 }), ("product_b", new int[0]));
-        var img = new EmmcImage(Gpt(Path.Combine(dir, "super.bin"), 4 << 20, ("super", 2048, 4096, sup))).Load();
+        var path = Gpt(Path.Combine(_dir, "super.bin"), 4 << 20, ("super", 2048, 4096, sup));
+        var img = new EmmcImage(path).Load();
         var sys = img.Partitions.Single(p => p.Name == "system_a");
         Assert.Equal(("SUPER", 2048 * 512 + (1L << 20), 512L * 512), (sys.Scheme, sys.Offset, sys.Size));
         Assert.Equal("Android super - 2 logical partition(s)", img.Get(1).Content);
         Assert.Contains(img.Notes, n => n.Contains("vendor_a (2 pieces)"));
 
-        Func<long, int, byte[]> read = (o, n) => Bs.Slice(sup, (int)o, n);
-        sup[12288 + 100] ^= 1;                                   // primary metadata damaged: the backup is used
-        Assert.Equal(new[] { "system_a", "vendor_a" }, SuperLp.Parse(read, sup.Length).Item2.Select(p => p.Name));
-        sup[16384 + 100] ^= 1;
-        Assert.Null(SuperLp.Parse(read, sup.Length));
+        foreach (var (at, listed) in new[] { (12288, true), (16384, false) })   // primary metadata damaged: the backup is used
+        {
+            using (var f = new FileStream(path, FileMode.Open)) { f.Position = 2048 * 512 + at + 100; f.WriteByte(0xFF); }
+            Assert.Equal(listed, new EmmcImage(path).Load().Partitions.Any(p => p.Name == "system_a"));
+        }
     }
 
     // --------------------------------------------------------- Netflix Fixer, RPMB
     [Fact]
     public void CertCopy_ComparesAndCopiesCertificatePartitionsByName()
     {
-        var dir = Tmp();
-        EmmcImage Img(string name, byte cert, byte perm) => new EmmcImage(Gpt(Path.Combine(dir, name), 2 << 20,
+        EmmcImage Img(string name, byte cert, byte perm) => new EmmcImage(Gpt(Path.Combine(_dir, name), 2 << 20,
             ("tvcertificate", 2048, 256, Fill(256 * 512, cert)), ("perm", 2304, 256, Fill(256 * 512, perm)), ("system", 2560, 256, null))).Load();
         var oldImg = Img("old.bin", 0xA5, 0x11);
         var newImg = Img("new.bin", 0x5A, 0x00);
@@ -200,25 +197,24 @@ public class BinTests
         CertCopy.Compare(oldImg, newImg, rows, CertCopy.CompareLimit, null);
         Assert.Equal(new[] { "tvcertificate:different - copy from old", "perm:new is EMPTY - copy from old", "system:OLD BACKUP IS EMPTY here - nothing to restore" },
                      rows.Select(r => r.Name + ":" + r.Status));
-        Assert.Contains("EMPTY", Assert.Throws<ImageError>(() => CertCopy.Copy(oldImg, newImg, rows, Path.Combine(dir, "bk"), _ => { }, null, null)).Message);
+        Assert.Contains("EMPTY", Assert.Throws<ImageError>(() => CertCopy.Copy(oldImg, newImg, rows, Path.Combine(_dir, "bk"), _ => { }, null, null)).Message);
 
-        var res = CertCopy.Copy(oldImg, newImg, rows.Where(r => r.IsCert).ToList(), Path.Combine(dir, "bk"), _ => { }, null, null);
+        var res = CertCopy.Copy(oldImg, newImg, rows.Where(r => r.IsCert).ToList(), Path.Combine(_dir, "bk"), _ => { }, null, null);
         Assert.Equal(new[] { "tvcertificate", "perm" }, res.Copied);
         Assert.True(newImg.Read(2048 * 512, 512 * 512).SequenceEqual(oldImg.Read(2048 * 512, 512 * 512)));
-        Assert.Equal(0x5A, File.ReadAllBytes(Path.Combine(dir, "bk", "tvcertificate.new-before.img"))[0]);
-        Assert.Throws<ImageError>(() => CertCopy.Copy(newImg, new EmmcImage(newImg.Path), rows, dir, _ => { }, null, null));
+        Assert.Equal(0x5A, File.ReadAllBytes(Path.Combine(_dir, "bk", "tvcertificate.new-before.img"))[0]);
+        Assert.Throws<ImageError>(() => CertCopy.Copy(newImg, new EmmcImage(newImg.Path), rows, _dir, _ => { }, null, null));
     }
 
     [Fact]
     public void RpmbRepair_ClearsOpteeInANewCopyOnly()
     {
-        var dir = Tmp();
-        var src = new EmmcImage(Gpt(Path.Combine(dir, "tv.bin"), 2 << 20,
+        var src = new EmmcImage(Gpt(Path.Combine(_dir, "tv.bin"), 2 << 20,
             ("optee", 2048, 256, Fill(256 * 512, 0x77)), ("system", 2304, 256, Fill(256 * 512, 0x33)))).Load();
         var parts = RpmbRepair.Find(src);
         Assert.Equal("optee", parts.Single().Name);
         Assert.Contains("NEW file", Assert.Throws<ImageError>(() => RpmbRepair.Repair(src, src.Path, parts, null, null, null)).Message);
-        var r = RpmbRepair.Repair(src, Path.Combine(dir, "fixed.bin"), parts, null, null, null);
+        var r = RpmbRepair.Repair(src, Path.Combine(_dir, "fixed.bin"), parts, null, null, null);
         Assert.Equal(new[] { "optee" }, r.Cleared);
         byte[] before = File.ReadAllBytes(src.Path), after = File.ReadAllBytes(r.OutPath);
         Assert.True(after.Skip(2048 * 512).Take(256 * 512).All(b => b == 0));
@@ -230,10 +226,9 @@ public class BinTests
     [Fact]
     public void EmmcConvert_Rt809hToEasyJtagToUfiAndBackSplit()
     {
-        var dir = Tmp();
         var user = new byte[64 << 10];
         new Random(1).NextBytes(user);
-        var bin = Path.Combine(dir, "rt", "tv.bin");
+        var bin = Path.Combine(_dir, "rt", "tv.bin");
         Directory.CreateDirectory(Path.GetDirectoryName(bin));
         File.WriteAllBytes(bin, user);
         File.WriteAllBytes(bin + ".BOOT1", Fill(128 << 10, 1));
@@ -246,7 +241,7 @@ public class BinTests
         Assert.Equal(EcFmt.Rt809h, set.SourceFmt);
         Assert.Equal("User area: 64.00 KB - the full chip.", EmmcConvert.Check(set, chip).Single());
 
-        string ej = Path.Combine(dir, "ej"), ufi = Path.Combine(dir, "ufi"), rt2 = Path.Combine(dir, "rt2");
+        string ej = Path.Combine(_dir, "ej"), ufi = Path.Combine(_dir, "ufi"), rt2 = Path.Combine(_dir, "rt2");
         EmmcConvert.Run(EmmcConvert.Plan(set, EcFmt.EasyJtag, ej, "TV", false, false, chip), null, null);
         Assert.True(File.Exists(Path.Combine(ej, "EMMC_TV_ROM1_000000000000_000000010000.bin")));
         var ejSet = EmmcConvert.FromEasyJtagFolder(ej);
@@ -277,7 +272,6 @@ public class BinTests
     [Fact]
     public void AmlLogo_ReplacesTheBootupItemOfAnAmlResImage()
     {
-        var dir = Tmp();
         var items = new[] { ("logo", Bmp(8, 4, Color.Blue)), ("bootup", Bmp(8, 4, Color.Green)) };
         var d = new byte[1024];
         Encoding.ASCII.GetBytes("AML_RES!").CopyTo(d, 8);
@@ -288,7 +282,7 @@ public class BinTests
             Encoding.ASCII.GetBytes(items[i].Item1).CopyTo(d, 64 + 64 * i + 32);
             items[i].Item2.CopyTo(d, off);
         }
-        var png = Path.Combine(dir, "red.png");
+        var png = Path.Combine(_dir, "red.png");
         using (var b = new Bitmap(16, 8)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(png, ImageFormat.Png); }
 
         var parsed = AmlLogo.Parse(d);
