@@ -170,7 +170,7 @@ public partial class MainForm : Form
         echoItem.CheckedChanged += (_, __) => _uartLocalEcho = echoItem.Checked;
         ctx.Items.Add(echoItem);
         ctx.Items.Add(new ToolStripSeparator());
-        ctx.Items.Add("Record board result for last session…", null, (_, __) => UartAskOutcome(force: true));
+        ctx.Items.Add("Record board result for last session…", null, (_, __) => UartAskOutcome(fromMenu: true));
         ctx.Items.Add("UART link diagnostics…", null, (_, __) => UartLinkDiag());
         ctx.Items.Add("Open UART Insights website", null, (_, __) => ShellOpen("https://console-log-review.example"));
         _term.ContextMenuStrip = ctx;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using SmartClone.Firmware;
-using SmartClone.Models;
 using SmartClone.Protocol;
 
 namespace SmartClone.App

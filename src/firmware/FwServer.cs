@@ -148,7 +148,7 @@ public static class FwServer
         }
         catch { return false; }
     }
-    static async Task<string?> GetSmallTextAsync(string url)
+    internal static async Task<string?> GetSmallTextAsync(string url)
     {
         using (var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
         {

@@ -14,14 +14,14 @@ public class Card : Panel
     readonly Label _title;
     const float Radius = 10f;
 
-    public Card(string title, string icon, Color? headerColor = null, int pad = 12)
+    public Card(string title, string icon, Color? accent = null, int titlePad = 12)
     {
         BackColor = Theme.Surface;
         Padding = new Padding(1);                       // 1px border
         DoubleBuffered = true;
         SetStyle(ControlStyles.ResizeRedraw, true);
 
-        Body = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface, Padding = new Padding(pad) };
+        Body = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Surface, Padding = new Padding(titlePad) };
         Controls.Add(Body);
 
         if (!string.IsNullOrEmpty(title))
@@ -151,9 +151,9 @@ Header.Paint += (s, e) => PaintCorners(Header, e.Graphics, true, false);
     { { "EMMC", "eMMC" }, { "WEBOS", "webOS" }, { "WI-FI", "Wi-Fi" }, { "WIFI", "Wi-Fi" }, { "NETFLIX", "Netflix" }, { "MAGISK", "Magisk" }, { "JARVIS", "Jarvis" }, { "EDIO", "EDIO" } };
 
     /// <summary>Add an inline action button (right side of the header), returns it for further configuration. Appends after existing actions.</summary>
-    public ToolButton AddAction(string text, string kind, EventHandler click, string icon = "")
+    public ToolButton AddAction(string text, string kind, EventHandler click, string glyph = "")
     {
-        var b = new ToolButton { Text = text, Kind = kind, Icon = icon, Height = 28, Font = Theme.BtnSm,
+        var b = new ToolButton { Text = text, Kind = kind, Icon = glyph, Height = 28, Font = Theme.BtnSm,
                                  Margin = new Padding(2, 2, 2, 0) };
         b.FitWidth(34);
         b.Click += click;

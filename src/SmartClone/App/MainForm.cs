@@ -314,7 +314,7 @@ namespace SmartClone.App
         const string SimLiveUrl = "https://community-sim.example/";
 
         Page _icPage;
-        ChipInfo _chip;
+        Protocol.ChipInfo _chip;
         string _bufferName;
         volatile bool _opRunning;
 
@@ -458,7 +458,6 @@ namespace SmartClone.App
         bool _uartLocalEcho;
         const int HoldMs = 20000;
         const int HoldRepeatMs = 50;
-        int _uartHintTick;
 
         const string UsbDefaultLib = @"C:\Users\user\Desktop\9602,9612 config";
         const string UsbKeep = "— Keep the board's own —";

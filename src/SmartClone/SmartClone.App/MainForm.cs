@@ -150,7 +150,7 @@ namespace SmartClone.App
                 "No = skip the erase and send recovery commands only.";
             try
             {
-                return _easyStatus.Invoke(() =>
+                return (bool)_easyStatus.Invoke(() =>
                     System.Windows.Forms.MessageBox.Show(_easyStatus.FindForm(), msg,
                         "Erase user data?",
                         System.Windows.Forms.MessageBoxButtons.YesNo,

@@ -69,6 +69,10 @@ namespace SmartClone.Firmware
 
         public static string LocalCli => Path.Combine(LocalEngineDir, "bin", ExeName);
 
+        // The engine's CLI: the found path, else our private install; null when neither is on disk.
+        public static string MainExe(string prog) =>
+            !string.IsNullOrEmpty(prog) && File.Exists(prog) ? prog : File.Exists(LocalCli) ? LocalCli : null;
+
         // The DFU driver installer ST ships with STM32CubeProgrammer
         // (STM32_Programmer/Drivers/DFU_Driver/Driver/).
         public static string DriverInstaller(string prog)

@@ -12,8 +12,6 @@ namespace SmartClone.App;
 
 public partial class MainForm
 {
-    private EcFmt _ecTarget;
-    private EcSet _ecSet = new();
 
     private void EmRead()
     {
