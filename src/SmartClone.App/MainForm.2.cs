@@ -1,9 +1,7 @@
 using System.IO.Ports;
 using System.Threading;
 using SmartClone.Bin;
-using SmartClone.Dtb;
 using SmartClone.Protocol;
-using SmartClone.Util;
 
 namespace SmartClone.App;
 

@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using SmartClone.Lang;
-using SmartClone.Platform;
 using SmartClone.Protocol;
 using SmartClone.Security;
 

@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using SmartClone.Core;
 using WF = System.Windows.Forms;
 
 namespace SmartClone.App
