@@ -28,7 +28,7 @@ public partial class MainForm
     static readonly string[] PtLoadErrors = { "** Unable to read file", "** File not found", "Failed to mount", "** Bad device", "No storage devices", "Unable to use usb", "** Invalid partition" };
 
     // Partition Recovery: a line with one of these stops the flash (a bad file on the pendrive).
-    static readonly string[] PartHardFail = { "Burn failed", "burn fail", "ERR:", "file not found", "Unable to read file", "verify failed", "checksum error", "image format err" };
+    static readonly string[] PartHardFail = { "burn fail", "ERR:", "file not found", "Unable to read file", "verify failed", "checksum error", "image format err" };
 
     /// <summary>One-click flash recipe: a board profile and its numbered steps.</summary>
     sealed class AfProfile
