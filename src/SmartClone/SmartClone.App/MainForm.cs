@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using SmartClone.Lang;
-using SmartClone.Platform;
 using SmartClone.Protocol;
 using SmartClone.Security;
 
@@ -150,7 +148,7 @@ namespace SmartClone.App
                 "No = skip the erase and send recovery commands only.";
             try
             {
-                return _easyStatus.Invoke(() =>
+                return (bool)_easyStatus.Invoke(() =>
                     System.Windows.Forms.MessageBox.Show(_easyStatus.FindForm(), msg,
                         "Erase user data?",
                         System.Windows.Forms.MessageBoxButtons.YesNo,
