@@ -333,22 +333,23 @@ namespace SmartClone.App
             Task.Run(() => Updater.Check(manifest, "2.2", "20261201")).ContinueWith(t => Ui(() =>
             {
                 if (IsDisposed) return;
-                if (t.IsFaulted)
+                if (t.IsFaulted || t.Result == null)
                 {
-                    if (manual) AppDialog.Info(this, "Check for Updates", "Could not check for updates right now (" + t.Exception.InnerException.Message + ").");
+                    if (manual) AppDialog.Info(this, "Check for Updates", "Could not check for updates right now (" + (t.Exception?.InnerException.Message ?? "no valid answer") + ").");
                     return;
                 }
                 var u = t.Result;
+                if (u.Problem.Length > 0) LogWarn("Update refused: " + u.Problem);
                 if (!u.Available)
                 {
-                    if (manual) AppDialog.Success(this, "Up to date", "You have the latest version (2.2).");
+                    if (manual) AppDialog.Info(this, "Up to date", "You have the latest version (2.2).");
                     return;
                 }
                 string msg = "A newer version is available: " + (u.Latest ?? u.LatestBuild) +
                              "\nYou have 2.2.\n\n" +
                              (string.IsNullOrEmpty(u.Notes) ? "" : u.Notes + "\n\n") +
                              (u.Critical ? "This update is required. Download it now?" : "Download it now?");
-                if (AppDialog.Confirm(this, "Update available", msg))
+                if (AppDialog.Confirm(this, "Update available", msg) == DialogResult.Yes)
                     ShellOpen(string.IsNullOrEmpty(u.Url) ? installer : u.Url);
             }));
         }

@@ -32,7 +32,7 @@ public class AiComingSoon : Control
         g.Clear(Parent != null ? Parent.BackColor : Theme.Bg);
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        float s = DeviceDpi / 96f * Theme.TextScale;
+        float s = g.DpiX / 96f * Theme.TextScale;
         int w = Width;
 
         // Panel card background.

@@ -30,7 +30,7 @@ public class Settings
         lock (_lock) return _v.TryGetValue(key, out var v) ? v : def;
     }
 
-    public bool GetBool(string key, bool def)
+    public bool GetBool(string key, bool def = false)
     {
         var v = Get(key, def ? "1" : "0");
         return v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase);

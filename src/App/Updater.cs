@@ -30,6 +30,11 @@ public static class Updater
         public string Sha256 = "";
         public string Sig = "";
         public string Problem = "";   // set when the manifest is malformed/unsafe
+        public bool Critical;         // the manifest marks the update as required
+        public bool Available => Newer && Problem.Length == 0;
+        public string Latest => Version;
+        public string LatestBuild => Build;
+        public string Url => SetupUrl;
     }
 
     // Bounds that make a rewritten manifest unable to do more than be refused: none of
@@ -120,6 +125,7 @@ public static class Updater
                 SetupUrl = S(d, "setup_url").Trim(),
                 Sha256 = S(d, "setup_sha256").Trim(),
                 Sig = S(d, "sig").Trim(),
+                Critical = S(d, "critical") == "True",
             };
             if (info.Notes.Length > 2000) info.Notes = info.Notes[..2000];
             info.Newer = IsNewer(info.Version, info.Build, curVersion, curBuild);

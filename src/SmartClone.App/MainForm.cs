@@ -10,12 +10,8 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using SmartClone.Bin;
 using SmartClone.Hex;
-using SmartClone.Hisi;
 using SmartClone.Protocol;
 using SmartClone.WebOs;
-using SmartClone.Dfu;
-using SmartClone.Adb;
-using SmartClone.Ir;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -195,6 +191,7 @@ public partial class MainForm : Form
         BuildUsbLabTab();
         BuildFwTab();
         BuildEmmcTab();
+        BuildSdTab();
         BuildHubPages();
         ApplyPremiumLocks();
         BuildNav();

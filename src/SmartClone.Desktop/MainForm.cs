@@ -19,9 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using SmartClone.Core;
 using SmartClone.Protocol;
-using SmartClone.Themes;
 
 namespace SmartClone.App
 {

@@ -132,7 +132,7 @@ public partial class MainForm : WinForms.Form
         var labs = Group("Repair labs");
         Add(labs, new HubTile("flask", "Bin Lab", "eMMC dumps: partitions of every brand, Netflix Fixer, RT809H converter.", "New"), () => ShowPage("BIN LAB"));
         Add(labs, new HubTile("android", "ADB Lab", "Android TV over ADB: apps, launcher, recovery, remote, shell.", "New"), () => ShowPage("ADB LAB"));
-        Add(labs, new HubTile("tv", "webOS Studio", "LG webOS logo and firmware tools.", null), () => ShowPage("webOS Studio"));
+        Add(labs, new HubTile("tv", "webOS Studio", "LG webOS logo and firmware tools.", null), () => ShowPage("WEBOS STUDIO"));
 
         var learn = Group("Learn and ask");
         Add(learn, new HubTile("chat", "Chat", "Technician groups - the same chats as the BRASALIA mobile app.", "New"), () => ShowSection(SecCommunity));

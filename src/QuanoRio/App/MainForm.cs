@@ -147,7 +147,7 @@ namespace SmartClone.App
         }
 
         // DPI-scaled pixel value
-        int Px(int v) { return _autoScaled ? (int)Math.Round(v * DeviceDpi / 96f * Theme.TextScale) : v; }
+        int Px(int v) { return _autoScaled ? (int)Math.Round(v * CurrentAutoScaleDimensions.Width / 96f * Theme.TextScale) : v; }
 
         // ---------------------------------------------------------------------
         // Collapsible sidebar: a header toggle button hides or shows the rail while the
