@@ -3,32 +3,25 @@ using System.Drawing.Drawing2D;
 namespace SmartClone.App;
 
 /// <summary>Home tile: icon chip, title, a short text and an optional badge ("New", "Premium").</summary>
-public class HubTile : Control
+public class HubTile : HoverControl
 {
     private readonly string _icon, _text, _badge;
-    private bool _hover;
     public Color Tint = Theme.Accent;
 
     public HubTile(string icon, string title, string text, string badge)
     {
         _icon = icon; Text = title; _text = text; _badge = badge;
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-               | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
         Size = new Size(300, 118);
         Margin = new Padding(0, 0, 12, 12);
-        Cursor = Cursors.Hand;
         Font = Theme.UIBold;
     }
-
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Bg);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        bool hot = _hover && Cursor == Cursors.Hand;
+        bool hot = Hover && Cursor == Cursors.Hand;
         using (var card = Clr.Round(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 12))
         {
             using (var b = new SolidBrush(hot ? Theme.Hover : Theme.Surface)) g.FillPath(b, card);

@@ -3,22 +3,19 @@ using System.Drawing.Drawing2D;
 namespace SmartClone.App;
 
 /// <summary>Nav rail entry: icon over a one- or two-line label; highlighted while its section is shown.</summary>
-public class NavButton : Control
+public class NavButton : HoverControl
 {
     public readonly string Key;
     private readonly string _icon;
-    private bool _hover, _selected;
+    private bool _selected;
 
     public bool Selected { get => _selected; set { _selected = value; Invalidate(); } }
 
     public NavButton(string icon, string label, string key)
     {
         _icon = icon; Text = label; Key = key;
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-               | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
         Size = new Size(94, 70);
         Margin = new Padding(1, 2, 1, 2);
-        Cursor = Cursors.Hand;
         Font = Theme.NavFont;
     }
 
@@ -30,18 +27,15 @@ public class NavButton : Control
         _ => "•"
     };
 
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
         g.Clear(Theme.Raised);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        if (_selected || _hover)
+        if (_selected || Hover)
             using (var p = Clr.Round(new RectangleF(6, 2, Width - 12, Height - 4), 10))
             using (var b = new SolidBrush(_selected ? Theme.AccentBg : Theme.Hover)) g.FillPath(b, p);
-        var fg = _selected ? (Theme.Light ? Theme.Accent : Theme.Brand) : _hover ? Theme.Fg : Theme.Muted;
+        var fg = _selected ? (Theme.Light ? Theme.Accent : Theme.Brand) : Hover ? Theme.Fg : Theme.Muted;
         using (var f = Theme.F("Segoe UI Symbol", 15f))
             TextRenderer.DrawText(g, Glyph(_icon), f, new Rectangle(0, 6, Width, 30), fg,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);

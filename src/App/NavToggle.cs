@@ -3,22 +3,11 @@ using System.Drawing.Drawing2D;
 namespace SmartClone.App;
 
 /// <summary>Header button that hides/shows the nav rail: a menu icon (Progress 0) turning into an arrow (Progress 1).</summary>
-public class NavToggle : Control
+public class NavToggle : HoverControl
 {
     private double _progress;
-    private bool _hover;
 
     public double Progress { get => _progress; set { _progress = Math.Max(0, Math.Min(1, value)); Invalidate(); } }
-
-    public NavToggle()
-    {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-               | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-        Cursor = Cursors.Hand;
-    }
-
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
 
     protected override void OnPaint(PaintEventArgs e)
     {
@@ -27,7 +16,7 @@ public class NavToggle : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         float p = (float)_progress, cx = Width / 2f, cy = Height / 2f;
         float L(float a, float b) => a + (b - a) * p;
-        using var pen = new Pen(_hover ? Theme.Fg : Theme.Muted, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using var pen = new Pen(Hover ? Theme.Fg : Theme.Muted, 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         g.DrawLine(pen, cx - 9, cy, cx + 9, cy);
         g.DrawLine(pen, L(cx - 9, cx + 2), L(cy - 6, cy - 7), cx + 9, L(cy - 6, cy));
         g.DrawLine(pen, L(cx - 9, cx + 2), L(cy + 6, cy + 7), cx + 9, L(cy + 6, cy));

@@ -3,22 +3,18 @@ using System.Drawing.Drawing2D;
 namespace SmartClone.App;
 
 /// <summary>Big circular action button: a bold word with a small line under it, filled with its tint.</summary>
-public class RoundButton : Control
+public class RoundButton : HoverControl
 {
-    private bool _hover, _press;
+    private bool _press;
     public string Sub = "";
     public Color Tint = Theme.Accent;
 
     public RoundButton()
     {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer
-               | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
         Size = new Size(132, 132);
-        Cursor = Cursors.Hand;
     }
 
-    protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-    protected override void OnMouseLeave(EventArgs e) { _hover = _press = false; Invalidate(); base.OnMouseLeave(e); }
+    protected override void OnMouseLeave(EventArgs e) { _press = false; base.OnMouseLeave(e); }
     protected override void OnMouseDown(MouseEventArgs e) { _press = true; Invalidate(); base.OnMouseDown(e); }
     protected override void OnMouseUp(MouseEventArgs e) { _press = false; Invalidate(); base.OnMouseUp(e); }
     protected override void OnEnabledChanged(EventArgs e) { Cursor = Enabled ? Cursors.Hand : Cursors.Default; Invalidate(); base.OnEnabledChanged(e); }
@@ -29,7 +25,7 @@ public class RoundButton : Control
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Surface);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var fill = !Enabled ? Theme.Overlay : _press ? Clr.Darken(Tint, .12) : _hover ? Clr.Lighten(Tint, .12) : Tint;
+        var fill = !Enabled ? Theme.Overlay : _press ? Clr.Darken(Tint, .12) : Hover ? Clr.Lighten(Tint, .12) : Tint;
         int d = Math.Min(Width, Height) - 4;
         var r = new Rectangle((Width - d) / 2, (Height - d) / 2, d, d);
         using (var b = new SolidBrush(fill)) g.FillEllipse(b, r);
