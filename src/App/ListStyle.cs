@@ -1,26 +1,23 @@
 namespace SmartClone.App;
 
-/// <summary>The shared look of list views: row height, theme colours and a centred hint while the list is empty.</summary>
+/// <summary>The shared look of list views: row height and a centred hint while the list is empty.</summary>
 public static class ListStyle
 {
     private static readonly List<KeyValuePair<ListView, Label>> Empties = new();
 
+    static ListStyle() => Application.Idle += Sync;
+
     public static void Apply(ListView list, string emptyText, int rowHeight = 28)
     {
-        list.BorderStyle = BorderStyle.None;
-        list.FullRowSelect = true;
-        list.BackColor = Theme.Surface;
-        list.ForeColor = Theme.Fg;
         list.SmallImageList ??= new ImageList { ImageSize = new Size(1, rowHeight) };
         var hint = new Label
         {
             Text = emptyText, TextAlign = ContentAlignment.MiddleCenter,
             Bounds = new Rectangle(0, 32, list.ClientSize.Width, Math.Max(1, list.ClientSize.Height - 32)),
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-            ForeColor = Theme.Muted, BackColor = Theme.Surface, Font = Theme.UI, UseMnemonic = false
+            ForeColor = Theme.Muted, BackColor = list.BackColor, Font = Theme.UI, UseMnemonic = false
         };
         list.Controls.Add(hint);
-        if (Empties.Count == 0) Application.Idle += Sync;
         Empties.Add(new KeyValuePair<ListView, Label>(list, hint));
     }
 
