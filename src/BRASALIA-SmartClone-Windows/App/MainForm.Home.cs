@@ -110,14 +110,14 @@ public partial class MainForm : WinForms.Form
         RefreshChatLayout();
     }
 
-    // The chat panel floats over the mascot's column, just above the chat bar; the mascot shows on wide windows only.
+    // The chat panel floats over the mascot's column, just above the chat bar; the column shows on wide windows only.
     void RefreshChatLayout()
     {
         var page = _chatBar?.Parent;
         if (page == null || _chatPanel == null || _mascotHost == null) return;
-        _mascotHost.Visible = page.ClientSize.Width >= MascotMinWidth && !_chatExpanded;
-        int h = Math.Min(ChatH, _chatBar.Top - 16);
-        _chatPanel.Bounds = new Rectangle(page.ClientSize.Width - MascotW - 16, _chatBar.Top - h - 8, MascotW, Math.Max(0, h));
+        _mascotHost.Visible = page.ClientSize.Width >= MascotMinWidth;
+        int h = Math.Max(0, Math.Min(ChatH, _chatBar.Top - 16));
+        _chatPanel.Bounds = new Rectangle(page.ClientSize.Width - MascotW + 8, _chatBar.Top - h - 8, MascotW - 16, h);
         _chatPanel.Visible = _chatExpanded;
         if (_chatExpanded) _chatPanel.BringToFront();
     }
