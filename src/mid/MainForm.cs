@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SmartClone.Web;
 using SmartClone.WebOs;
 
 namespace SmartClone.App;

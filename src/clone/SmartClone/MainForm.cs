@@ -8,8 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SmartClone.Adb;
-using SmartClone.Core;
 using SmartClone.Hex;
 
 namespace SmartClone.App
@@ -342,7 +340,7 @@ namespace SmartClone.App
             return r;
         }
 
-        private static Label AdbHint(string text, int height)
+        private static Label AdbHint(string text, int height = 36)
         {
             return new Label
             {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using SmartClone.Bin;
-using SmartClone.Tv;
 namespace SmartClone.App;
 public partial class MainForm : Form
 {
@@ -87,7 +86,7 @@ public partial class MainForm : Form
                 BsPart p = BsCtxPart();
                 parts = ((p != null) ? new List<BsPart> { p } : new List<BsPart>());
             }
-            BsSave(parts, merge: false, "");
+            BsSave(parts, askFolder: false, "");
         }
     }
     private void BsActReplace()
@@ -134,7 +133,7 @@ public partial class MainForm : Form
             {
                 BsBarSet(0.0, "Writing " + Path.GetFileName(src) + " -> " + p.Label + " '" + p.Name + "'");
             });
-            img.Replace(p, src, forShrink: false, null, delegate (long d, long t)
+            img.Replace(p, src, zeroFill: true, null, delegate (long d, long t)
             {
                 Ui(delegate
                 {
@@ -313,7 +312,7 @@ public partial class MainForm : Form
         try
         {
             byte[] head;
-            using (Stream s2 = _bsImg.OpenData(rw: false))
+            using (Stream s2 = _bsImg.OpenData(write: false))
             {
                 s2.Position = part.Offset;
                 head = new byte[4096];
