@@ -6,9 +6,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using SmartClone.App.Controls;
 using SmartClone.Protocol;
-using SmartClone.Shared;
 
 namespace SmartClone.App;
 
