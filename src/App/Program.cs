@@ -52,7 +52,6 @@ static class Program
             if (fromInstaller)
                 ReplaceInstalledCopies(me, copies);
 
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
