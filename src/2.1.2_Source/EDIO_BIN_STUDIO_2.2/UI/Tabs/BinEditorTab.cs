@@ -286,7 +286,7 @@ namespace SmartClone.App
                 catch (Exception) { root = null; }
                 if (root != null)
                 {
-                    brand = root!.ContainsKey("brand") ? PyJson.PyStr(root["brand"]!) : "";
+                    brand = root!.ContainsKey("brand") ? root["brand"]!.PyStr() : "";
                     if (root["partitions"] is not System.Text.Json.Nodes.JsonArray pl)
                         throw new FormatException("'partitions' is not a list");
                     entries = new List<Tuple<string, long, long>>();
@@ -296,7 +296,7 @@ namespace SmartClone.App
                             throw new FormatException("a partition entry is not an object");
                         if (!item.ContainsKey("offset")) throw new KeyNotFoundException("'offset'");
                         if (!item.ContainsKey("size")) throw new KeyNotFoundException("'size'");
-                        var nm = item.ContainsKey("name") && item["name"] != null ? PyJson.PyStr(item["name"]!) : "";
+                        var nm = item.ContainsKey("name") && item["name"] != null ? item["name"]!.PyStr() : "";
                         entries.Add(Tuple.Create(nm, BsPyInt(item["offset"]), BsPyInt(item["size"])));
                     }
                 }
@@ -416,7 +416,7 @@ namespace SmartClone.App
             if (img.Notes.Count > 0) info += "  |  " + string.Join("; ", img.Notes);
             _bsInfo.Text = info;
             _bsSaveChecked.Enabled = _bsSaveAll.Enabled = true;
-            BsBarSet(100, $"Loaded {img.Partitions.Count} partitions in {Bs.PyFixed(ms, 0)} ms. Tick the boxes, then right-click to save.");
+            BsBarSet(100, $"Loaded {img.Partitions.Count} partitions in {ms.PyFixed(0)} ms. Tick the boxes, then right-click to save.");
 
             if (img.Scheme.Contains("does NOT match"))
                 MessageBox.Show(this,
@@ -471,7 +471,7 @@ namespace SmartClone.App
                     try
                     {
                         var (jpath, tpath) = BsReports.Write(img);
-                        Ui(() => BsSay($"Loaded {img.Partitions.Count} partitions in {Bs.PyFixed(ms, 0)} ms.   " +
+                        Ui(() => BsSay($"Loaded {img.Partitions.Count} partitions in {ms.PyFixed(0)} ms.   " +
                                        $"Reports written: {Path.GetFileName(jpath)} + {Path.GetFileName(tpath)}"));
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
