@@ -14,7 +14,7 @@ All state lives in files under the state directory (argument 1):
   ir_sent.txt   frames the PC asked the IR LED to send
   tv_env.txt, tv_store.bin, tv_usb/   the TV board's saved U-Boot environment, eMMC store, USB stick
 """
-import json, os, re, select, sys, threading, time, tty
+import json, os, re, select, struct, sys, threading, time, tty
 
 STATE, LINK = sys.argv[1], sys.argv[2]
 P = lambda n: os.path.join(STATE, n)
@@ -76,6 +76,17 @@ def make_cid(serial):
     return c + bytes([(crc7(c) << 1) | 1])
 
 
+def make_logo():
+    """An Amlogic AML_RES! logo image holding one 'bootup' BMP."""
+    w, h = 96, 54
+    px = bytes([0x40, 0x20, 0xc0]) * (w * h)
+    bmp = b'BM' + struct.pack('<IIIIiiHHIIiiII', 54 + len(px), 0, 54, 40, w, h, 1, 24, 0, len(px), 2835, 2835, 0, 0) + px
+    hdr, item = bytearray(64), bytearray(64)
+    hdr[8:16] = b'AML_RES!'; hdr[16:24] = struct.pack('<ii', 128 + len(bmp), 1)
+    item[8:16] = struct.pack('<ii', len(bmp), 128); item[32:38] = b'bootup'
+    return bytes(hdr + item) + bmp
+
+
 def init_state():
     os.makedirs(P('tv_usb'), exist_ok=True)
     if not os.path.exists(P('device.json')):
@@ -94,11 +105,12 @@ def init_state():
         hdr = bytearray(0x800); hdr[0:8] = b'ANDROID!'; hdr[40:44] = (4).to_bytes(4, 'little')
         hdr[16:20] = ((11 << 25) | (23 << 4) | 6).to_bytes(4, 'little')   # Android 11, patch 2023-06
         wr('tv_store.bin', PARTS['boot_a'][0], hdr)
+        wr('tv_store.bin', PARTS['logo'][0], make_logo())
         open(P('tv_ext_csd.bin'), 'wb').write(make_ext_csd(STORE_END, eol=(1, 3, 2)))
     if not os.path.exists(P('tv_env.txt')):
         with open(P('tv_env.txt'), 'w') as f:
             f.write('bootdelay=2\nbaudrate=115200\nactive_slot=_a\nosd_reverse=0\nvideo_reverse=0\n'
-                    'loadaddr=0x1080000\nbootcmd=run storeboot\nstoreboot=store read boot_a ${loadaddr} 0 0x2000000; bootm ${loadaddr}\n')
+                    'loadaddr=0x1080000\nbootcmd=run storeboot\nstoreboot=store read boot_a ${loadaddr} 0 0x1000000; bootm ${loadaddr}\n')
 
 
 # ---------------------------------------------------------------- TV board store layout
@@ -179,14 +191,16 @@ class Board(threading.Thread):
 
     # -- memory
     def mem_write(self, addr, data):
-        for i in range(len(data)):
-            pg = self.ram.setdefault((addr + i) >> 12, bytearray(4096)); pg[(addr + i) & 4095] = data[i]
+        i = 0
+        while i < len(data):
+            o = (addr + i) & 4095; k = min(4096 - o, len(data) - i)
+            self.ram.setdefault((addr + i) >> 12, bytearray(4096))[o:o + k] = data[i:i + k]; i += k
 
     def mem_read(self, addr, n):
-        out = bytearray(n)
-        for i in range(n):
-            pg = self.ram.get((addr + i) >> 12)
-            if pg: out[i] = pg[(addr + i) & 4095]
+        out, i = bytearray(), 0
+        while i < n:
+            o = (addr + i) & 4095; k = min(4096 - o, n - i)
+            out += self.ram.get((addr + i) >> 12, bytes(4096))[o:o + k]; i += k
         return bytes(out)
 
     # -- boot
@@ -208,6 +222,7 @@ class Board(threading.Thread):
                 return self.uboot(g)
         self.out('\r\n', g)
         self.run_line(self.env.get('bootcmd', ''), g)
+        self.uboot(g)
 
     def line_in(self, g, prompt):
         self.out(prompt, g)
@@ -272,10 +287,7 @@ class Board(threading.Thread):
                     self.say(g, 'Device: emmc', 'Manufacturer ID: 15', 'Name: 8GTF4', 'Bus Speed: 52000000', 'Mode: MMC High Speed (52MHz)',
                              'Rd Block Len: 512', 'MMC version 5.1', 'High Capacity: Yes',
                              'Capacity: %.1f MiB' % (int.from_bytes(e[212:216], 'little') / 2048), 'Bus Width: 8-bit')
-                elif a[1] == 'part':
-                    self.say(g, 'Part   Start     Sect x Size Type  name')
-                    for i, (k, (o, s)) in enumerate(PARTS.items()):
-                        self.say(g, ' %02d 0x%08x 0x%08x 512 U-Boot %s' % (i, o // 512, s // 512, k))
+                elif a[1] == 'part': self.part_table(g)
                 elif a[1] in ('read', 'write'):
                     addr, blk, cnt = n(a[2]), n(a[3]), n(a[4])
                     if (blk + cnt) * 512 > STORE_END: return self.say(g, 'MMC %s: dev # %d, block # %d, count %d ... 0 blocks %s: ERROR' % (a[1], self.mmcdev, blk, cnt, a[1])) or False
@@ -283,6 +295,7 @@ class Board(threading.Thread):
                     else: wr('tv_store.bin', blk * 512, self.mem_read(addr, cnt * 512))
                     self.say(g, 'MMC %s: dev # %d, block # %d, count %d ... %d blocks %s: OK' % (a[1], self.mmcdev, blk, cnt, cnt, 'read' if a[1] == 'read' else 'written'))
                 else: self.say(g, 'Usage: mmc info|dev|part|read|write')
+            elif c == 'amlmmc' and a[1] == 'part': self.part_table(g)
             elif c == 'amlmmc' and a[1] == 'ext_csd':
                 i = int(a[3]); e = bytearray(rd('tv_ext_csd.bin', 0, 512))
                 if len(a) > 4: e[i] = n(a[4]); wr('tv_ext_csd.bin', i, bytes([e[i]]))
@@ -319,11 +332,21 @@ class Board(threading.Thread):
                 self.say(g, 'resetting ...'); time.sleep(0.05)
                 with self.cv: self.gen += 1
                 raise Board.Reset()
-            elif c in ('bootm', 'boot'): return self.linux(g)
+            elif c == 'boot': self.run_line(self.env.get('bootcmd', ''), g)
+            elif c == 'bootm':
+                if self.mem_read(n(a[1]) if len(a) > 1 else 0x1080000, 8) != b'ANDROID!':
+                    return self.say(g, 'Wrong Image Format for bootm command', 'ERROR: can\'t get kernel image!') or False
+                return self.linux(g)
             elif c == 'help': self.say(g, 'amlmmc boot bootm echo fatload fatls fatwrite help loady md mmc printenv reset run saveenv set_active_slot setenv store usb')
             else: self.say(g, "Unknown command '%s' - try 'help'" % c); return False
         except (IndexError, KeyError, ValueError):
             self.say(g, 'Usage: ' + ' '.join(a) + ' - bad or missing argument'); return False
+
+    def part_table(self, g):
+        self.say(g, '', 'Partition Map for MMC device 1  --   Partition Type: AML', '', 'Part   Start     Sect x Size Type  name')
+        for i, (k, (o, s)) in enumerate(PARTS.items()):
+            self.say(g, ' %02d %d %d 512 U-Boot %s' % (i, o // 512, s // 512, k))
+        self.say(g, '')
 
     def loady(self, addr, g):
         self.say(g, '## Ready for binary (ymodem) download to 0x%08X at %d bps...' % (addr, self.baud))

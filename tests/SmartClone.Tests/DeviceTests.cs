@@ -144,7 +144,7 @@ public class DeviceTests(ProgrammerStandIn box)
         File.WriteAllText(Path.Combine(ProgrammerStandIn.State, "ir_queue.txt"), "nec 0x04 0x08\n");
         var t = p.ReadIrFrame(3000);
         p.IrStop();
-        var r = IrDecode.Nec(t);
+        var r = IrDecode.Decode(t);
         Assert.Equal(("NEC", 4, 8, true), (r.Protocol, r.Address, r.Command, r.Valid));
         p.Disconnect();
     }
