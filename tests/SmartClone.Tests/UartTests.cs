@@ -46,7 +46,8 @@ public class UartTests(ProgrammerStandIn box)
         Assert.True(x.WritePartition("loady 0x1080000", data, "vbmeta_b.img", "store write vbmeta_b 0x1080000 0 0x1388"));
         Assert.Equal(100, pct.Last());
         Assert.Equal(data, x.ReadPartition("store read vbmeta_b 0x3000000 0 0x1388", 0x3000000, data.Length));
-        // a write past the partition's end is refused by the board
+        // reads and writes past the partition's end are refused by the board
+        Assert.Throws<IOException>(() => x.ReadPartition("store read vbmeta_b 0x3000000 0x1ff000 0x1388", 0x3000000, data.Length));
         Assert.False(x.WritePartition("loady 0x1080000", data, "vbmeta_b.img", "store write vbmeta_b 0x1080000 0x1ff000 0x1388"));
         p.UartStop();
         p.Disconnect();
