@@ -11,7 +11,7 @@
 - console-log-review.example  UART-log upload: stores each POST under uart-logs/
 - community-sim.example       simulator tracker: appends each POST to sim-track.jsonl
 - firmware.brasalia.example   engine zip and firmware containers in FwLock's format (built here from www/ files)
-State lives in the folder given as argv[1] (stubs/run/server by default); the files it serves are built there
+A host named in the file "offline" acts as unreachable. State lives in the folder given as argv[1] (stubs/run/server by default); the files it serves are built there
 from stubs/server/www/.
 """
 import hashlib, http.server, json, os, random, ssl, struct, sys, threading, time, urllib.parse, uuid, zipfile, zlib
@@ -38,6 +38,14 @@ def load(name, default):
 def save(name, obj):
     with open(os.path.join(STATE, name), "w", encoding="utf-8") as f:
         json.dump(obj, f, indent=1)
+
+
+def offline(host):
+    """Hosts listed in the file "offline" act as down: the connection closes without an answer."""
+    try:
+        return host in open(os.path.join(STATE, "offline"), encoding="utf-8").read().lower().split()
+    except OSError:
+        return False
 
 
 def store(folder, body, ext):
@@ -203,6 +211,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         host = (self.headers.get("Host") or "").split(":")[0].lower()
         path = urllib.parse.urlsplit(self.path).path
         raw = self.body()
+        if offline(host):
+            self.close_connection = True
+            return
         try:
             js = json.loads(raw or b"{}")
         except ValueError:
@@ -226,6 +237,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         host = (self.headers.get("Host") or "").split(":")[0].lower()
         url = urllib.parse.urlsplit(self.path)
+        if offline(host):
+            self.close_connection = True
+            return
         if host == "project_ref.supabase.co" and url.path == "/rest/v1/user_notifications":
             u = user_of((self.headers.get("Authorization") or "")[7:])
             if not u:

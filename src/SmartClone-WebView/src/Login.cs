@@ -946,7 +946,7 @@ namespace SmartClone.App
         /// </summary>
         public class Field : Panel
         {
-            public readonly TextBox Input;
+            public readonly HintTextBox Input;
             readonly Label _prefix;
 
             public Field(string prefix, Font font)
@@ -955,7 +955,7 @@ namespace SmartClone.App
                 DoubleBuffered = true;
                 Padding = new Padding(14, 0, 14, 0);
 
-                Input = new TextBox
+                Input = new HintTextBox
                 {
                     BorderStyle = BorderStyle.None,
                     BackColor = Theme.HexBg, ForeColor = Theme.Fg,
@@ -1011,6 +1011,22 @@ namespace SmartClone.App
                 using (Pen b = new Pen(Input.Focused ? Theme.Brand : Theme.BorderLite, Input.Focused ? 1.6f : 1f))
                     g.DrawPath(b, p);
             }
+        }
+
+        /// <summary>net48 has no TextBox.PlaceholderText: a dim label inside the box, shown while it's empty.</summary>
+        public class HintTextBox : TextBox
+        {
+            Label _hint;
+            public string PlaceholderText
+            {
+                get { return _hint?.Text; }
+                set
+                {
+                    if (_hint == null) { _hint = new Label { AutoSize = true, Location = Point.Empty, ForeColor = Theme.FgDim, Cursor = Cursors.IBeam }; _hint.Click += delegate { Focus(); }; Controls.Add(_hint); }
+                    _hint.Text = value; _hint.Font = Font; _hint.BackColor = BackColor; _hint.Visible = TextLength == 0;
+                }
+            }
+            protected override void OnTextChanged(EventArgs e) { base.OnTextChanged(e); if (_hint != null) _hint.Visible = TextLength == 0; }
         }
     }
 }

@@ -34,6 +34,9 @@ public static class AppDialog
     /// rather than a native Windows message box.</summary>
     private sealed class DialogForm : Form
     {
+        // Mono 6.8 lacks Control.DeviceDpi at run time; the screen's DPI from a Graphics works on both.
+        private new int DeviceDpi { get { using var g = CreateGraphics(); return (int)g.DpiX; } }
+
         public DialogForm(string title, string message, string? yesText, string? noText)
         {
             FormBorderStyle = FormBorderStyle.None;
