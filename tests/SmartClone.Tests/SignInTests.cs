@@ -190,6 +190,15 @@ public class SignInTests
     }
 
     [Fact]
+    public void Splash_ClosesByItself()
+    {
+        var t0 = DateTime.Now;
+        SplashForm.Run();
+        Assert.InRange((DateTime.Now - t0).TotalSeconds, 1, 10);
+        Assert.Empty(Application.OpenForms.OfType<SplashForm>());
+    }
+
+    [Fact]
     public void NumbersOutsideIndia_FollowTheirCountry()
     {
         var nepal = Countries.All.First(c => c.Iso == "NP");

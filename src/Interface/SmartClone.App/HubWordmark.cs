@@ -19,9 +19,9 @@ public class HubWordmark : Control
         var g = e.Graphics;
         g.Clear(BackColor);
         var flags = TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
-        var brand = TextRenderer.MeasureText(g, "BRASALIA ", MarkF, Size.Empty, flags);
+        var brand = TextRenderer.MeasureText(g, "BRASALIA", MarkF, Size.Empty, flags);
         int y = (Height - brand.Height) / 2;
-        TextRenderer.DrawText(g, "BRASALIA ", MarkF, new Point(0, y), Theme.Fg, flags);
-        TextRenderer.DrawText(g, "Repair Hub", MarkF, new Point(brand.Width, y), Theme.Light ? Theme.BrandDeep : Theme.Brand, flags);
+        TextRenderer.DrawText(g, "BRASALIA", MarkF, new Point(0, y), Theme.Fg, flags);
+        TextRenderer.DrawText(g, "Repair Hub", MarkF, new Point(brand.Width + MarkF.Height / 4, y), Theme.Light ? Theme.BrandDeep : Theme.Brand, flags);
     }
 }
