@@ -166,7 +166,7 @@ class Board(threading.Thread):
     def read(self, n, timeout):
         end = time.time() + timeout
         with self.cv:
-            g = self.gen
+            g = self.cur
             while len(self.inp) < n:
                 left = end - time.time()
                 if g != self.gen: raise Board.Reset()
@@ -183,7 +183,7 @@ class Board(threading.Thread):
         while True:
             with self.cv:
                 while not self.on: self.cv.wait()
-                g = self.gen
+                g = self.cur = self.gen
             try:
                 self.boot(g)
             except Board.Reset:
