@@ -36,10 +36,10 @@ namespace SmartClone.Hex
             Brand.Apply(this);
 
             var tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, WrapContents = false, Padding = new Padding(6, 4, 0, 0) };
-            var btnP = new ToolButton { Text = "◀ PREV (Shift+F6)", Kind = "ghost", Width = 150 };
-            var btnN = new ToolButton { Text = "NEXT (F6) ▶", Kind = "primary", Width = 130 };
-            var btnEx = new ToolButton { Text = "EXPORT REPORT…", Kind = "ghost", Width = 150 };
-            var btnClose = new ToolButton { Text = "CLOSE", Kind = "error", Width = 90 };
+            var btnP = MainForm.MakeButton("◀ PREV (Shift+F6)", Theme.Border, 150);
+            var btnN = MainForm.MakeButton("NEXT (F6) ▶", Theme.Accent, 130);
+            var btnEx = MainForm.MakeButton("EXPORT REPORT…", Theme.Border, 150);
+            var btnClose = MainForm.MakeButton("CLOSE", Theme.Error, 90);
             btnP.Click += (s, e) => Step(-1);
             btnN.Click += (s, e) => Step(1);
             btnEx.Click += (s, e) => Export();
