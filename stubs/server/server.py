@@ -263,10 +263,17 @@ class Handler(http.server.BaseHTTPRequestHandler):
 def main():
     os.makedirs(STATE, exist_ok=True)
     build_downloads()
-    srv = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(os.path.join(STATE, "server.crt"), os.path.join(STATE, "server.key"))
-    srv.socket = ctx.wrap_socket(srv.socket, server_side=True)
+
+    class Server(http.server.ThreadingHTTPServer):
+        def finish_request(self, request, client_address):   # the TLS handshake runs on the connection's own thread
+            Handler(ctx.wrap_socket(request, server_side=True), client_address, self)
+
+        def handle_error(self, request, client_address):
+            log("connection from %s failed: %r" % (client_address[0], sys.exc_info()[1]))
+
+    srv = Server(("127.0.0.1", 443), Handler)
     log("listening on https://127.0.0.1:443 (state %s)" % STATE)
     srv.serve_forever()
 
