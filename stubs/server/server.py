@@ -11,8 +11,8 @@
 - console-log-review.example  UART-log upload: stores each POST under uart-logs/
 - community-sim.example       simulator tracker: appends each POST to sim-track.jsonl
 - firmware.brasalia.example   engine zip and firmware containers in FwLock's format (built here from www/ files)
-A host named in the file "offline" acts as unreachable. State lives in the folder given as argv[1] (stubs/run/server by default); the files it serves are built there
-from stubs/server/www/.
+A host named in the file "offline" acts as unreachable. State lives in the folder given as argv[1] (stubs/run/server
+by default); the files it serves are built there from stubs/server/www/ at start.
 """
 import hashlib, http.server, json, os, random, ssl, struct, sys, threading, time, urllib.parse, uuid, zipfile, zlib
 
