@@ -11,8 +11,8 @@
 - console-log-review.example  UART-log upload: stores each POST under uart-logs/
 - community-sim.example       simulator tracker: appends each POST to sim-track.jsonl
 - firmware.brasalia.example   engine zip and firmware containers in FwLock's format (built here from www/ files)
-A host named in the file "offline" acts as unreachable. State lives in the folder given as argv[1] (stubs/run/server by default); the files it serves are built there
-from stubs/server/www/.
+A host named in the file "offline" acts as unreachable. State lives in the folder given as argv[1] (stubs/run/server
+by default); the files it serves are built there from stubs/server/www/ at start.
 """
 import hashlib, http.server, json, os, random, ssl, struct, sys, threading, time, urllib.parse, uuid, zipfile, zlib
 
@@ -263,10 +263,17 @@ class Handler(http.server.BaseHTTPRequestHandler):
 def main():
     os.makedirs(STATE, exist_ok=True)
     build_downloads()
-    srv = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(os.path.join(STATE, "server.crt"), os.path.join(STATE, "server.key"))
-    srv.socket = ctx.wrap_socket(srv.socket, server_side=True)
+
+    class Server(http.server.ThreadingHTTPServer):
+        def finish_request(self, request, client_address):   # the TLS handshake runs on the connection's own thread
+            Handler(ctx.wrap_socket(request, server_side=True), client_address, self)
+
+        def handle_error(self, request, client_address):
+            log("connection from %s failed: %r" % (client_address[0], sys.exc_info()[1]))
+
+    srv = Server(("127.0.0.1", 443), Handler)
     log("listening on https://127.0.0.1:443 (state %s)" % STATE)
     srv.serve_forever()
 
