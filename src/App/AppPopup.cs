@@ -18,7 +18,7 @@ public static class AppPopup
             return await http.GetStringAsync(Url);
         }).ContinueWith(t =>
         {
-            if (t.IsFaulted || MiniJson.Parse(t.Result) is not List<object> rows || rows.Count == 0
+            if (t.Exception != null || MiniJson.Parse(t.Result) is not List<object> rows || rows.Count == 0
                 || rows[0] is not Dictionary<string, object> p) return;
             string S(string k) => p.TryGetValue(k, out var v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : "";
             var settings = new Settings();

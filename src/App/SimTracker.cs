@@ -7,7 +7,7 @@ namespace SmartClone.App;
 /// <summary>Counts the time the simulator is on screen (alive-beats while its tab is up) and reports it to the tracker.</summary>
 public static class SimTracker
 {
-    private const string Url = "https://PROJECT_REF.supabase.co/rest/v1/sim_sessions";
+    private const string Url = "https://community-sim.example/api/sessions";
     private const double MaxGapSec = 45;           // a longer gap between beats: the tab was hidden meanwhile
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private static readonly object Gate = new();

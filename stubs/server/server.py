@@ -6,7 +6,8 @@
                               pc-login-reason (default not_premium); logout accepted and logged
 - api.brasalia.example        tool licence issuer (SecurityManager): always refuses, with its reason
 - YOUR_PROJECT_ID.supabase.co update manifest version.json and the installer (Updater)
-- PROJECT_REF.supabase.co     /rest/v1/user_notifications for the signed-in user (notifications.json)
+- PROJECT_REF.supabase.co     /rest/v1/user_notifications for the signed-in user (notifications.json) and
+                              /rest/v1/app_popups, the newest active announcement (popups.json)
 - crash-board.example         /api/error crash ingest (CrashGuard): stores each report under crash/
 - console-log-review.example  UART-log upload: stores each POST under uart-logs/
 - community-sim.example       simulator tracker: appends each POST to sim-track.jsonl
@@ -250,6 +251,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 rows = [n for n in rows if not n.get("read_at")]
             rows = rows[:int(q.get("limit", ["1000"])[0])]
             return self.send(200, rows)
+        if host == "project_ref.supabase.co" and url.path == "/rest/v1/app_popups":
+            return self.send(200, [p for p in load("popups.json", []) if p.get("active", True)][:1])
         p = static_file(host, url.path)
         if not p:
             return self.send(404, {"error": "not found"})
