@@ -32,13 +32,13 @@ public class SignInTests
     }
 
     /// <summary>The code the sign-in stand-in logged for this number.</summary>
-    static string CodeFor(string phone)
+    internal static string CodeFor(string phone)
         => Regex.Matches(ServerStandIn.Log, "code for " + Regex.Escape(phone) + @" \(req \w+\): (\d{6})").Cast<Match>().Last().Groups[1].Value;
 
     static string NewNumber() => "9" + Rnd.Next(100000000, 999999999);
 
     /// <summary>An account made through the sign-in service, then signed out again.</summary>
-    static string NewAccount()
+    internal static string NewAccount()
     {
         string phone = NewNumber();
         var sent = Auth.SendCodeAsync(phone, "signup", Countries.India, null, "Ravi Kumar").Result;
