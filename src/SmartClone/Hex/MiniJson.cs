@@ -21,26 +21,7 @@ public static class MiniJson
     }
 
     /// <summary>A quoted JSON string literal.</summary>
-    public static string Str(string s)
-    {
-        var sb = new StringBuilder("\"");
-        foreach (char c in s ?? "")
-        {
-            switch (c)
-            {
-                case '"': sb.Append("\\\""); break;
-                case '\\': sb.Append("\\\\"); break;
-                case '\n': sb.Append("\\n"); break;
-                case '\r': sb.Append("\\r"); break;
-                case '\t': sb.Append("\\t"); break;
-                default:
-                    if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                    else sb.Append(c);
-                    break;
-            }
-        }
-        return sb.Append('"').ToString();
-    }
+    public static string Str(string s) => WebOs.PyJson.Quote(s ?? "");
 
     static void Ws(string s, ref int i)
     {

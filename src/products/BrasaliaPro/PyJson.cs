@@ -131,7 +131,7 @@ namespace SmartClone.WebOs
         }
 
         // ---- Python string / number repr ---------------------------------
-        static string Quote(string s)
+        internal static string Quote(string s)
         {
             var sb = new StringBuilder();
             Str(sb, s);
