@@ -43,6 +43,8 @@ public partial class MainForm : WinForms.Form
 
         BuildSimulatorPage();
         BuildProfilePage();
+        BuildPlannedPage(SecLibrary, "book", "Fix Library", "Known fixes, searchable by board and fault.",
+            new[] { "Fixes by TV board and fault", "Boot-log symptoms linked to their fix", "Dumps and firmware notes per model" });
     }
 
     /// <summary>
