@@ -170,12 +170,24 @@ public class ShellJobTests
     static int Count(string s, string what) => (s.Length - s.Replace(what, "").Length) / what.Length;
 
     [Fact]
-    public void Updater_RefusesANewerManifestWithoutTheMakersSignature()
+    public void Updates_ANewerManifestWithoutTheMakersSignature_IsRefused()
     {
-        var u = Updater.Check("https://YOUR_PROJECT_ID.supabase.co/storage/v1/object/public/brasalia-downloads/version.json", "2.1", "20260101");
-        Assert.True(u.Newer);
-        Assert.False(u.Available);
-        Assert.Equal("the update file is not signed by BRASALIA", u.Problem);
+        string manifest = StateFile("www/your_project_id.supabase.co/storage/v1/object/public/brasalia-downloads/version.json");
+        string kept = File.ReadAllText(manifest);
+        File.WriteAllText(manifest, kept.Replace("\"2.2\"", "\"2.3\""));
+        var said = new List<string>();
+        try
+        {
+            using var f = Open();
+            using (var t = Answer(said, DialogResult.OK))
+            {
+                Call(f, "CheckForUpdates", true);
+                Assert.True(Until(() => said.Count > 0));
+            }
+            Assert.Contains("Update refused: the update file is not signed by BRASALIA", Get<RichTextBox>(f, "_log").Text);
+            Assert.Contains("You have the latest version (2.2).", said[0]);
+        }
+        finally { File.WriteAllText(manifest, kept); }
         Assert.Null(Updater.Check("https://YOUR_PROJECT_ID.supabase.co/no-such-manifest.json", "2.1", "1"));
     }
 
@@ -191,9 +203,35 @@ public class ShellJobTests
             var badge = Get<Label>(f, "_bellBadge");
             Assert.True(Until(() => CurrentPage(f) == "NOTIFICATIONS"), "unread notifications didn't open their page");
             Assert.True(Until(() => badge.Visible && badge.Text == "3"), "the bell never showed 3 unread");
+            Call(f, "ShowPage", "HOME");
+            Click(Get<ToolButton>(f, "_bellBtn"));
+            Assert.Equal("NOTIFICATIONS", CurrentPage(f));
+            Assert.False(badge.Visible);                               // the open list clears the badge
             Assert.Contains("WebView2 Runtime", Text(PageOf(f, "NOTIFICATIONS")));
         }
         finally { File.Delete(StateFile("notifications.json")); Auth.SignOut(); }
+    }
+
+    [Fact]
+    public void Announcement_ShowsOnce_AndItsLinkOpensThePage()
+    {
+        File.WriteAllText(StateFile("popups.json"), "[{\"id\":\"" + Guid.NewGuid() + "\",\"title\":\"New lessons\",\"body\":\"Panel repair course\",\"link\":\"/videos/panels\"}]");
+        var said = new List<string>();
+        try
+        {
+            using (var t = Answer(said, DialogResult.Yes))
+            {
+                using (var f = Open())
+                {
+                    Assert.True(Until(() => said.Count > 0));
+                    Assert.Contains("Panel repair course", said[0]);
+                    Assert.True(Until(() => CurrentPage(f) == "VIDEOS"));
+                }
+                using (Open()) Pump(3000);
+            }
+            Assert.Single(said);                                        // seen once, not shown again
+        }
+        finally { File.Delete(StateFile("popups.json")); }
     }
 
     [Fact]
