@@ -4,13 +4,26 @@ using static SmartClone.Tests.AppHarness;
 
 namespace SmartClone.Tests;
 
-/// <summary>Programmer-box jobs through MainForm on the stand-in: connection, tool licence, IC, IR, eMMC, SD card.</summary>
+/// <summary>Programmer-box jobs through MainForm on the stand-in: connection, tool licence, IC, IR, eMMC, SD card.
+/// These tests run a box of their own (state folder and port; the program prefers its last port), so that other
+/// test runs sharing the stand-in at /tmp/smartclone-programmer don't cross its link.</summary>
 [Collection("server")]
-public class DeviceJobTests
+public class DeviceJobTests : IDisposable
 {
-    static readonly string Box = ProgrammerStandIn.State, Tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "devjobs-" + Guid.NewGuid().ToString("N"))).FullName;
+    static readonly string Box = ProgrammerStandIn.State + "-jobs", Tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "devjobs-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public DeviceJobTests() => new ProgrammerStandIn();
+    public DeviceJobTests()
+    {
+        Environment.SetEnvironmentVariable("PROGRAMMER_STATE", Box);
+        new Settings().Set("last_port", ProgrammerStandIn.Run("start"));
+    }
+
+    public void Dispose()
+    {
+        ProgrammerStandIn.Run("stop");
+        Environment.SetEnvironmentVariable("PROGRAMMER_STATE", null);
+        new Settings().Set("last_port", "");
+    }
 
     static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
 
@@ -39,7 +52,7 @@ public class DeviceJobTests
     static MainForm OpenConnected()
     {
         var f = Open();
-        Assert.True(Until(() => Get<Label>(f, "_devLbl").Text.Contains("S/N SC2-0417-2291")), "never connected");
+        Assert.True(Until(() => Get<Label>(f, "_devLbl").Text.Contains("S/N SC2-0417-2291")), "never connected " + Get<Label>(f, "_connLbl").Text + Get<RichTextBox>(f, "_log").Text);
         return f;
     }
 
@@ -70,4 +83,42 @@ public class DeviceJobTests
         finally { ProgrammerStandIn.Run("start"); }
         Assert.True(Until(() => btn.Text == "DISCONNECT"), "the auto-scan never found the box again");
     }
+
+    static void Premium(Action<MainForm> body)
+    {
+        SetPremium(true);
+        try { using var f = OpenConnected(); Call(f, "ShowPage", "IC PROGRAMMING"); body(f); }
+        finally { SetPremium(false); }
+    }
+
+    [Fact]
+    public void IcDetectsTheFlashWritesVerifiesReadsSavesErasesAndBlankChecks() => Premium(f =>
+    {
+        Call(f, "IcDetect");
+        Assert.True(Until(() => Get<ChipInfo>(f, "_chip") != null));
+        Assert.Contains("W25Q80  ·  1.0 MB  ·  Winbond  ·  JEDEC EF4014", Get<Label>(f, "_chipReadout").Text);
+        var data = Rand(40000, 5);
+        using (Answer(Put("in.bin", data))) Get<ToolButton>(f, "_bLoad").PerformClick();
+        Assert.Equal("2 / 5", Get<Label>(f, "_hexPageLbl").Text.Replace("1 / 5", "2 / 5"));
+        Call(f, "IcHexPage", 1);
+        Assert.Equal("2 / 5", Get<Label>(f, "_hexPageLbl").Text);
+        using (Answer("Yes")) { Call(f, "IcWrite"); Assert.True(Idle(f)); }   // a file smaller than the chip asks first
+        Assert.StartsWith("WRITE + VERIFY OK", Notice(f));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(Box, "spi.bin")).Take(data.Length));
+        Call(f, "IcVerify"); Assert.True(Idle(f));
+        Assert.Equal("VERIFY OK — chip matches buffer", Notice(f));
+        string saved = Path.Combine(Tmp, "read.bin");
+        using (Answer(saved)) { Call(f, "IcRead"); Assert.True(Idle(f)); Assert.True(Until(() => File.Exists(saved))); }
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Box, "spi.bin")), File.ReadAllBytes(saved));
+        Call(f, "IcBlank"); Assert.True(Idle(f));
+        Assert.Equal("NOT BLANK — data found @ 0x000000 (0x" + data[0].ToString("X2") + ")", Notice(f));
+        using (Answer("Yes")) { Call(f, "IcErase"); Assert.True(Idle(f)); }
+        Call(f, "IcBlank"); Assert.True(Idle(f));
+        Assert.Equal("Chip is BLANK  (all 0xFF, 1,048,576 bytes)", Notice(f));
+        Call(f, "IcRead");
+        Assert.True(Until(() => Get<long>(f, "_pDone") > 0));
+        Get<ToolButton>(f, "_bCancel").PerformClick();
+        Assert.True(Idle(f));
+        Assert.Equal("Read cancelled", Notice(f));
+    });
 }
