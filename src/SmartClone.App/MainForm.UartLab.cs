@@ -260,7 +260,7 @@ public partial class MainForm
         if (_uartConsTail.Length > 512) _uartConsTail.Remove(0, _uartConsTail.Length - 512);
         string s = _uartConsTail.ToString();
         if (!_uartConsole)
-        { if (UartDetect.IsPrompt(s.Substring(s.LastIndexOf('\n') + 1))) { UartSetConsole(true); return; } }
+        { if (UartDetect.IsPrompt(s.Substring(s.LastIndexOf('\n') + 1))) { _uartConsTail.Clear(); UartSetConsole(true); return; } }
         else if (UartDetect.HasAny(s, UartDetect.RebootKeywords)) { _uartConsTail.Clear(); UartSetConsole(false); }
     }
 

@@ -345,7 +345,7 @@ class Board(threading.Thread):
     def part_table(self, g):
         self.say(g, '', 'Partition Map for MMC device 1  --   Partition Type: AML', '', 'Part   Start     Sect x Size Type  name')
         for i, (k, (o, s)) in enumerate(PARTS.items()):
-            self.say(g, ' %02d %d %d 512 U-Boot %s' % (i, o // 512, s // 512, k))
+            self.say(g, ' %02d %d %d 512 AML %s' % (i, o // 512, s // 512, k))
         self.say(g, '')
 
     def loady(self, addr, g):
