@@ -349,6 +349,8 @@ public partial class MainForm
             _wsUnsq = boxes["unsquashfs"].Text.Trim();
             _settings.Set("webos_mksquashfs", _wsMks);
             _settings.Set("webos_unsquashfs", _wsUnsq);
+            if (_wsMks.Length == 0) _wsMks = PakImage.TryFindTool("mksquashfs", "");
+            if (_wsUnsq.Length == 0) _wsUnsq = PakImage.TryFindTool("unsquashfs", "");
             WebLog("Settings saved.");
             dlg.Close();
         };
