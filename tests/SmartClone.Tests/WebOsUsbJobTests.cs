@@ -238,4 +238,22 @@ public class WebOsUsbJobTests : IDisposable
         Answering(f, () => Call(f, "RmWrite"), usb);
         Assert.Equal("[product]\r\nproject_id=\"96_RM_32HD-HV320\";\r\n", File.ReadAllText(Path.Combine(usb, "CH_SYSTEM_KEYS", "PROJECT", "project_id.ini")));
     }
+
+    [Fact]
+    public void ADamagedPakIsNotOpenedAndUsbLabNeedsItsLibrary()
+    {
+        string pak = (string)Call(_pak, "MakePak");
+        var b = File.ReadAllBytes(pak);
+        b[b.Length / 2] ^= 1;
+        File.WriteAllBytes(pak, b);
+        using var f = Open();
+        Answering(f, () => { Call(f, "WsOpenPak", pak); Assert.True(Until(() => !Get<bool>(f, "_webBusy"))); });
+        Assert.Contains("ERROR: fw.pak: CRC mismatch", Get<RichTextBox>(f, "_webLog").Text);
+        Assert.Null(Get<string>(f, "_webRoot"));
+        Get<TextBox>(f, "_usbLib").Text = Path.Combine(_dir, "none");
+        Call(f, "UsbReload");
+        Assert.Equal("Library folder not found — set it above.", Get<Label>(f, "_usbStatus").Text);
+        Call(f, "UsbBuild");                                                      // no board: refused before any dialog
+        Assert.Equal("Pick a board tab first.", Get<Label>(f, "_usbStatus").Text);
+    }
 }
