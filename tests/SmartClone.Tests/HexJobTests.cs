@@ -58,7 +58,7 @@ public class HexJobTests : IDisposable
         var list = d.Controls.OfType<ListView>().First();
         Until(() => list.Items.Count > 0, 3000);
         foreach (ListViewItem i in list.Items) i.Selected = paths.Any(p => Path.GetFileName(p) == i.Text);
-        d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = paths.Length == 1 ? paths[0] : "";
+        if (paths.Length == 1) d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = paths[0];
         Click(d, d.Controls.OfType<Button>().Any(b => b.Text == "Save") ? "Save" : "Open");
     };
     static Action<Form> Read(Action<string> got) => d => { got(d.Controls.OfType<TextBox>().First().Text); d.Close(); };
@@ -138,5 +138,65 @@ public class HexJobTests : IDisposable
         Assert.Equal(16, Doc.Cursor);
         Dialogs(() => Press(Keys.Control | Keys.G), Enter("0x1000"));
         Assert.StartsWith("Invalid offset", Get<Label>(_f, "_hxStatus").Text);
+    }
+
+    [Fact]
+    public void BookmarksAndNotesGoToTheSidecarAndComeBackOnReopen()
+    {
+        string p = OpenFile("m.bin", Seq(32)), side = p + ".marks.json";
+        Press(Keys.Right, Keys.Right, Keys.Right);
+        Dialogs(() => Press(Keys.Control | Keys.B), Enter("hdr"));
+        Dialogs(() => Call(_f, "HxNote"), Enter("crc here"));
+        Assert.Equal("{\"bookmarks\": [[3, \"hdr\"]], \"notes\": [[3, \"crc here\"]]}", File.ReadAllText(side));
+        Assert.Contains("NOTE    crc here", Get<Label>(_f, "_hxInsp").Text);
+        Press(Keys.Control | Keys.W);
+        Call(_f, "HxOpen", p);
+        var marks = Get<ListBox>(_f, "_hxBookmarks");
+        Assert.Single(marks.Items);
+        marks.SelectedIndex = 0;
+        Call(_f, "HxBookmarkDel");
+        Assert.Equal("{\"bookmarks\": [], \"notes\": [[3, \"crc here\"]]}", File.ReadAllText(side));
+    }
+
+    [Fact]
+    public void HashesShowsInfoAnalysesAndComparesWithAFileAndTwoFiles()
+    {
+        var data = Seq(64);
+        string a = OpenFile("h.bin", data), b = Write("h2.bin", data.Select(x => x == 9 ? (byte)0xEE : x).ToArray());
+        string hash = null, info = null;
+        Dialogs(() => Call(_f, "HxHash", false), Read(t => hash = t));
+        using (var sha = SHA256.Create()) Assert.Contains(BitConverter.ToString(sha.ComputeHash(data)).Replace("-", ""), hash, StringComparison.OrdinalIgnoreCase);
+        Dialogs(() => Call(_f, "HxInfo"), Read(t => info = t));
+        Assert.Contains("Size       64 bytes", info);
+        Call(_f, "HxAnalyse");
+        var an = Application.OpenForms.OfType<AnalysisWindow>().Single();
+        Assert.True(Until(() => Text(an).Contains("64 bytes analysed")));
+        an.Close();
+        Dialogs(() => Call(_f, "HxCompareWithFile"), Pick(b));
+        Dialogs(() => Call(_f, "CompareTwoFiles"), Pick(a), Pick(b));
+        var wins = Application.OpenForms.OfType<CompareWindow>().ToArray();
+        Assert.Equal(2, wins.Length);
+        Assert.True(Until(() => wins.All(w => Text(w).Contains("1 difference region(s)"))));
+        string report = Path.Combine(_dir, "report.txt");
+        Dialogs(() => Call(wins[1], "Export"), Pick(report));
+        Assert.Contains("Regions: 1   differing bytes: 1", File.ReadAllText(report));
+        foreach (var w in wins) w.Close();
+    }
+
+    [Fact]
+    public void ExportsTheSelectionSplitsAndMerges()
+    {
+        OpenFile("s.bin", Seq(10));
+        Press(Keys.Right | Keys.Shift, Keys.Right | Keys.Shift, Keys.Right | Keys.Shift);
+        string sel = Path.Combine(_dir, "sel.bin");
+        Dialogs(() => Call(_f, "HxExportSel"), Pick(sel));
+        Assert.Equal(Seq(4), File.ReadAllBytes(sel));
+        Dialogs(() => Call(_f, "HxSplit"), Enter("4"), d => Click(d, "OK"));
+        var parts = new[] { "s.part001.bin", "s.part002.bin", "s.part003.bin" }.Select(n => Path.Combine(_dir, n)).ToArray();
+        Assert.Equal(new[] { 4L, 4, 2 }, parts.Select(x => new FileInfo(x).Length));
+        string merged = Path.Combine(_dir, "merged.bin");
+        Dialogs(() => Call(_f, "HxMerge"), Pick(parts), Pick(merged));
+        Assert.Equal(Seq(10), File.ReadAllBytes(merged));
+        Assert.Equal(merged, Doc.FilePath);
     }
 }
