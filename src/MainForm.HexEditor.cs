@@ -57,6 +57,7 @@ public partial class MainForm
         // ---- centre: the editor, an empty-state hint over it, and the status line
         var view = new Panel { Dock = DockStyle.Fill, BackColor = Theme.HexBg };
         _hxView = new HexView { Dock = DockStyle.Fill, Editable = true, ContextMenuStrip = HxContextMenu(), AllowDrop = true };
+        _hxView.IsMarked = o => HxDoc is { } d && d.Bookmarks.Exists(m => m.Key == o);
         _hxView.CursorMoved += (_, _) => HxRefreshSide();
         _hxView.Edited += (_, _) => { HxRebuildTabs(); HxRefreshSide(); };
         _hxView.Shortcut += (_, e) => { if (HxShortcut(e.KeyData)) e.Handled = true; };

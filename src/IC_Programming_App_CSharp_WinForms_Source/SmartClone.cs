@@ -112,6 +112,7 @@ namespace SmartClone.App {
                         MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { e.Cancel = true; return; }
                 _prog.Cancel();
             }
+            if (!HxCanExit()) { e.Cancel = true; return; }
             _scanTimer.Stop();
             try { _prog.Disconnect(); } catch { }
             if (!_replacingForTheme) SimTracker.EndNow(5000);     // flush this session's simulation time

@@ -146,6 +146,7 @@ public class HexJobTests : IDisposable
         string p = OpenFile("m.bin", Seq(32)), side = p + ".marks.json";
         Press(Keys.Right, Keys.Right, Keys.Right);
         Dialogs(() => Press(Keys.Control | Keys.B), Enter("hdr"));
+        Assert.True(View.IsMarked(3) && !View.IsMarked(4));
         Dialogs(() => Call(_f, "HxNote"), Enter("crc here"));
         Assert.Equal("{\"bookmarks\": [[3, \"hdr\"]], \"notes\": [[3, \"crc here\"]]}", File.ReadAllText(side));
         Assert.Contains("NOTE    crc here", Get<Label>(_f, "_hxInsp").Text);
@@ -198,5 +199,17 @@ public class HexJobTests : IDisposable
         Dialogs(() => Call(_f, "HxMerge"), Pick(parts), Pick(merged));
         Assert.Equal(Seq(10), File.ReadAllBytes(merged));
         Assert.Equal(merged, Doc.FilePath);
+    }
+
+    [Fact]
+    public void UnsavedEditsAskBeforeTheWindowOrTheTabCloses()
+    {
+        string p = OpenFile("u.bin", Seq(4));
+        Press("11");
+        Dialogs(() => _f.Close(), d => Click(d, "Cancel"));
+        Assert.True(_f.Visible && Doc.Dirty);
+        Dialogs(() => Press(Keys.Control | Keys.W), d => Click(d, "Yes"));
+        Assert.Equal(new byte[] { 0x11, 1, 2, 3 }, File.ReadAllBytes(p));
+        Assert.Null(Doc);
     }
 }
