@@ -136,6 +136,8 @@ public class HexJobTests : IDisposable
         Assert.StartsWith("find YOU, FIND YOU", Encoding.ASCII.GetString(Doc.ToArray()));
         Dialogs(() => Press(Keys.Control | Keys.G), Enter("0x10"));
         Assert.Equal(16, Doc.Cursor);
+        Dialogs(() => Press(Keys.Control | Keys.G), Enter("-4"));
+        Assert.Equal(12, Doc.Cursor);
         Dialogs(() => Press(Keys.Control | Keys.G), Enter("0x1000"));
         Assert.StartsWith("Invalid offset", Get<Label>(_f, "_hxStatus").Text);
     }
@@ -211,5 +213,23 @@ public class HexJobTests : IDisposable
         Dialogs(() => Press(Keys.Control | Keys.W), d => Click(d, "Yes"));
         Assert.Equal(new byte[] { 0x11, 1, 2, 3 }, File.ReadAllBytes(p));
         Assert.Null(Doc);
+    }
+
+    [Fact]
+    public void LargeFilesStayOverwriteOnlyAndSplitRefusesBadSizes()
+    {
+        string p = Path.Combine(_dir, "big.bin");
+        using (var fs = File.Create(p)) fs.SetLength(65L << 20);
+        Call(_f, "HxOpen", p);
+        Assert.StartsWith("Large file", Get<Label>(_f, "_hxStatus").Text);
+        Press(Keys.Insert);
+        Assert.False(Doc.InsertMode);
+        Press(Keys.Right | Keys.Shift, Keys.Delete);
+        Assert.Equal(65L << 20, Doc.Length);
+        Assert.StartsWith("Large file — delete not available", Get<Label>(_f, "_hxStatus").Text);
+        Dialogs(() => Call(_f, "HxSplit"), Enter("0"));
+        Assert.Equal("Invalid part size", Get<Label>(_f, "_hxStatus").Text);
+        Dialogs(() => Call(_f, "HxSplit"), Enter("64K"));
+        Assert.StartsWith("That makes 1,040 parts", Get<Label>(_f, "_hxStatus").Text);
     }
 }
