@@ -56,7 +56,7 @@ public class HexJobTests : IDisposable
     static Action<Form> Pick(params string[] paths) => d =>
     {
         var list = d.Controls.OfType<ListView>().First();
-        Until(() => list.Items.Count > 0, 3000);
+        if (paths.Length > 1) Until(() => list.Items.Count > 0, 3000);
         foreach (ListViewItem i in list.Items) i.Selected = paths.Any(p => Path.GetFileName(p) == i.Text);
         if (paths.Length == 1) d.Controls.OfType<ComboBox>().First(c => c.DropDownStyle != ComboBoxStyle.DropDownList).Text = paths[0];
         Click(d, d.Controls.OfType<Button>().Any(b => b.Text == "Save") ? "Save" : "Open");
