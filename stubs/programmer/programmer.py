@@ -116,7 +116,11 @@ def init_state():
 # ---------------------------------------------------------------- TV board store layout
 PARTS, _o = {}, 0
 for _n, _s in [('bootloader', 4), ('env', 8), ('logo', 8), ('misc', 2), ('dtbo_a', 2), ('dtbo_b', 2), ('vbmeta_a', 2),
-               ('vbmeta_b', 2), ('boot_a', 16), ('boot_b', 16), ('cache', 16), ('data', 32)]:
+               ('vbmeta_b', 2), ('boot_a', 16), ('boot_b', 16), ('cache', 16), ('data', 32), ('reserved', 22),
+               # T950X4T: its factory (MAC / DRM / panel) partition sits at block 0x47000
+               ('frp', 1), ('vendor_boot_a', 1), ('vendor_boot_b', 1), ('tee', 1), ('param', 1), ('oem_a', 1), ('oem_b', 1),
+               ('rsv', 1), ('metadata', 1), ('vbmeta_system_a', 1), ('factory', 8), ('vbmeta_system_b', 1), ('odm_ext_a', 1),
+               ('odm_ext_b', 1), ('super', 8)]:
     PARTS[_n] = (_o, _s * MiB); _o += _s * MiB
 STORE_END = _o
 
@@ -296,6 +300,7 @@ class Board(threading.Thread):
                     self.say(g, 'MMC %s: dev # %d, block # %d, count %d ... %d blocks %s: OK' % (a[1], self.mmcdev, blk, cnt, cnt, 'read' if a[1] == 'read' else 'written'))
                 else: self.say(g, 'Usage: mmc info|dev|part|read|write')
             elif c == 'amlmmc' and a[1] == 'part': self.part_table(g)
+            elif c == 'amlmmc' and a[1] == 'key': self.say(g, 'emmc key: keys area at 0x%x, 256 KiB' % (STORE_END - 256 * 1024))
             elif c == 'amlmmc' and a[1] == 'ext_csd':
                 i = int(a[3]); e = bytearray(rd('tv_ext_csd.bin', 0, 512))
                 if len(a) > 4: e[i] = n(a[4]); wr('tv_ext_csd.bin', i, bytes([e[i]]))
@@ -319,6 +324,13 @@ class Board(threading.Thread):
                 else:
                     data = self.mem_read(n(a[3]), n(a[5])); open(os.path.join(P('tv_usb'), a[4]), 'wb').write(data)
                     self.say(g, '%d bytes written' % len(data))
+            elif c == 'usb_update':
+                if not self.usb: return self.say(g, "** Bad device usb 0 **") or False
+                off, size = PARTS[a[1]]; fp = os.path.join(P('tv_usb'), a[2])
+                if not os.path.isfile(fp): return self.say(g, '** Unable to read file %s **' % a[2]) or False
+                data = open(fp, 'rb').read()
+                if len(data) > size: return self.say(g, 'ERR: %s is larger than %s' % (a[2], a[1])) or False
+                wr('tv_store.bin', off, data); self.say(g, '%d bytes read in 12 ms' % len(data), 'Burn complete')
             elif c == 'loady': self.loady(n(a[1]) if len(a) > 1 else n(self.env.get('loadaddr', '0x1080000')), g)
             elif c.startswith('md'):
                 w = {'md.b': 1, 'md.w': 2, 'md.l': 4, 'md': 4}[c]
@@ -337,7 +349,7 @@ class Board(threading.Thread):
                 if self.mem_read(n(a[1]) if len(a) > 1 else 0x1080000, 8) != b'ANDROID!':
                     return self.say(g, 'Wrong Image Format for bootm command', 'ERROR: can\'t get kernel image!') or False
                 return self.linux(g)
-            elif c == 'help': self.say(g, 'amlmmc boot bootm echo fatload fatls fatwrite help loady md mmc printenv reset run saveenv set_active_slot setenv store usb')
+            elif c == 'help': self.say(g, 'amlmmc boot bootm echo fatload fatls fatwrite help loady md mmc printenv reset run saveenv set_active_slot setenv store usb usb_update')
             else: self.say(g, "Unknown command '%s' - try 'help'" % c); return False
         except (IndexError, KeyError, ValueError):
             self.say(g, 'Usage: ' + ' '.join(a) + ' - bad or missing argument'); return False

@@ -172,9 +172,9 @@ public partial class MainForm
             _uartCatchSuspended = true;
             try
             {
+                using var tap = new UartTap(this);   // before the bridge opens: the boot log's first lines name the chip
                 var abErr = RecovEnsureUart(baud, out abTapOpen);
                 if (abErr != null) { EasySay(abErr, Theme.Error); return; }
-                using var tap = new UartTap(this);
                 EasyRun(tap, mode);
             }
             catch (Exception ex) { EasySay("Error: " + ex.Message, Theme.Error); }
