@@ -140,13 +140,13 @@ public partial class MainForm : Form
         _sdList.Items.Clear();
         try
         {
-            foreach (var d in System.IO.Directory.GetDirectories(_sdCwd!))
+            foreach (var d in System.IO.Directory.GetDirectories(_sdCwd!).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
             {
                 var li = new ListViewItem("📁 " + System.IO.Path.GetFileName(d));
                 li.SubItems.Add(""); li.SubItems.Add(System.IO.Directory.GetLastWriteTime(d).ToString("yyyy-MM-dd HH:mm"));
                 li.Tag = d; _sdList.Items.Add(li);
             }
-            foreach (var f in System.IO.Directory.GetFiles(_sdCwd!))
+            foreach (var f in System.IO.Directory.GetFiles(_sdCwd!).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
             {
                 var fi = new System.IO.FileInfo(f);
                 var li = new ListViewItem(fi.Name);
