@@ -66,7 +66,8 @@ public class HexJobTests : IDisposable
     [Fact]
     public void OpensFilesInTabsShowsTheInspectorSavesSavesAsAndCloses()
     {
-        string a = OpenFile("a.bin", Seq(16)), b = OpenFile("b.bin", Seq(8));
+        string a = Write("a.bin", Seq(16)), b = Write("b.bin", Seq(8));
+        Dialogs(() => Press(Keys.Control | Keys.O), Pick(a, b));
         Call(_f, "HxOpen", a);                                   // already open: switches to its tab
         Assert.Equal(2, Get<Control>(_f, "_hxTabs").Controls.Count);
         Assert.Equal(a, Doc.FilePath);
