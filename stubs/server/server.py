@@ -174,8 +174,10 @@ def build_downloads():
     hdr = hdr.ljust(60, b"\0")
     name = "SMARTCLONE_V2_2.BIN"
     blob = hdr + struct.pack("<I", crc(hdr)) + body
-    with open(os.path.join(fw, "firmware", name), "wb") as f:
-        f.write(blob)
+    os.makedirs(os.path.join(fw, "smartclone"), exist_ok=True)
+    for path in (os.path.join(fw, "firmware", name), os.path.join(fw, "smartclone", "firmware.bin")):
+        with open(path, "wb") as f:
+            f.write(blob)
     save(os.path.join(fw, "firmware", "manifest.json"), {"name": name, "version": "v2.2", "size": len(blob),
          "sha256": hashlib.sha256(blob).hexdigest(), "url": "https://firmware.brasalia.example/firmware/" + name})
     with zipfile.ZipFile(os.path.join(fw, "engine", "stm32-engine.zip"), "w") as z:

@@ -29,9 +29,8 @@ public class BinFwJobTests : IDisposable
             foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x.Modal && x.Visible && (seen[x] = seen.TryGetValue(x, out var n) ? n + 1 : 0) == 6).ToArray())
             {
                 string a = q.Count > 0 ? q.Dequeue() : null;
-                File.AppendAllText("/tmp/jbinfw.log", f.GetType().Name + " | " + f.Text + " | " + a + "\n");
                 var buttons = All(f).OfType<Button>().ToList();
-                shown.Add(Text(f));
+                shown.Add(Text(f) + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f));
                 var combo = All(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                 var box = All(f).OfType<TextBox>().FirstOrDefault();
                 var act = buttons.FirstOrDefault(b => b.Text is "Open" or "Save" or "OK" && combo != null);
@@ -42,8 +41,7 @@ public class BinFwJobTests : IDisposable
             }
         };
         t.Start();
-        File.AppendAllText("/tmp/jbinfw.log", "start " + answers.FirstOrDefault() + "\n");
-        try { handler(); } finally { t.Stop(); t.Dispose(); File.AppendAllText("/tmp/jbinfw.log", "end\n"); }
+        try { handler(); } finally { t.Stop(); t.Dispose(); }
         return shown;
     }
 
@@ -218,6 +216,79 @@ public class BinFwJobTests : IDisposable
         Assert.Equal(before, fixedDump);
         before = File.ReadAllBytes(dump);
         Assert.Equal(0xEE, before[2112 * 512]);
+    }
+
+    // ------------------------------------------------------------------ FW1, FW2 (premium)
+    static void Firmware(Action<MainForm> test)
+    {
+        SetPremium(true);
+        try
+        {
+            using var f = Open();
+            Call(f, "ShowPage", "FIRMWARE UPDATE");
+            test(f);
+        }
+        finally { SetPremium(false); }
+    }
+
+    [Fact]
+    public void FirmwareEngineIsLocatedButRefusedItsDownloadFailsThePinnedShaAndTheDriverInstallReportsWhy()
+    {
+        string exe = P("STM32CubeProgrammer/bin/STM32_Programmer_CLI.exe"), drv = P("STM32CubeProgrammer/Drivers/DFU_Driver/Driver");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe));
+        File.WriteAllText(exe, "MZ");
+        foreach (var n in new[] { "installer_x64.exe", "installer_x86.exe", "STM32Bootloader.inf" }) File.WriteAllText(Path.Combine(Directory.CreateDirectory(drv).FullName, n), "");
+        Firmware(f =>
+        {
+            var engine = Get<Label>(f, "_fwEngineLbl");
+            Assert.Equal("Update engine not found", engine.Text);
+            Answering(() => Call(f, "FwLocateEngine"), exe);
+            Assert.Equal(exe, Get<Settings>(f, "_settings").Get("stm32_prog_path"));
+            Assert.Equal("Update engine not found", engine.Text);             // not signed by STMicroelectronics
+
+            var shown = Answering(() => { Call(f, "FwDownloadEngine"); Assert.True(Until(() => engine.Text.Contains("failed"))); Pump(500); }, "OK");
+            Assert.Equal("Engine download failed — press FIX ENGINE to retry", engine.Text);
+            Assert.Contains("checksum mismatch", string.Join("\n", shown));
+            Assert.False(Directory.Exists(SmartClone.Firmware.Stm32Flasher.LocalEngineDir));
+
+            var fi = new FileInfo(exe);   // the test's own call marks the copy trusted
+            Get<System.Collections.Concurrent.ConcurrentDictionary<string, bool>>(typeof(SmartClone.Security.TrustedTool), "Cache")
+                [fi.FullName + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks + "|STMicroelectronics"] = true;
+            Call(f, "FwFindEngine");
+            Assert.Equal("Engine incomplete — 7 support file(s) missing", engine.Text);
+            Call(f, "FwInstallDriver");
+            Assert.True(Until(() => Get<Label>(f, "_fwDevLbl").Text == "USB update driver not installed — press UPDATE to try again"));
+            Get<Settings>(f, "_settings").Set("stm32_prog_path", "");
+        });
+    }
+
+    [Fact]
+    public void FirmwareFromTheServerIsRefusedUnsignedAChosenGenuineFileIsTakenAndFlashingStopsAtTheEngine()
+    {
+        Firmware(f =>
+        {
+            var server = Get<Label>(f, "_fwServerLbl");
+            Assert.True(Until(() => server.Text.StartsWith("Latest firmware is on the server")), server.Text);
+            Call(f, "FwDownload");
+            Assert.True(Until(() => server.Text == "Download failed — click to try again."));
+            Assert.Equal("The downloaded firmware is not signed by BRASALIA — refused.", Get<Label>(f, "_fwStatus").Text);
+            Assert.False(Directory.Exists(Path.Combine(Settings.Dir, "firmware")));
+
+            string fw = SmartClone.Firmware.FwServer.DownloadAsync(Get<string[]>(typeof(MainForm), "FwServerUrls"), null).Result, bad = P("bad.bin");
+            var bytes = File.ReadAllBytes(fw);
+            bytes[bytes.Length - 1] ^= 1;
+            File.WriteAllBytes(bad, bytes);
+            Call(f, "FwPickFile", bad);
+            Assert.Equal("Firmware file is corrupt (checksum failed).", Get<Label>(f, "_fwStatus").Text);
+            Answering(() => Call(f, "FwRingClick"), fw);
+            Assert.EndsWith("v2.2", Get<Label>(f, "_fwFileLbl").Text);
+            Assert.Equal("update", Get<string>(f, "_fwState"));
+            Call(f, "FwRingClick");
+            Assert.Equal("Update engine not ready — press FIX ENGINE", Get<Label>(f, "_fwStatus").Text);
+            Call(f, "FwCheckDevice", (Action<bool>)null);
+            Assert.Equal("Update engine not found — press FIX ENGINE", Get<Label>(f, "_fwDevLbl").Text);
+            File.Delete(fw);
+        });
     }
 
     // ------------------------------------------------------------------ B5
