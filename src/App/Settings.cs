@@ -7,7 +7,7 @@ using System.Text;
 public class Settings
 {
     public static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SmartCloneCS");
-    private static readonly string FilePath = Path.Combine(Dir, "settings.ini");
+    private static string FilePath => Path.Combine(Dir, "settings.ini");
     private readonly Dictionary<string, string> _v = [];
     private readonly object _lock = new();
 

@@ -13,7 +13,7 @@ public static class UartUploader
 {
     public const string Endpoint = "https://console-log-review.example/api/uart/sessions";
     public static event Action<string> Log;
-    static int _busy;
+    static int _busy, _again;
 
     static readonly Regex[] Secrets =
     {
@@ -23,10 +23,11 @@ public static class UartUploader
 
     public static void Kick(string dir)
     {
+        _again = 1;                                      // a kick during a run makes it go round once more
         if (Interlocked.Exchange(ref _busy, 1) == 1) return;
         Task.Run(async () =>
         {
-            try { await SendAll(dir ?? UartSessionRecorder.DefaultDir); }
+            try { while (Interlocked.Exchange(ref _again, 0) == 1) await SendAll(dir ?? UartSessionRecorder.DefaultDir); }
             catch (Exception ex) { Log?.Invoke("UART log sharing: " + ex.GetBaseException().Message); }
             finally { _busy = 0; }
         });
@@ -43,11 +44,13 @@ public static class UartUploader
             string id = Path.GetFileNameWithoutExtension(meta), mark = Path.Combine(dir, id + ".sent"),
                    outcome = Path.Combine(dir, id + ".outcome.json"), log = Path.Combine(dir, id + ".log");
             if (File.Exists(mark) && (!File.Exists(outcome) || File.GetLastWriteTimeUtc(outcome) <= File.GetLastWriteTimeUtc(mark))) continue;
+            var read = DateTime.UtcNow;                      // a board result saved while this one is sent goes next time
             string body = "{\"session\":" + File.ReadAllText(meta) + ",\"outcome\":" + (File.Exists(outcome) ? File.ReadAllText(outcome) : "null")
                         + ",\"log\":" + MiniJson.Str(File.Exists(log) ? Redact(File.ReadAllText(log)) : "") + "}";
             using var r = await http.PostAsync(Endpoint, new StringContent(body, Encoding.UTF8, "application/json"));
             if (!r.IsSuccessStatusCode) { Log?.Invoke($"UART log sharing refused ({(int)r.StatusCode})"); return; }
-            File.WriteAllText(mark, DateTime.UtcNow.ToString("o"));
+            File.WriteAllText(mark, read.ToString("o"));
+            File.SetLastWriteTimeUtc(mark, read);
             sent++;
         }
         if (sent > 0) Log?.Invoke($"Shared {sent} UART session log(s) with BRASALIA");
