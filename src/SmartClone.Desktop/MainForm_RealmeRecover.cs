@@ -344,11 +344,11 @@ public partial class MainForm
             string? err = null;
             try
             {
+                using var tap = new UartTap(this);          // tapped before the bridge opens: the first boot lines count
                 err = RecovEnsureUart(baud, out started);
                 if (err == null)
                 {
                     // Read for up to 40 s; ReadLines also returns after ~6 s with no bytes.
-                    using var tap = new UartTap(this);
                     tap.ReadLines(40, line =>
                     {
                         analyzer.AnalyzeLine(line);

@@ -13,15 +13,13 @@ namespace SmartClone.Tests;
 [Collection("server")]
 public class UartJobTests
 {
-    readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "uartjobs-" + Guid.NewGuid().ToString("N"))).FullName;
-
     /// <summary>A box of its own (programmer stand-in with its own state), so the board's console stays out of other tests' way.</summary>
-    static readonly string Box = StartBox();
+    static readonly string BoxState = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uart"), Box = StartBox();
 
     static string StartBox()
     {
         var psi = new ProcessStartInfo("bash", Path.Combine(ProgrammerStandIn.Stubs, "start")) { RedirectStandardOutput = true, UseShellExecute = false };
-        psi.EnvironmentVariables["PROGRAMMER_STATE"] = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uart");
+        psi.EnvironmentVariables["PROGRAMMER_STATE"] = BoxState;
         using var p = Process.Start(psi);
         string port = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit();
         return port;
@@ -33,18 +31,21 @@ public class UartJobTests
     {
         new Settings().Set("last_port", Box);
         SetPremium(true);
+        using var f = Open();
         try
         {
-            using var f = Open();
             Call(f, "ShowPage", "UART");
             Assert.True(Until(() => Get<CdcProgrammer>(f, "_prog").PortName == Box && Get<CdcProgrammer>(f, "_prog").Connected), "the programmer stand-in never connected");
             var s = Get<Settings>(f, "_settings");
             s.Set("uart_record", "1"); s.Set("uart_ask_outcome", "1"); s.Set("uart_share_consent", consent);
             Get<ComboBox>(f, "_uartBaud").Text = "115200";
             body(f, Get<RichTextBox>(f, "_term"));
-            Answering(f, d => d.Close(), () => { if (Get<bool>(f, "_uartOpen")) Call(f, "UartClose"); Pump(400); });
         }
-        finally { SetPremium(false); }
+        finally
+        {
+            Answering(f, d => { if (!Click(d, "Yes")) d.Close(); }, () => { if (Get<bool>(f, "_uartOpen")) Call(f, "UartClose"); Pump(400); f.Close(); });
+            SetPremium(false);
+        }
     }
 
     /// <summary>Opens the terminal and breaks into U-Boot: auto-catch, or a held ENTER.</summary>
@@ -69,10 +70,12 @@ public class UartJobTests
 
     static string BoxText(Form d) => d.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(d) as string;
 
+    static Control Find(Control c, string text) => c.Controls.Cast<Control>().Select(x => x.Text.Replace("&", "") == text ? x : Find(x, text)).FirstOrDefault(x => x != null);
+
     static bool Click(Control c, string text)
     {
-        var b = c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(x.Controls.Cast<Control>())).FirstOrDefault(x => x.Text.Replace("&", "") == text);
-        if (b is Button bt) bt.PerformClick(); else if (b is ToolButton tb) tb.PerformClick();
+        var b = Find(c, text) as Button;
+        b?.PerformClick();
         return b != null;
     }
 
@@ -135,5 +138,121 @@ public class UartJobTests
         Call(f, "UartClose");
         Assert.Equal(("CLOSED", "off", "○ waiting for console"), (Get<Label>(f, "_uartStatus").Text, Get<StatusLed>(f, "_uartLed").State, Get<Label>(f, "_uartConsoleLed").Text));
         Assert.Contains("[ Device UART stopped ]", term.Text);
+    });
+
+    [Fact]
+    public void AutoCatchStopsAutobootAndReArmsWhenAChainedCommandResetsTheBoard() => OnUart("0", (f, term) =>
+    {
+        BreakIn(f, term, autoCatch: true);
+        Assert.Contains("[ AUTO-CATCH: boot prompt seen — sending ENTER ]", term.Text);
+        Assert.True(Click(Get<FlowLayoutPanel>(f, "_uartCmdList"), "Recovery 2 · recovery+reset  ⇢"));
+        Assert.True(Until(() => term.Text.Contains("re-armed")), term.Text);
+        int rearmed = term.Text.IndexOf("re-armed");
+        Assert.True(Until(() => Get<bool>(f, "_uartConsole") && term.Text.IndexOf("boot prompt seen", rearmed) > 0), term.Text);
+        Assert.Contains("Unknown command 'recovery'", term.Text);
+    });
+
+    [Fact]
+    public void ASharedSessionIsUploadedRedactedWithItsBoardResult() => OnUart("", (f, term) =>
+    {
+        BreakIn(f, term, autoCatch: true);
+        Get<TextBox>(f, "_uartSend").Text = "echo wifi password=hunter2";
+        Call(f, "UartSendBox");
+        Assert.True(Until(() => term.Text.Contains("\nwifi password=hunter2")));
+        string asked = null;
+        Answering(f, d =>
+        {
+            if (BoxText(d) is { } t) { asked = t; Click(d, "Yes"); }
+            else if (d is UartOutcomeForm o)
+            {
+                Get<ComboBox>(o, "_brand").Text = "Hisense";
+                Get<ComboBox>(o, "_symptom").SelectedIndex = 1;
+                Click(o, "SAVE");
+            }
+        }, () => { Call(f, "UartClose"); Until(() => File.Exists(Path.Combine(UartSessionRecorder.DefaultDir, Get<string>(f, "_uartLastSession") + ".outcome.json"))); });
+        Assert.Contains("Share UART session logs", asked);
+        Assert.Equal("1", Get<Settings>(f, "_settings").Get("uart_share_consent"));
+        string id = Get<string>(f, "_uartLastSession"), up = null;
+        Assert.True(Until(() => (up = Uploads().FirstOrDefault(u => u.Contains(id) && u.Contains("Hisense"))) != null), "no upload with the board result");
+        var o = (Dictionary<string, object>)SmartClone.Hex.MiniJson.Parse(up);
+        Assert.Equal(id, ((Dictionary<string, object>)o["session"])["session"]);
+        Assert.Equal(UartSessionRecorder.Symptoms[1], ((Dictionary<string, object>)o["outcome"])["symptom"]);
+        Assert.Contains("wifi [removed]", (string)o["log"]);
+        Assert.DoesNotContain("hunter2", (string)o["log"]);
+    });
+
+    [Fact]
+    public void WithoutConsentASessionIsKeptButNotUploaded() => OnUart("", (f, term) =>
+    {
+        Get<CheckBox>(f, "_uartAutoCatch").Checked = false;
+        Call(f, "UartOpen");
+        Assert.True(Until(() => term.Text.Contains("stop autoboot")));
+        Answering(f, d => { if (!Click(d, "No")) d.Close(); }, () => { Call(f, "UartClose"); Until(() => Get<Settings>(f, "_settings").Get("uart_share_consent") != ""); Pump(500); });
+        Assert.Equal("0", Get<Settings>(f, "_settings").Get("uart_share_consent"));
+        UartUploader.Kick(null);
+        Assert.True(Until(() => Get<int>(typeof(UartUploader), "_busy") == 0));
+        string id = Get<string>(f, "_uartLastSession");
+        Assert.True(File.Exists(Path.Combine(UartSessionRecorder.DefaultDir, id + ".log")));
+        Assert.False(File.Exists(Path.Combine(UartSessionRecorder.DefaultDir, id + ".sent")));
+        Assert.DoesNotContain(Uploads(), u => u.Contains(id));
+    });
+
+    static IEnumerable<string> Uploads()
+    {
+        string d = Path.Combine(ServerStandIn.State, "uart-logs");
+        return Directory.Exists(d) ? Directory.GetFiles(d).Select(File.ReadAllText) : [];
+    }
+
+    [Fact]
+    public void SmartDiagnoseTurnsTheBootLogIntoAReportToSaveAndCopy() => OnUart("0", (f, term) =>
+    {
+        Get<CheckBox>(f, "_uartAutoCatch").Checked = false;
+        Answering(f, d => { if (d is UartOutcomeForm) d.Close(); }, () => Call(f, "ShowSmartDiagnose"));
+        var report = Application.OpenForms.Cast<Form>().First(x => x.Text == "Diagnose Report");
+        string text = Text(report), path = Path.Combine(Path.GetTempPath(), "diag-" + Guid.NewGuid().ToString("N") + ".txt");
+        Assert.Contains("Boot OK — no faults", text);
+        Assert.Contains("Reached bootloader autoboot prompt", text);
+        Answering(f, d => SaveAs(d, path), () => Click(report, "SAVE REPORT…"));
+        var saved = File.ReadAllText(path);
+        Assert.Contains("0 critical, 0 fail, 0 warn, 2 ok", saved);
+        Assert.Contains("--- boot log ---", saved);
+        Assert.Contains("G12A:BL:", saved);
+        Assert.Contains("Starting kernel ...", saved);
+        Assert.True(Click(report, "COPY REPORT") && Find(report, "COPIED ✓") != null);
+        Assert.Equal(saved.Substring(0, saved.IndexOf("\r\n--- boot log")), Clipboard.GetText());
+        report.Close();
+        File.Delete(path);
+    });
+
+    [Fact]
+    public void EmmcHealthIsReadOverTheConsoleAndAWornChipIsFlagged() => OnUart("0", (f, term) =>
+    {
+        Get<ComboBox>(f, "_uartSet").SelectedItem = "🩺 eMMC Health";
+        var panel = Get<Panel>(f, "_ehuPanel");
+        Assert.True(panel.Visible && !Get<FlowLayoutPanel>(f, "_uartCmdList").Visible);
+        var status = Get<Label>(f, "_ehuStatus");
+        Assert.True(Click(panel, "🩺  CHECK eMMC HEALTH"));
+        Assert.Equal("Open UART first.", status.Text);
+        BreakIn(f, term, autoCatch: true);
+        Click(panel, "🩺  CHECK eMMC HEALTH");
+        Assert.True(Until(() => status.Text.Contains("life left")), status.Text);
+        Assert.Equal("GOOD   ·   ~70% life left", status.Text);
+        Assert.StartsWith("Life: 20–30% used   ·   PRE-EOL: Normal", Get<Label>(f, "_ehuDetail").Text);
+        Assert.Equal(70, Get<FlatBar>(f, "_ehuBar").Value);
+        Get<TextBox>(f, "_uartSend").Text = "amlmmc ext_csd 1 268 0a";      // the chip wears out
+        Call(f, "UartSendBox");
+        try
+        {
+            Assert.True(Until(() => term.Text.Contains("val[0xa]")), term.Text);
+            Click(panel, "🩺  CHECK eMMC HEALTH");
+            Assert.True(Until(() => status.Text.StartsWith("WORN")), status.Text);
+            Assert.Equal(("WORN — replace eMMC   ·   ~0% life left", Theme.Error), (status.Text, status.ForeColor));
+            Assert.StartsWith("Life: 90–100% used", Get<Label>(f, "_ehuDetail").Text);
+        }
+        finally
+        {
+            using var e = File.OpenWrite(Path.Combine(BoxState, "tv_ext_csd.bin"));
+            e.Position = 268; e.WriteByte(3);
+        }
     });
 }
