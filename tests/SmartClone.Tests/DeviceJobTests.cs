@@ -12,15 +12,30 @@ public class DeviceJobTests : IDisposable
 {
     static readonly string Box = ProgrammerStandIn.State + "-devicejobs", Tmp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "devjobs-" + Guid.NewGuid().ToString("N"))).FullName;
 
+    // closes a dialog nothing answered (kept open over two ticks), so a wrong turn fails the test instead of hanging it
+    readonly System.Windows.Forms.Timer _guard = new() { Interval = 10000 };
+    Form _stray;
+
     public DeviceJobTests()
     {
+        _guard.Tick += (_, _) =>
+        {
+            var d = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal && x.Visible);
+            if (d != null && d == _stray) { Seen.Add("stray: " + AppHarness.Text(d)); d.Close(); }
+            _stray = d;
+        };
+        _guard.Start();
         Environment.SetEnvironmentVariable("PROGRAMMER_STATE", Box);
+        ProgrammerStandIn.Run("stop");
+        if (Directory.Exists(Box)) Directory.Delete(Box, true);         // a fresh box each test
         new Settings().Set("last_port", ProgrammerStandIn.Run("start"));
     }
 
     public void Dispose()
     {
+        _guard.Dispose();
         ProgrammerStandIn.Run("stop");
+        Directory.Delete(Box, true);
         Environment.SetEnvironmentVariable("PROGRAMMER_STATE", null);
         new Settings().Set("last_port", "");
     }
@@ -175,7 +190,7 @@ public class DeviceJobTests : IDisposable
             {
                 using var f = OpenConnected();
                 Assert.True(Until(() => Seen.Count > 0, 20000));
-                Assert.Contains("Licence: tool SC2-0417-2291 is not activated", Get<RichTextBox>(f, "_log").Text);
+                Assert.True(Get<RichTextBox>(f, "_log").Text.Contains("Licence: tool SC2-0417-2291 is not activated"), string.Join("|", Seen));
             }
             Assert.Contains("Tool Activation", Seen[0]);
             Assert.Contains("tool SC2-0417-2291 is not activated — send its serial number to JALDATEC", Seen[0]);
