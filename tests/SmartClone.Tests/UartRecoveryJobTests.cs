@@ -39,6 +39,7 @@ public class UartRecoveryJobTests
             body(f);
             Call(f, "UartClose");
             Pump(300);
+            Get<CdcProgrammer>(f, "_prog").Disconnect();   // the next window finds the box free
         }
         finally { SetPremium(false); }
     }
@@ -141,7 +142,8 @@ public class UartRecoveryJobTests
             Get<ComboBox>(f, "_uartSet").SelectedIndex = 4;
             Call(f, "VbmReadVersion");
             Assert.True(Until(() => Get<Label>(f, "_vbmVer").Text == "board version:  Android 11   (patch 2023-06)"), Get<Label>(f, "_vbmStatus").Text);
-            typeof(MainForm).GetField("_vbmPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(f, file);
+            Answer(() => Call(f, "VbmChoose"), file);
+            Assert.Equal("file:  " + Path.GetFileName(file) + "  (2 KB)", Get<Label>(f, "_vbmFile").Text);
             Get<ComboBox>(f, "_vbmSlot").SelectedIndex = 1;
             Answer(() => Call(f, "VbmFlash"));
             Assert.True(Until(() => Get<Label>(f, "_vbmStatus").Text.StartsWith("vbmeta written, slot B active."), 60000), Get<Label>(f, "_vbmStatus").Text);
