@@ -19,6 +19,7 @@ public sealed class AdbJobTests : IDisposable
 
     public AdbJobTests()
     {
+        ThreadPool.SetMinThreads(64, 64);   // every adb call blocks a pool thread on two pipe reads
         Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));   // Mono's file dialogs hang without it
         Environment.SetEnvironmentVariable("ADB_STANDIN_STATE", Path.Combine(_dir, "tv.json"));
         var adb = Path.Combine(Settings.Dir, "adb");
@@ -29,10 +30,8 @@ public sealed class AdbJobTests : IDisposable
         // file dialogs get _file, message boxes their _button
         _answer.Tick += (_, _) =>
         {
-            File.AppendAllText("/tmp/jadb_trace", "tick " + Status + "\n");
             foreach (var d in Application.OpenForms.Cast<Form>().Where(x => x != _f && x.Visible).ToArray())
             {
-                File.AppendAllText("/tmp/jadb_trace", "dlg " + d.GetType() + " " + d.Text + " " + string.Join(",", d.Controls.Cast<Control>().Select(c => c.GetType().Name + ":" + c.Text)) + "\n");
                 var go = d.Controls.OfType<Button>().FirstOrDefault(b => b.Text is "Save" or "Open");
                 if (go != null) { d.Controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = _file; go.PerformClick(); }
                 else if (_said.Add(d.Text) | true) (d.Controls.OfType<Button>().FirstOrDefault(b => b.Text == _button) ?? d.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "OK"))?.PerformClick();
@@ -66,11 +65,9 @@ public sealed class AdbJobTests : IDisposable
     string Do(Action act, string what)
     {
         var before = Status;
-        File.AppendAllText("/tmp/jadb_trace", "do " + what + "\n");
         Get<Label>(_f, "_adbStatus").Text = "";
         act();
-        File.AppendAllText("/tmp/jadb_trace", "called " + what + " " + Status + "\n");
-        Assert.True(Until(() => Status.Length > 0 && !Status.EndsWith("…")), what + " never finished: " + Status + " / " + before);
+        Assert.True(Until(() => Status.Length > 0 && !Status.EndsWith("…"), 60000), what + " never finished: " + Status + " / " + before);
         return Status;
     }
 
@@ -78,8 +75,14 @@ public sealed class AdbJobTests : IDisposable
     {
         Ctl<TextBox>("_adbIp").Text = "127.0.0.1";
         Call(_f, "AdbConnect");
-        Assert.True(Until(() => Status.StartsWith("Apps: 1 user, 14 system") && Ctl<ComboBox>("_adbLaunchers").Items.Count > 0), Status);
+        Assert.True(Until(() => Status.StartsWith("Apps: 1 user, 14 system") && Ctl<ComboBox>("_adbLaunchers").Items.Count > 0, 60000), Status);
         Assert.Equal("127.0.0.1:5555", Get<string>(_f, "_adbSerial"));
+    }
+
+    void ConnectUsb()
+    {
+        Call(_f, "AdbUsb");
+        Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615" && Status.StartsWith("Apps:"), 60000), Status);
     }
 
     [Fact]
@@ -92,8 +95,7 @@ public sealed class AdbJobTests : IDisposable
         Do("AdbDisconnect");
         Assert.Empty(Tv["connected"]!.AsArray());
         Assert.Null(Get<string>(_f, "_adbSerial"));
-        Call(_f, "AdbUsb");
-        Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615"));
+        ConnectUsb();
     }
 
     /// <summary>Clicks the ADB Lab button with this text.</summary>
@@ -232,7 +234,7 @@ public sealed class AdbJobTests : IDisposable
         Assert.True(Until(() => Logged("keyevent 19") && Logged("keyevent 24")) && Logged("text it's%son"));
 
         Do(() => Click("REBOOT"), "REBOOT"); Assert.True(Logged("ShutdownThread: reboot "));
-        Call(_f, "AdbUsb"); Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615"));
+        ConnectUsb();
         Do(() => Click("RECOVERY"), "RECOVERY"); Assert.Equal("recovery", Tv["mode"]!.ToString());
         Assert.Equal("Restart command sent (SIDELOAD mode (recovery waits for an update.zip)).", Do(() => Click("SIDELOAD MODE"), "SIDELOAD MODE"));
         Assert.Equal("sideload", Tv["mode"]!.ToString());
@@ -245,7 +247,7 @@ public sealed class AdbJobTests : IDisposable
     [Fact]
     public void RootToolkitChecksTestsFastbootUnlocksFlashesVerifiesAndRemembers()
     {
-        Call(_f, "AdbUsb"); Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615"));
+        ConnectUsb();
         var root = Ctl<Label>("_rootStatus");
         Call(_f, "RootCheck");
         Assert.True(Until(() => root.Text.Contains("-> Bootloader LOCKED")), root.Text);
@@ -271,5 +273,25 @@ public sealed class AdbJobTests : IDisposable
 
         Call(_f, "RootGuide"); Call(_f, "RootOemHelp");
         Assert.True(Until(() => _said.Contains("Root guide") && _said.Contains("OEM unlocking")));
+    }
+
+    [Fact]
+    public void WrongPortCoreAppsUnpinnedDownloadsAndAChangedAdbAreRefused()
+    {
+        Ctl<TextBox>("_adbIp").Text = "127.0.0.1"; Ctl<TextBox>("_adbPortBox").Text = "5556";
+        Assert.StartsWith("Error: failed to connect to '127.0.0.1:5556'", Do("AdbConnect"));
+        Assert.Null(Get<string>(_f, "_adbSerial"));
+        Ctl<TextBox>("_adbPortBox").Text = "5555";
+        ConnectWifi();
+        Pick("com.android.systemui");
+        Call(_f, "AdbDisableApp");
+        Assert.True(Until(() => _said.Contains("ADB Lab")));
+        Assert.Equal("enabled", State("com.android.systemui"));
+        Assert.Equal("Error: could not get FLauncher (this download has no pinned checksum)", Do(() => Click("FLAUNCHER"), "FLAUNCHER"));
+
+        var adb = Path.Combine(Settings.Dir, "adb", "adb.exe");
+        Assert.Equal(adb, Call(typeof(MainForm), "FindAdb"));
+        File.SetLastWriteTimeUtc(adb, DateTime.UtcNow.AddMinutes(1));   // a changed file is verified afresh - and refused here
+        Assert.Null(Call(typeof(MainForm), "FindAdb"));
     }
 }
