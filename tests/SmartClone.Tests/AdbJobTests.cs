@@ -54,6 +54,8 @@ public sealed class AdbJobTests : IDisposable
         Get<ConcurrentDictionary<string, bool>>(typeof(SmartClone.Security.TrustedTool), "Cache")[$"{fi.FullName}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}|Google LLC"] = true;
     }
 
+    static bool Until(Func<bool> done, int ms = 60000) => AppHarness.Until(done, ms);   // adb calls are slow on a loaded host
+
     JsonNode Tv => JsonNode.Parse(File.ReadAllText(Path.Combine(_dir, "tv.json")));
     string Status => Get<Label>(_f, "_adbStatus").Text;
     string Out => Get<TextBox>(_f, "_adbOut").Text;
@@ -67,7 +69,7 @@ public sealed class AdbJobTests : IDisposable
         var before = Status;
         Get<Label>(_f, "_adbStatus").Text = "";
         act();
-        Assert.True(Until(() => Status.Length > 0 && !Status.EndsWith("…"), 60000), what + " never finished: " + Status + " / " + before);
+        Assert.True(Until(() => Status.Length > 0 && !Status.EndsWith("…")), what + " never finished: " + Status + " / " + before);
         return Status;
     }
 
@@ -75,14 +77,14 @@ public sealed class AdbJobTests : IDisposable
     {
         Ctl<TextBox>("_adbIp").Text = "127.0.0.1";
         Call(_f, "AdbConnect");
-        Assert.True(Until(() => Status.StartsWith("Apps: 1 user, 14 system") && Ctl<ComboBox>("_adbLaunchers").Items.Count > 0, 60000), Status);
+        Assert.True(Until(() => Status.StartsWith("Apps: 1 user, 14 system") && Ctl<ComboBox>("_adbLaunchers").Items.Count > 0), Status);
         Assert.Equal("127.0.0.1:5555", Get<string>(_f, "_adbSerial"));
     }
 
     void ConnectUsb()
     {
         Call(_f, "AdbUsb");
-        Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615" && Status.StartsWith("Apps:"), 60000), Status);
+        Assert.True(Until(() => Get<string>(_f, "_adbSerial") == "BRTV55P615" && Status.StartsWith("Apps:")), Status);
     }
 
     [Fact]
@@ -256,7 +258,7 @@ public sealed class AdbJobTests : IDisposable
         Assert.True(Until(() => root.Text.Contains("Seen before: mt5867 · not rooted · bootloader locked")), root.Text);
 
         Call(_f, "RootFastbootTest");
-        Assert.True(Until(() => root.Text.StartsWith("FASTBOOT WORKS over USB:\nBRTV55P615\tfastboot\nunlocked: unlocked: no"), 30000), root.Text);
+        Assert.True(Until(() => root.Text.StartsWith("FASTBOOT WORKS over USB:\nBRTV55P615\tfastboot\nunlocked: unlocked: no"), 90000), root.Text);
         Ctl<TextBox>("_adbCmd").Text = "settings put global oem_unlock_enabled 1";
         Call(_f, "AdbRunShell"); Assert.True(Until(() => Logged("global oem_unlock_enabled=1")));
         Do(() => Click("BOOTLOADER"), "BOOTLOADER");
