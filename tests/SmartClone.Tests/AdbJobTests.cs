@@ -289,7 +289,8 @@ public sealed class AdbJobTests : IDisposable
         Call(_f, "AdbDisableApp");
         Assert.True(Until(() => _said.Contains("ADB Lab")));
         Assert.Equal("enabled", State("com.android.systemui"));
-        Assert.Equal("Error: could not get FLauncher (this download has no pinned checksum)", Do(() => Click("FLAUNCHER"), "FLAUNCHER"));
+        Assert.Equal("this download has no pinned checksum", Assert.Throws<InvalidOperationException>(() =>
+            Call(_f, "QlGetApk", "https://gitlab.com/flauncher/flauncher/-/releases/0.18.0/downloads/flauncher-0.18.0.apk", null, null)).Message);
 
         var adb = Path.Combine(Settings.Dir, "adb", "adb.exe");
         Assert.Equal(adb, Call(typeof(MainForm), "FindAdb"));
