@@ -11,15 +11,24 @@ namespace SmartClone.Tests;
 [Collection("server")]
 public class UartRecoveryJobTests
 {
-    // PROGRAMMER_STATE runs these tests on a box of their own (stubs/programmer/start starts it there)
-    static readonly string State = Environment.GetEnvironmentVariable("PROGRAMMER_STATE") ?? ProgrammerStandIn.State;
+    // A box of their own (programmer stand-in with its own state): the board's reboots stay out of other tests' way.
+    static readonly string State = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uartrec"), Box = StartBox();
+
+    static string StartBox()
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("bash", Path.Combine(ProgrammerStandIn.Stubs, "start")) { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.EnvironmentVariables["PROGRAMMER_STATE"] = State;
+        using var p = System.Diagnostics.Process.Start(psi);
+        string port = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit();
+        return port;
+    }
     static string Store => Path.Combine(State, "tv_store.bin");
     static string Usb(string f) => Path.Combine(State, "tv_usb", f);
 
     // Premium UART page with the programmer connected; with console, the terminal open at the board's U-Boot prompt.
     static void OnUart(Action<MainForm> body, bool console = true)
     {
-        new Settings().Set("last_port", new ProgrammerStandIn().Port);
+        new Settings().Set("last_port", Box);
         SetPremium(true);
         try
         {
@@ -27,7 +36,7 @@ public class UartRecoveryJobTests
             var s = Get<Settings>(f, "_settings");
             s.Set("uart_ask_outcome", "0"); s.Set("uart_share_consent", "no");
             Call(f, "ShowPage", "UART");
-            Assert.True(Until(() => Get<CdcProgrammer>(f, "_prog").Connected), "programmer not connected");
+            Assert.True(Until(() => Get<CdcProgrammer>(f, "_prog").PortName == Box && Get<CdcProgrammer>(f, "_prog").Connected), "programmer not connected");
             if (console)
             {
                 Call(f, "UartOpen");
@@ -83,7 +92,7 @@ public class UartRecoveryJobTests
             Call(f, "PtAutoRam");
             Assert.Equal("0x1080000", Get<TextBox>(f, "_ptRam").Text);
             Call(f, "PtAuto");
-            Assert.True(Until(() => Get<List<Partition>>(f, "_ptParts").Count == 27), Get<RichTextBox>(f, "_term").Text);
+            Assert.True(Until(() => Get<List<Partition>>(f, "_ptParts").Count == 28), Get<RichTextBox>(f, "_term").Text);
             var parts = Get<List<Partition>>(f, "_ptParts");
             var misc = parts.Single(p => p.Name == "misc");
             Assert.True(Until(() => Get<RichTextBox>(f, "_term").Text.Contains("Storage Device(s) found")), Get<RichTextBox>(f, "_term").Text);
