@@ -12,6 +12,12 @@ public static class AppHarness
     public static MainForm Open(params string[] args)
     {
         var f = new MainForm(args);
+        // A test disposes the window without closing it: release the box and stop the port scan as closing does.
+        f.Disposed += (_, _) =>
+        {
+            Get<System.Windows.Forms.Timer>(f, "_scanTimer").Stop();
+            try { Get<SmartClone.Protocol.CdcProgrammer>(f, "_prog").Disconnect(); } catch { }
+        };
         f.Show();
         Pump(300);
         return f;
