@@ -12,10 +12,12 @@ public static class AppHarness
     public static MainForm Open(params string[] args)
     {
         var f = new MainForm(args);
-        // A test disposes the window without closing it: release the box and stop the port scan as closing does.
+        // A test disposes the window without closing it: stop its timers (port scan, animations) and let go of the
+        // box, as closing the program does; otherwise every window a run builds keeps ticking.
         f.Disposed += (_, _) =>
         {
-            Get<System.Windows.Forms.Timer>(f, "_scanTimer").Stop();
+            foreach (var t in typeof(MainForm).GetFields(Any).Where(x => x.FieldType == typeof(System.Windows.Forms.Timer)))
+                (t.GetValue(f) as System.Windows.Forms.Timer)?.Stop();
             try { Get<SmartClone.Protocol.CdcProgrammer>(f, "_prog").Disconnect(); } catch { }
         };
         f.Show();
