@@ -20,9 +20,12 @@ public class ProgrammerStandIn
         throw new DirectoryNotFoundException("stubs/programmer");
     }
 
-    public static string Run(string script)
+    /// <summary>Runs a stand-in script; with <paramref name="state"/>, for a box of its own kept in that folder.</summary>
+    public static string Run(string script, string state = null)
     {
-        using var p = Process.Start(new ProcessStartInfo("bash", Path.Combine(Stubs, script)) { RedirectStandardOutput = true, UseShellExecute = false });
+        var psi = new ProcessStartInfo("bash", Path.Combine(Stubs, script)) { RedirectStandardOutput = true, UseShellExecute = false };
+        if (state != null) psi.EnvironmentVariables["PROGRAMMER_STATE"] = state;
+        using var p = Process.Start(psi);
         string o = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(); return o;
     }
 

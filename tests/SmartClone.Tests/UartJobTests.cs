@@ -14,16 +14,7 @@ namespace SmartClone.Tests;
 public class UartJobTests
 {
     /// <summary>A box of its own (programmer stand-in with its own state), so the board's console stays out of other tests' way.</summary>
-    static readonly string BoxState = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uart"), Box = StartBox();
-
-    static string StartBox()
-    {
-        var psi = new ProcessStartInfo("bash", Path.Combine(ProgrammerStandIn.Stubs, "start")) { RedirectStandardOutput = true, UseShellExecute = false };
-        psi.EnvironmentVariables["PROGRAMMER_STATE"] = BoxState;
-        using var p = Process.Start(psi);
-        string port = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit();
-        return port;
-    }
+    static readonly string BoxState = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uart"), Box = ProgrammerStandIn.Run("start", BoxState);
 
     /// <summary>Opens the main window with premium on the UART page once the box is connected; records sessions
     /// with the given sharing consent.</summary>

@@ -12,16 +12,7 @@ namespace SmartClone.Tests;
 public class UartRecoveryJobTests
 {
     // A box of their own (programmer stand-in with its own state): the board's reboots stay out of other tests' way.
-    static readonly string State = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uartrec"), Box = StartBox();
-
-    static string StartBox()
-    {
-        var psi = new System.Diagnostics.ProcessStartInfo("bash", Path.Combine(ProgrammerStandIn.Stubs, "start")) { RedirectStandardOutput = true, UseShellExecute = false };
-        psi.EnvironmentVariables["PROGRAMMER_STATE"] = State;
-        using var p = System.Diagnostics.Process.Start(psi);
-        string port = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit();
-        return port;
-    }
+    static readonly string State = Path.Combine(Path.GetTempPath(), "smartclone-programmer-uartrec"), Box = ProgrammerStandIn.Run("start", State);
     static string Store => Path.Combine(State, "tv_store.bin");
     static string Usb(string f) => Path.Combine(State, "tv_usb", f);
 
