@@ -11,6 +11,9 @@ public static class AppHarness
 
     public static MainForm Open(params string[] args)
     {
+        // the program's "sounds" setting, off: Mono's SoundPlayer never returns without a sound card (each sound
+        // keeps a pool thread spinning until the connect tasks starve)
+        Sounds.Enabled = false;
         var f = new MainForm(args);
         // A test disposes the window without closing it: stop its timers (port scan, animations) and let go of the
         // box, as closing the program does; otherwise every window a run builds keeps ticking.
