@@ -207,7 +207,7 @@ public partial class MainForm
             MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false,
             BackColor = Theme.Surface, ForeColor = Theme.Fg,
             AutoScaleDimensions = Theme.AutoScaleDims,
-            AutoScaleMode = AutoScaleMode.Font,
+            AutoScaleMode = AutoScaleMode.Dpi,
         };
         try
         {
@@ -317,7 +317,7 @@ public partial class MainForm
             MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false,
             BackColor = Theme.Surface, ForeColor = Theme.Fg,
             AutoScaleDimensions = Theme.AutoScaleDims,
-            AutoScaleMode = AutoScaleMode.Font,
+            AutoScaleMode = AutoScaleMode.Dpi,
         })
         {
             d.Controls.Add(new Label

@@ -316,7 +316,7 @@ public partial class MainForm
                 MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false,
                 StartPosition = FormStartPosition.CenterParent, BackColor = Theme.Bg,
                 ForeColor = Theme.Fg, Font = Theme.UI, AutoScaleDimensions = Theme.AutoScaleDims,
-                AutoScaleMode = AutoScaleMode.Font, KeyPreview = true
+                AutoScaleMode = AutoScaleMode.Dpi, KeyPreview = true
             };
             Brand.Apply(dlg);
             const int contentW = 526;

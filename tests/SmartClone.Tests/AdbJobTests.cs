@@ -20,7 +20,6 @@ public sealed class AdbJobTests : IDisposable
     public AdbJobTests()
     {
         ThreadPool.SetMinThreads(64, 64);   // every adb call blocks a pool thread on two pipe reads
-        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));   // Mono's file dialogs hang without it
         Environment.SetEnvironmentVariable("ADB_STANDIN_STATE", Path.Combine(_dir, "tv.json"));
         var adb = Path.Combine(Settings.Dir, "adb");
         Process.Start("sh", Path.Combine(ServerStandIn.Repo, "stubs", "adb", "install.sh") + " " + adb).WaitForExit();

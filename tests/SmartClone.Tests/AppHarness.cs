@@ -14,6 +14,7 @@ public static class AppHarness
         // the program's "sounds" setting, off: Mono's SoundPlayer never returns without a sound card (each sound
         // keeps a pool thread spinning until the connect tasks starve)
         Sounds.Enabled = false;
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));   // Mono's file dialogs hang without it
         var f = new MainForm(args);
         // A test disposes the window without closing it: stop its timers (port scan, animations) and let go of the
         // box, as closing the program does; otherwise every window a run builds keeps ticking.
@@ -69,6 +70,11 @@ public static class AppHarness
     public static void SetPremium(bool on) => typeof(Register).GetProperty(nameof(Register.IsPremium)).SetValue(null, on);
 
     public static string CurrentPage(MainForm f) => (string)Call(f, "PageKey", Get<Page>(Get<object>(f, "_tabs"), "SelectedTab"));
+
+    /// <summary>Whether a window's client area holds every button it shows (in a scrolling list, those scrolled into view).</summary>
+    public static bool ButtonsFit(Form w) => Buttons(w).All(b => w.ClientRectangle.Contains(w.RectangleToClient(b.RectangleToScreen(b.ClientRectangle)))
+        || b.Parent is ScrollableControl { AutoScroll: true } p && !p.ClientRectangle.IntersectsWith(p.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))));
+    static IEnumerable<Button> Buttons(Control c) => c.Controls.Cast<Control>().SelectMany(x => x is Button { Visible: true } b ? Buttons(x).Prepend(b) : Buttons(x));
 
     /// <summary>All text shown under a control, depth first.</summary>
     public static string Text(Control c) => c.Text + "\n" + string.Concat(c.Controls.Cast<Control>().Select(Text));

@@ -56,6 +56,7 @@ public class DeviceJobTests : IDisposable
             string a = q.Dequeue();
             var cs = All(d).ToList();
             Seen.Add(AppHarness.Text(d));
+            if (!ButtonsFit(d)) { Seen.Add("cut off: " + d.Text); d.Close(); return; }   // a user can't answer it either
             var go = cs.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") is "Save" or "Open");
             var btn = cs.OfType<Button>().FirstOrDefault(b => b.Visible && b.Text.Replace("&", "").Contains(a));
             if (go != null) { cs.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = a; go.PerformClick(); }
@@ -149,7 +150,8 @@ public class DeviceJobTests : IDisposable
     [Fact]
     public void IcEepromGetsItsSizeFromTheDialogAndAManualChipToo() => WithConfig("\"spi\"", "\"eeprom\"", () => Premium(f =>
     {
-        using (Answer("24C08")) { Call(f, "IcDetect"); Assert.True(Until(() => Get<ChipInfo>(f, "_chip") is { SizeKnown: true })); }
+        Seen.Clear();
+        using (Answer("24C08")) { Call(f, "IcDetect"); Assert.True(Until(() => Get<ChipInfo>(f, "_chip") is { SizeKnown: true }), string.Join("|", Seen)); }
         Assert.Equal("EEPROM  ·  24C08  ·  1.0 KB  ·  I2C EEPROM  ·  1B-addr", Get<Label>(f, "_chipReadout").Text);
         var data = Rand(1024, 6);
         Assert.True((bool)Call(f, "IcLoadPath", Put("eep.bin", data)));
@@ -158,6 +160,7 @@ public class DeviceJobTests : IDisposable
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(Box, "eeprom.bin")).Take(1024));
         using (Answer("SPI FLASH", "2 MB")) Call(f, "IcManualDialog");
         Assert.Equal(("SPI Flash (manual)", 2L << 20), (Get<ChipInfo>(f, "_chip").Name, Get<ChipInfo>(f, "_chip").Size));
+        Assert.DoesNotContain(Seen, s => s.StartsWith("cut off"));
     }));
 
     [Fact]
@@ -173,6 +176,7 @@ public class DeviceJobTests : IDisposable
         using (Answer(Put("other.bin", data))) Call(f, "IcCompare");
         Call(f, "IcAnalyse");
         Assert.True(Until(() => Application.OpenForms.OfType<SmartClone.Hex.CompareWindow>().Any() && Application.OpenForms.OfType<SmartClone.Hex.AnalysisWindow>().Any()));
+        Assert.True(ButtonsFit(Application.OpenForms.OfType<SmartClone.Hex.CompareWindow>().Single()));
         foreach (var w in Application.OpenForms.Cast<Form>().Where(w => w != f).ToList()) w.Close();
         All(Get<Page>(f, "_icPage")).OfType<ToolButton>().First(b => b.Text.Contains("EDIT IN HEX")).PerformClick();
         Assert.True(Until(() => CurrentPage(f) == "HEX EDITOR"));

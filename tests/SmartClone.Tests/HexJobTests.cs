@@ -180,6 +180,7 @@ public class HexJobTests : IDisposable
         Dialogs(() => Call(_f, "CompareTwoFiles"), Pick(a), Pick(b));
         var wins = Application.OpenForms.OfType<CompareWindow>().ToArray();
         Assert.Equal(2, wins.Length);
+        Assert.All(wins, w => Assert.True(ButtonsFit(w)));
         Assert.True(Until(() => wins.All(w => Text(w).Contains("1 difference region(s)"))));
         string report = Path.Combine(_dir, "report.txt");
         Dialogs(() => Call(wins[1], "Export"), Pick(report));

@@ -41,13 +41,14 @@ public class WebOsUsbJobTests : IDisposable
     {
         var q = new Queue<string>(paths);
         var given = new Dictionary<Form, string>();
+        var cut = new List<string>();
         var t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += (_, _) =>
         {
             foreach (var f in Application.OpenForms.Cast<Form>().Where(x => x != main && x.Visible).ToArray())
             {
                 var owner = f.GetType().GetField("owner", Any | BindingFlags.DeclaredOnly)?.GetValue(f) as CommonDialog;
-                if (owner == null) { f.DialogResult = DialogResult.No; f.Close(); continue; }
+                if (owner == null) { if (!ButtonsFit(f)) cut.Add(f.Text); f.DialogResult = DialogResult.No; f.Close(); continue; }
                 if (!given.TryGetValue(f, out var path)) given[f] = path = q.Dequeue();
                 if (owner is FolderBrowserDialog fb) { fb.SelectedPath = path; f.DialogResult = DialogResult.OK; }
                 else
@@ -58,7 +59,7 @@ public class WebOsUsbJobTests : IDisposable
             }
         };
         t.Start();
-        try { act(); Assert.True(Until(() => q.Count == 0 && Application.OpenForms.Cast<Form>().All(x => x == main || !x.Visible)), string.Join(",", Application.OpenForms.Cast<Form>().Select(x => x.Text + x.Visible))); }
+        try { act(); Assert.True(Until(() => q.Count == 0 && Application.OpenForms.Cast<Form>().All(x => x == main || !x.Visible)), string.Join(",", Application.OpenForms.Cast<Form>().Select(x => x.Text + x.Visible))); Assert.Empty(cut); }
         finally { t.Stop(); t.Dispose(); }
     }
 

@@ -31,7 +31,7 @@ namespace SmartClone.Hex
             Size = new Size(1400, 820); MinimumSize = new Size(1000, 500);
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Theme.Bg; ForeColor = Theme.Fg; Font = Theme.UI;
-            AutoScaleDimensions = Theme.AutoScaleDims; AutoScaleMode = AutoScaleMode.Font;
+            AutoScaleDimensions = Theme.AutoScaleDims; AutoScaleMode = AutoScaleMode.Dpi;
             KeyPreview = true;
             Brand.Apply(this);
 
