@@ -257,6 +257,7 @@ namespace SmartClone.App
                 if (el.ValueKind == System.Text.Json.JsonValueKind.String)
                 {
                     var s = (el.GetString() ?? "").PyStrip().Replace("_", "");
+                    if (s.TrimStart('+', '-').StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return BsParseHex(s);
                     return long.Parse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
                 }
             }
