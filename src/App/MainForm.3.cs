@@ -448,7 +448,7 @@ public partial class MainForm
             var cur = WsGet(_wsPanelDoc, "panelResolution", "");
             for (var i = 0; i < _webRes!.Items.Count; i++)
             {
-                if (_webRes.Items[i].ToString()!.ToUpperInvariant()
+                if (cur.Length > 0 && _webRes.Items[i].ToString()!.ToUpperInvariant()
                     .StartsWith(cur.ToUpperInvariant(), StringComparison.Ordinal))
                 {
                     _webRes.SelectedIndex = i;
@@ -504,6 +504,12 @@ public partial class MainForm
         JsonObject o;
         if (kind == "uhd")
         {
+            if (_wsPanelDoc is not { Count: > 0 })
+            {
+                WsWarn("Panel file", "The panel file could not be read; nothing was written.");
+                return;
+            }
+
             o = (JsonObject)(_wsPanelDoc ?? []).DeepClone();
             var d = WsComboText(_webDiv!).Trim();
             if (d.Length > 0 && int.TryParse(d, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var div))
