@@ -251,20 +251,25 @@ namespace SmartClone.App
                 bool searching = false;
                 btnSearch.Click += async (s, e) =>
                 {
-                    if (searching) return; searching = true; btnSearch.Text = "DOWNLOADING…"; btnSearch.Enabled = false;
-                    var prog = new Progress<long[]>(p => body.Text = "Downloading the firmware update engine…  " + Protocol.ChipDb.FmtSize(p[0]) + (p[1] > 0 ? "  of " + Protocol.ChipDb.FmtSize(p[1]) : ""));
+                    if (searching) return; searching = true; btnSearch.Text = "SEARCHING…"; btnSearch.Enabled = false;
+                    IProgress<string> prog = new Progress<string>(dir => body.Text = "Searching this PC for STM32CubeProgrammer…\r\n" + dir);
                     try
                     {
-                        var folder = await EngineDownloader.InstallAsync(AppInfo.EngineZipUrls, "8252636c0129b8e77333f57290b612166b28589a2123a7231ec6672d24fdd422", prog);
-                        _settings.Set("stm32_prog_path", folder);
-                        body.Text = "Engine downloaded and installed to:\r\n" + folder + "\r\n\r\nPress ✕.";
-                        LogOk("Firmware update engine installed: " + folder);
+                        var found = await System.Threading.Tasks.Task.Run(() => Stm32Flasher.SearchPc(() => fd.IsDisposed, prog.Report));
+                        if (found == null)
+                        {
+                            body.Text = "No installed STM32CubeProgrammer was found on this PC.\r\n\r\nTry DOWNLOAD ENGINE or LOCATE ENGINE.";
+                            return;
+                        }
+                        _settings.Set("stm32_prog_path", found);
+                        body.Text = "Engine found:\r\n" + found + "\r\n\r\nPress ✕.";
+                        LogOk("Firmware engine located: " + found);
                         FwFindEngine(); FwEnsureDriver(force: false);
                     }
                     catch (Exception ex)
                     {
-                        body.Text = "Download failed:\r\n" + ex.Message + "\r\n\r\nTry GET STM32CUBEPROGRAMMER or LOCATE ENGINE.";
-                        LogErr("Engine download failed: " + ex.Message);
+                        body.Text = "Search failed:\r\n" + ex.Message + "\r\n\r\nTry GET STM32CUBEPROGRAMMER or LOCATE ENGINE.";
+                        LogErr("Engine search failed: " + ex.Message);
                     }
                     finally { searching = false; btnSearch.Text = "SEARCH THIS PC"; btnSearch.Enabled = true; }
                 };
