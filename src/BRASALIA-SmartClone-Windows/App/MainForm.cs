@@ -178,7 +178,7 @@ public partial class MainForm : WinForms.Form
         scroll.VisibleChanged += (s, e) =>
         {
             if (((WinForms.Control?)s)?.Visible == true)
-                (flows.Count > 0 ? flows[0] : col).MaximumSize = new System.Drawing.Size();
+                relayout();
         };
         _homeScroll = scroll;
         // Parallax: the mascot is parented to the page (above the scroll area) so
