@@ -77,8 +77,8 @@ namespace SmartClone.Bin
 
         public static Bitmap GetItemImage(byte[] d, LogoItem it)
         {
-            using (var ms = new MemoryStream(RawOf(d, it)))
-                return new Bitmap(ms);
+            var ms = new MemoryStream(RawOf(d, it));
+            return new Bitmap(ms);
         }
 
         /// bootup if present, else logo, else the first item.
@@ -238,7 +238,7 @@ namespace SmartClone.Bin
             if (w <= 0 || h <= 0 || offsetPix < 54 || offsetPix > origBmp.Length)
                 throw new Exception("Unexpected BMP header in the current logo.");
 
-            PixelFormat pf = bits == 16 ? PixelFormat.Format16bppRgb565 : PixelFormat.Format24bppRgb;
+            PixelFormat pf = bits == 16 ? PixelFormat.Format16bppRgb565 : bits == 32 ? PixelFormat.Format32bppArgb : PixelFormat.Format24bppRgb;
             using (Bitmap outBmp = Compose(imagePath, w, h, bg, pf))
             {
                 Rectangle rect = new Rectangle(0, 0, w, h);
@@ -248,7 +248,7 @@ namespace SmartClone.Bin
                 System.Runtime.InteropServices.Marshal.Copy(bd.Scan0, src, 0, src.Length);
                 outBmp.UnlockBits(bd);
 
-                int rowBytes = w * (bits / 8);
+                int rowBytes = ((w * bits + 31) / 32) * 4;
                 byte[] outPix = new byte[offsetPix + rowBytes * h];
                 Array.Copy(origBmp, 0, outPix, 0, offsetPix);
                 for (int row = 0; row < h; row++)
