@@ -169,11 +169,11 @@ namespace SmartClone.Protocol
             {
                 int mark = t[i], gap = t[i + 1];
                 if (mark < 200 || mark > 1000 || gap <= 200 || gap >= 2400) break;
-                code = (code << 1) | (uint)(gap >= 1000 ? 1 : 0);
+                code |= (uint)(gap >= 1000 ? 1 : 0) << bits;
             }
             if (bits < 32) return null;
-            int b0 = (int)((code >> 24) & 0xFF), b1 = (int)((code >> 16) & 0xFF),
-                b2 = (int)((code >> 8) & 0xFF), b3 = (int)(code & 0xFF);
+            int b0 = (int)(code & 0xFF), b1 = (int)((code >> 8) & 0xFF),
+                b2 = (int)((code >> 16) & 0xFF), b3 = (int)((code >> 24) & 0xFF);
             if (samsung)
                 return new IrResult { Protocol = "Samsung", Address = b0, Command = b2, Hex = "0x" + code.ToString("X8"), Valid = true, Bits = 32 };
             bool ext = b1 != (b0 ^ 0xFF);
@@ -210,7 +210,7 @@ namespace SmartClone.Protocol
         // mark/gap durations to half-time cells, then read Manchester pairs until they stop being 01/10.
         public static IrResult Rc5(int[] t)
         {
-            var cells = new List<int>();
+            var cells = new List<int> { 0 };   // leading space half of the start bit is not captured
             int level = 1;            // bursts start with a mark
             foreach (int d in t)
             {
@@ -218,6 +218,7 @@ namespace SmartClone.Protocol
                 for (int k = 0; k < n; k++) cells.Add(level);
                 level ^= 1;
             }
+            if (cells.Count % 2 == 1) cells.Add(0);        // nor is the trailing space half of a final 0 bit
             if (cells.Count < 26) return null;             // not even a partial frame
             var half = new List<int>();
             for (int i = 0; i + 1 < cells.Count; i += 2)

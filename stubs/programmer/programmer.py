@@ -427,7 +427,7 @@ def crc16(data):
 def nec(addr, cmd):
     t = [9000, 4500]
     for byte in (addr, addr ^ 0xff, cmd, cmd ^ 0xff):
-        for i in range(7, -1, -1): t += [560, 1690 if byte >> i & 1 else 560]
+        for i in range(8): t += [560, 1690 if byte >> i & 1 else 560]
     return t + [560]
 
 

@@ -55,8 +55,8 @@ public class ProtocolTests
     static int[] NecFrame(int addr, int cmd)
     {
         var t = new List<int> { 9000, 4500 };
-        uint code = (uint)(addr << 24 | (addr ^ 0xFF) << 16 | cmd << 8 | (cmd ^ 0xFF));
-        for (int i = 31; i >= 0; i--) { t.Add(560); t.Add(((code >> i) & 1) != 0 ? 1690 : 560); }
+        uint code = (uint)((cmd ^ 0xFF) << 24 | cmd << 16 | (addr ^ 0xFF) << 8 | addr);
+        for (int i = 0; i < 32; i++) { t.Add(560); t.Add(((code >> i) & 1) != 0 ? 1690 : 560); }
         t.Add(560);
         return t.ToArray();
     }
