@@ -104,4 +104,16 @@ public sealed class SimHost : Panel
 
     /// <summary>Reload the simulator page.</summary>
     public void Reload() => _web?.Reload();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _track.Stop(); _beat.Stop();
+            _ov?.Dispose();                            // also disposes the embedded page
+            _ov = null; _web = null;
+            _track.Dispose(); _beat.Dispose();
+        }
+        base.Dispose(disposing);
+    }
 }
