@@ -804,8 +804,10 @@ namespace SmartClone.App
         /// <summary>Back to the sign-in code step for the number they already have an account with.</summary>
         void LoginExisting()
         {
-            string phone = _phone;
+            Country country = _loginCountry;
+            string phone = country.IsIndia || _signup == null ? _phone : _suPhone.Input.Text;
             ShowPhone();
+            _country.SelectedItem = country;
             _phoneBox.Input.Text = phone;
             SendCode();
         }
