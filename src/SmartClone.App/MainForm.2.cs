@@ -10,7 +10,10 @@ public partial class MainForm : Form
     private void IrRefreshList()
     {
         _irRows.SuspendLayout();
+        var oldRows = new Control[_irRows.Controls.Count];
+        _irRows.Controls.CopyTo(oldRows, 0);
         _irRows.Controls.Clear();
+        if (oldRows.Length > 0) BeginInvoke(new Action(() => { foreach (var c in oldRows) c.Dispose(); }));
         int n = 1;
         foreach (var r0 in _irRecs)
         {
@@ -46,7 +49,9 @@ public partial class MainForm : Form
             cell(7, r.Dec.Valid ? "✔" : "·", r.Dec.Valid ? Theme.Success : Theme.FgDim);
             var snd = new ToolButton { Text = "▶", Kind = "primary", Size = new Size(48, 26), Location = new Point(IrColX[8], 3), Font = Theme.BtnSm };
             snd.Click += (s, e) => IrSend(r);
-            new ToolTip().SetToolTip(snd, "Send (clone) this signal from the tool's IR LED");
+            var tip = new ToolTip();
+            snd.Disposed += (s, e) => tip.Dispose();
+            tip.SetToolTip(snd, "Send (clone) this signal from the tool's IR LED");
             var del = new ToolButton { Text = "✕", Kind = "ghost", Size = new Size(40, 26), Location = new Point(IrColX[9], 3), Font = Theme.BtnSm };
             del.Click += (s, e) => { _irRecs.Remove(r); IrRefreshList(); IrStatus("Deleted. " + _irRecs.Count + " signal(s) left.", Theme.Muted); };
             row.Controls.Add(snd); row.Controls.Add(del);
