@@ -45,7 +45,7 @@ public static class UartUploader
                    outcome = Path.Combine(dir, id + ".outcome.json"), log = Path.Combine(dir, id + ".log");
             if (File.Exists(mark) && (!File.Exists(outcome) || File.GetLastWriteTimeUtc(outcome) <= File.GetLastWriteTimeUtc(mark))) continue;
             var read = DateTime.UtcNow;                      // a board result saved while this one is sent goes next time
-            string body = "{\"session\":" + File.ReadAllText(meta) + ",\"outcome\":" + (File.Exists(outcome) ? File.ReadAllText(outcome) : "null")
+            string body = "{\"session\":" + File.ReadAllText(meta) + ",\"outcome\":" + (File.Exists(outcome) ? RedactJson(File.ReadAllText(outcome)) : "null")
                         + ",\"log\":" + MiniJson.Str(File.Exists(log) ? Redact(File.ReadAllText(log)) : "") + "}";
             using var r = await http.PostAsync(Endpoint, new StringContent(body, Encoding.UTF8, "application/json"));
             if (!r.IsSuccessStatusCode) { Log?.Invoke($"UART log sharing refused ({(int)r.StatusCode})"); return; }
@@ -61,4 +61,8 @@ public static class UartUploader
         foreach (var rx in Secrets) s = rx.Replace(s, "[removed]");
         return s;
     }
+
+    static string RedactJson(string json) =>
+        Regex.Replace(json, @"""(?:[^""\\]|\\.)*""",
+            m => MiniJson.Str(Redact((string)MiniJson.Parse(m.Value))));
 }
