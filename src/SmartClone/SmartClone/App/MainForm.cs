@@ -143,7 +143,10 @@ namespace SmartClone.App
         private void HxRebuildTabs()
         {
             _hxTabs.SuspendLayout();
+            var oldTabs = _hxTabs.Controls.OfType<Control>().ToArray();
             _hxTabs.Controls.Clear();
+            if (IsHandleCreated) BeginInvoke((MethodInvoker)(() => { foreach (var c in oldTabs) c.Dispose(); }));
+            else foreach (var c in oldTabs) c.Dispose();
             for (int i = 0; i < _hxDocs.Count; i++)
             {
                 var d = _hxDocs[i];
@@ -161,6 +164,7 @@ namespace SmartClone.App
                     else if (e.Button == WF.MouseButtons.Left) HxSwitch(idx);
                 };
                 var tip = new ToolTip();
+                b.Disposed += (s, e) => tip.Dispose();
                 tip.SetToolTip(b, d.FilePath ?? "(not saved yet)");
                 _hxTabs.Controls.Add(b);
             }
