@@ -177,6 +177,7 @@ public sealed class ExtFs
                 if (ln > 32768)
                 {
                     ln -= 32768;
+                    start = -1;
                 }
                 if (ln != 0)
                 {
@@ -210,8 +211,21 @@ public sealed class ExtFs
         Action<long, int> walk = null;
         walk = (b, level) =>
         {
-            if (b == 0 || res.Count >= need)
+            if (res.Count >= need)
             {
+                return;
+            }
+            if (b == 0)
+            {
+                long span = 1;
+                for (int j = 0; j < level; j++)
+                {
+                    span *= Bs / 4;
+                }
+                while (res.Count < need && span-- > 0)
+                {
+                    res.Add(0);
+                }
                 return;
             }
             byte[] blk = _read(b * Bs, Bs);
@@ -282,7 +296,7 @@ public sealed class ExtFs
                         break;
                     }
                     int n = (int)Math.Min((long)Bs, left);
-                    yield return _read((pb + k) * Bs, n);
+                    yield return pb >= 0 ? _read((pb + k) * Bs, n) : new byte[n];
                     left -= n;
                     cur++;
                 }
