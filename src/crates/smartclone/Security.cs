@@ -42,9 +42,30 @@ namespace SmartClone.Security
         {
             string s;
             if (!IsTrusted(path, out s)) return false;
-            return s.IndexOf("O=" + org, StringComparison.OrdinalIgnoreCase) >= 0
-                || s.IndexOf("O=\"" + org, StringComparison.OrdinalIgnoreCase) >= 0
-                || s.IndexOf("CN=" + org, StringComparison.OrdinalIgnoreCase) >= 0;
+            return HasRdn(s, org);
+        }
+
+        // True when one comma-separated component of the subject is O=org,
+        // O="org" or CN=org, whole or followed by a space and the rest of
+        // the organisation's legal name.
+        private static bool HasRdn(string s, string org)
+        {
+            bool q = false; int st = 0;
+            for (int i = 0; i <= s.Length; i++)
+            {
+                if (i < s.Length && s[i] == '"') q = !q;
+                if (i < s.Length && (q || s[i] != ',')) continue;
+                string p = s.Substring(st, i - st).Trim();
+                st = i + 1;
+                foreach (var pre in new[] { "O=", "O=\"", "CN=" })
+                {
+                    int n = pre.Length + org.Length;
+                    if (p.StartsWith(pre + org, StringComparison.OrdinalIgnoreCase)
+                        && (p.Length == n || p[n] == ' ' || p[n] == '"'))
+                        return true;
+                }
+            }
+            return false;
         }
 
         static readonly Guid GenericVerifyV2 =
