@@ -156,8 +156,8 @@ public partial class MainForm
             byte[] data = File.ReadAllBytes(path);
             string text;
             bool editable;
-            try { text = new UTF8Encoding(false, true).GetString(data); editable = true; }
-            catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(data); editable = data.Count(b => b == 0) < data.Length * 0.01; }
+            try { text = new UTF8Encoding(false, true).GetString(data); editable = true; _wsCurEnc = new UTF8Encoding(false); }
+            catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(data); editable = data.Count(b => b == 0) < data.Length * 0.01; _wsCurEnc = Encoding.Latin1; }
             WsSetFileText(text, editable);
         }
         catch (Exception e)
@@ -165,6 +165,8 @@ public partial class MainForm
             WsError("Read failed", e.Message);
         }
     }
+
+    private Encoding _wsCurEnc = new UTF8Encoding(false);
 
     private void WsSetFileImage(Bitmap? bmp)
     {
@@ -196,7 +198,7 @@ public partial class MainForm
             try { using var docj = JsonDocument.Parse(t); }
             catch (JsonException ex) { if (!WsYesNo("Invalid JSON", ex.Message + "\n\nSave anyway?")) return; }
         }
-        try { File.WriteAllText(_wsCurFile, t, new UTF8Encoding(false)); WebLog("Saved " + Path.GetRelativePath(_webRoot!, _wsCurFile)); }
+        try { File.WriteAllText(_wsCurFile, t, _wsCurEnc); WebLog("Saved " + Path.GetRelativePath(_webRoot!, _wsCurFile)); }
         catch (Exception e) { WsError("Save failed", e.Message); }
     }
 
