@@ -111,6 +111,15 @@ public class BinTests : IDisposable
         Assert.Equal("hello\n", Encoding.ASCII.GetString(fs.ReadFile(fs.Inode(hosts.Inode))));
         Assert.Equal("etc/hosts.txt", fs.ReadLink(fs.Inode(root["link"])));
 
+        // ext2 sparse file: no single-indirect block (a hole), so block 268 lies behind the double-indirect one
+        string sp = Directory.CreateDirectory(Path.Combine(_dir, "sparse")).FullName, big = Path.Combine(sp, "big.bin");
+        using (var s = File.Create(big)) { s.Write(Fill(12 << 10, 1), 0, 12 << 10); s.Seek(268 << 10, SeekOrigin.Begin); s.Write(Fill(1024, 2), 0, 1024); }
+        var mk = Process.Start(new ProcessStartInfo("mke2fs", $"-q -F -t ext2 -b 1024 -d {sp} {sp}.img 1024k") { UseShellExecute = false, RedirectStandardOutput = true });
+        mk.StandardOutput.ReadToEnd(); mk.WaitForExit();
+        var e2 = File.ReadAllBytes(sp + ".img");
+        var fs2 = new ExtFs((o, n) => Bs.Slice(e2, (int)o, n), e2.Length);
+        Assert.Equal(File.ReadAllBytes(big), fs2.ReadFile(fs2.Inode(fs2.ListDir(2).Single(x => x.Name == "big.bin").Inode)));
+
         string saved = Path.Combine(_dir, "system.img"), small = Path.Combine(_dir, "small.bin"), bak = Path.Combine(_dir, "boot.bak");
         Assert.Equal(1L << 20, img.Extract(sys, saved));
         Assert.Equal(ext, File.ReadAllBytes(saved));

@@ -67,6 +67,10 @@ public class ProtocolTests
         var nec = IrDecode.Decode(NecFrame(0x04, 0x08));
         Assert.Equal(("NEC", 0x04, 0x08, true), (nec.Protocol, nec.Address, nec.Command, nec.Valid));
 
+        // RC-5 start bits 1 1, toggle 0, address 5, command 12, in 889 µs halves from the first mark to the last
+        var rc5 = IrDecode.Decode(new[] { 889, 889, 1778, 889, 889, 889, 889, 1778, 1778, 1778, 1778, 889, 889, 1778, 889, 889, 1778, 889, 889 });
+        Assert.Equal(("RC5", 5, 12, 14), (rc5.Protocol, rc5.Address, rc5.Command, rc5.Bits));
+
         var sony = new List<int> { 2400, 600 };
         int code = 0x15 | (0x01 << 7);                     // command 21, address 1, 12 bits LSB first
         for (int i = 0; i < 12; i++) { sony.Add(((code >> i) & 1) != 0 ? 1200 : 600); sony.Add(600); }

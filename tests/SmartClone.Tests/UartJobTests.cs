@@ -158,6 +158,7 @@ public class UartJobTests
             {
                 Get<ComboBox>(o, "_brand").Text = "Hisense";
                 Get<ComboBox>(o, "_symptom").SelectedIndex = 1;
+                Get<TextBox>(o, "_notes").Text = "owner: tech@example.com";
                 Click(o, "SAVE");
             }
         }, () => { Call(f, "UartClose"); Until(() => File.Exists(Path.Combine(UartSessionRecorder.DefaultDir, Get<string>(f, "_uartLastSession") + ".outcome.json"))); });
@@ -168,6 +169,7 @@ public class UartJobTests
         var o = (Dictionary<string, object>)SmartClone.Hex.MiniJson.Parse(up);
         Assert.Equal(id, ((Dictionary<string, object>)o["session"])["session"]);
         Assert.Equal(UartSessionRecorder.Symptoms[1], ((Dictionary<string, object>)o["outcome"])["symptom"]);
+        Assert.Equal("owner: [removed]", ((Dictionary<string, object>)o["outcome"])["notes"]);
         Assert.Contains("wifi [removed]", (string)o["log"]);
         Assert.DoesNotContain("hunter2", (string)o["log"]);
     });

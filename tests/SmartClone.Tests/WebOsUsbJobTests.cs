@@ -119,6 +119,12 @@ public class WebOsUsbJobTests : IDisposable
         var text = Get<TextBox>(f, "_wsFileText");
         text.Text = text.Text.Replace("}", ", \"note\": \"edited\"}");
         Call(f, "WsSaveFile");
+        string latin = Path.Combine(root, "conf", "latin1.txt");                 // not UTF-8: saved back in Latin-1
+        File.WriteAllBytes(latin, new byte[] { 0x53, 0x65, 0xF1, 0x61, 0x6C });
+        Call(f, "WsOnFileSelect", new TreeNode { Tag = latin });
+        text.Text += "!";
+        Call(f, "WsSaveFile");
+        Assert.Equal(new byte[] { 0x53, 0x65, 0xF1, 0x61, 0x6C, 0x21 }, File.ReadAllBytes(latin));
 
         // W1 repack and save through the save dialog, then reopen the result
         Answering(f, () => { Call(f, "WsRepackAs"); Assert.True(Until(() => File.Exists(outPak) && !Get<bool>(f, "_webBusy"), 30000)); }, outPak);
@@ -133,6 +139,13 @@ public class WebOsUsbJobTests : IDisposable
         var px = Rgba.Load(PakFiles.Find(r2, "conf/homemenu_logo.png"));
         Assert.Equal((60, 30, (byte)0), (px.W, px.H, px.Px[3]));            // fitted to the firmware's size, background cut
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, px.Px.Skip((15 * 60 + 30) * 4).Take(4));
+
+        // a panel file that doesn't parse is left as it is
+        string pf = PakFiles.Find(root, "conf/panel_panelOutput.json");
+        File.WriteAllText(pf, "{ broken");
+        Call(f, "WsLoadDisplay");
+        Answering(f, () => Call(f, "WsApplyDisplay"));
+        Assert.Equal("{ broken", File.ReadAllText(pf));
     }
 
     [Fact]
