@@ -73,7 +73,7 @@ public class BinFwJobTests : IDisposable
         foreach (ListViewItem it in Get<ListView>(f, "_bsTree").Items) it.Selected = it.SubItems[2].Text == part;
     }
 
-    // ------------------------------------------------------------------ B1
+    // ------------------------------------------------------------------ Bin Studio
     [Fact]
     public void BinStudioOpensListsFiltersSavesTickedBrowsesExt4DiagnosesAndReports()
     {
@@ -141,7 +141,7 @@ public class BinFwJobTests : IDisposable
         Assert.Equal(new[] { "boot", "system", "misc", "userdata", "extra" }, Img(f).Partitions.Select(p => p.Name));
     }
 
-    // ------------------------------------------------------------------ B2
+    // ------------------------------------------------------------------ Netflix Fixer
     [Fact]
     public void NetflixFixerAutoDetectsMiAndCopiesItsPartitionsOldToNew()
     {
@@ -167,7 +167,7 @@ public class BinFwJobTests : IDisposable
         Assert.Single(Directory.GetDirectories(_dir, "new_netflix_fix_*"));
     }
 
-    // ------------------------------------------------------------------ B3
+    // ------------------------------------------------------------------ eMMC Converter
     [Fact]
     public void EmmcConverterTurnsAUfiSetIntoRt809hAndThatIntoEasyJtag()
     {
@@ -194,7 +194,7 @@ public class BinFwJobTests : IDisposable
         Assert.Equal(user, File.ReadAllBytes(ej.Single(x => x.Contains("_ROM1_"))));
     }
 
-    // ------------------------------------------------------------------ B4
+    // ------------------------------------------------------------------ RPMB / OP-TEE repair
     [Fact]
     public void RpmbRepairWritesANewDumpWithTheOpteePartitionCleared()
     {
@@ -213,7 +213,7 @@ public class BinFwJobTests : IDisposable
         Assert.Equal(0xEE, before[2112 * 512]);
     }
 
-    // ------------------------------------------------------------------ FW1, FW2 (premium)
+    // ------------------------------------------------------------------ Firmware Update (premium)
     static void Firmware(Action<MainForm> test)
     {
         SetPremium(true);
@@ -285,7 +285,7 @@ public class BinFwJobTests : IDisposable
         });
     }
 
-    // ------------------------------------------------------------------ B5
+    // ------------------------------------------------------------------ eMMC Health
     [Fact]
     public void EmmcHealthReadsTheExtCsdFileAndRefusesAShortOne()
     {

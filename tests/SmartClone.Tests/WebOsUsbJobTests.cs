@@ -77,20 +77,20 @@ public class WebOsUsbJobTests : IDisposable
         Call(f, "ShowPage", "WEBOS STUDIO");
         var boards = Get<ComboBox>(f, "_webBoardBox");
         Assert.Equal(2, boards.Items.Count);
-        boards.SelectedIndex = 1;                                            // W1 board profile: UHD (V-by-One)
+        boards.SelectedIndex = 1;                                            // board profile: UHD (V-by-One)
         Assert.Equal("uhd", Get<BoardProfile>(f, "_webBoard").Kind);
         Call(f, "WsOpenPak", pakPath);
         Assert.True(Until(() => Get<string>(f, "_webRoot") != null && !Get<bool>(f, "_webBusy")), Get<RichTextBox>(f, "_webLog").Text);
         string root = Get<string>(f, "_webRoot");
         Assert.Contains("Model: modelName=43UK6200", Get<RichTextBox>(f, "_webLog").Text);
 
-        // W2 gallery: the preset tile, then a custom image through the file dialog → the firmware's logo
+        // Logo tab gallery: the preset tile, then a custom image through the file dialog → the firmware's logo
         Answering(f, () => ClickTile(f, "BRASALIA"));
         Answering(f, () => ClickTile(f, "＋ Custom image…"), custom);
         Assert.Contains("Both logos updated from: custom.png", Get<RichTextBox>(f, "_webLog").Text);
         Assert.NotNull(Get<PictureBox[]>(f, "_wsPrev")[0].Image);
 
-        // W3 Display: the UHD panel shows its division; change it and the PWM
+        // Display tab: the UHD panel shows its division; change it and the PWM
         Call(f, "WsShowTab", 1);
         Assert.True(Get<FlowLayoutPanel>(f, "_wsUhd").Visible);
         Assert.Equal("2", Get<ComboBox>(f, "_webDiv").SelectedItem);
@@ -100,7 +100,7 @@ public class WebOsUsbJobTests : IDisposable
         Call(f, "WsApplyDisplay");
         Assert.Equal("Applied (UHD): division=4  pwm=1100", Get<Label>(f, "_wsDispStatus").Text);
 
-        // W4 Brand info
+        // Brand info tab
         Call(f, "WsShowTab", 2);
         Assert.Equal("LG", Get<TextBox>(f, "_webBrand").Text);
         Get<TextBox>(f, "_webBrand").Text = Get<TextBox>(f, "_webMaker").Text = "BRASALIA";
@@ -108,7 +108,7 @@ public class WebOsUsbJobTests : IDisposable
         Call(f, "WsApplyBranding");
         Assert.StartsWith("Applied: brand=BRASALIA", Get<Label>(f, "_wsBrandStatus").Text);
 
-        // W5 Files: pick a text file in the tree, edit, save; an image is shown read-only
+        // Files tab: pick a text file in the tree, edit, save; an image is shown read-only
         Call(f, "WsShowTab", 3);
         var tree = Get<TreeView>(f, "_webTree");
         var conf = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "conf");
@@ -126,7 +126,7 @@ public class WebOsUsbJobTests : IDisposable
         Call(f, "WsSaveFile");
         Assert.Equal(new byte[] { 0x53, 0x65, 0xF1, 0x61, 0x6C, 0x21 }, File.ReadAllBytes(latin));
 
-        // W1 repack and save through the save dialog, then reopen the result
+        // repack and save through the save dialog, then reopen the result
         Answering(f, () => { Call(f, "WsRepackAs"); Assert.True(Until(() => File.Exists(outPak) && !Get<bool>(f, "_webBusy"), 30000)); }, outPak);
         Assert.Contains("CRC: VALID", Get<RichTextBox>(f, "_webLog").Text);
         var again = PakImage.Open(outPak);
