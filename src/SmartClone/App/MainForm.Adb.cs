@@ -22,12 +22,12 @@ public partial class MainForm
     Card AdbAppsCard()
     {
         var c = new Card("APPS", "◉", Theme.Success) { Height = 454 };
-        _adbAppKind = Ui2.Combo(170);
+        _adbAppKind = Themed.Combo(170);
         _adbAppKind.Items.AddRange(new object[] { "User apps", "System apps", "Disabled apps", "Removed for user", "All apps" });
         _adbAppKind.SelectedIndex = 0;
         _adbAppKind.Margin = new Padding(2, 6, 6, 0);
         _adbAppKind.SelectedIndexChanged += (_, _) => AdbAppsFill();
-        _adbAppFind = Ui2.Entry(170);
+        _adbAppFind = Themed.Entry(170);
         _adbAppFind.Margin = new Padding(2, 7, 4, 0);
         _adbAppFind.TextChanged += (_, _) => AdbAppsFill();
         var lbl = new Label { Text = "Find", AutoSize = true, ForeColor = Theme.Muted, Font = Theme.UIBold, Margin = new Padding(6, 9, 0, 0) };
@@ -77,7 +77,7 @@ public partial class MainForm
         _adbHome = new Label { Dock = DockStyle.Top, Height = 22, Text = "Default launcher: —", ForeColor = Theme.Fg, Font = Theme.UIBold, BackColor = Theme.Surface, AutoEllipsis = true };
 
         var pick = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = Theme.Surface, Padding = new Padding(0, 3, 0, 0) };
-        _adbLaunchers = Ui2.Combo(300);
+        _adbLaunchers = Themed.Combo(300);
         _adbLaunchers.Location = new Point(0, 3);
         var refresh = AdbBtn("REFRESH", "ghost", AdbLaunchersRefresh);
         refresh.Dock = DockStyle.Right;
@@ -100,7 +100,7 @@ public partial class MainForm
     {
         var c = new Card("SHELL & TOOLS", "◉", Theme.AccentHov) { Height = 308 };
         var row = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = Theme.Surface, Padding = new Padding(0, 3, 0, 0) };
-        _adbCmd = Ui2.Entry(200);
+        _adbCmd = Themed.Entry(200);
         _adbCmd.Dock = DockStyle.Fill;
         _adbCmd.Font = Theme.MonoSm;
         _adbCmd.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; AdbRunShell(); } };

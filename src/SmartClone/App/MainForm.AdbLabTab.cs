@@ -359,8 +359,8 @@ namespace SmartClone.App
             var b = card.Body;
 
             var ipRow = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Theme.Surface };
-            _adbIp = Ui2.Entry(300, _settings.Get("tv_ip", "192.168.1."));
-            _adbPortBox = Ui2.Entry(64, "5555");
+            _adbIp = Themed.Entry(300, _settings.Get("tv_ip", "192.168.1."));
+            _adbPortBox = Themed.Entry(64, "5555");
             ipRow.Controls.Add(new Label { Text = "TV IP", AutoSize = true, ForeColor = Theme.Muted, Font = Theme.UIBold, Location = new Point(0, 7) });
             _adbIp.Location = new Point(48, 4);
             var portLbl = new Label { Text = "Port", AutoSize = true, ForeColor = Theme.Muted, Font = Theme.UIBold };
@@ -495,7 +495,7 @@ namespace SmartClone.App
 
             // The text box and TYPE ON TV get their own row under the remote.
             var textRow = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Theme.Surface, Padding = new Padding(0, 6, 0, 0) };
-            _adbText = Ui2.Entry(200, "");
+            _adbText = Themed.Entry(200, "");
             _adbText.Dock = DockStyle.Fill;
             _adbText.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; AdbType(); } };
             var sendBtn = AdbBtn("TYPE ON TV", "accent", AdbType);

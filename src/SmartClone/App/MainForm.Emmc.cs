@@ -200,7 +200,7 @@ public partial class MainForm
         _ecDirToRt.Click += (_, _) => EcSetDirection(EcFmt.Rt809h, clear: false);
         _ecDirToEj.Click += (_, _) => EcSetDirection(EcFmt.EasyJtag, clear: false);
         _ecPick.Click += (_, _) => EcPickFolder();
-        dir.Controls.AddRange(new Control[] { _ecDirToUfi, _ecDirToRt, _ecDirToEj, Ui2.Divider(28), _ecPick });
+        dir.Controls.AddRange(new Control[] { _ecDirToUfi, _ecDirToRt, _ecDirToEj, Themed.Divider(28), _ecPick });
         flow.Controls.Add(dir);
 
         // The input files.

@@ -303,7 +303,7 @@ public partial class MainForm : Form
         _irStop.Click += (_, __) => IrStopCapture();
         bClear.Click += (_, __) => { _irRecs.Clear(); IrRefreshList(); _irRaw.Clear(); IrStatus("Cleared.", Theme.Muted); };
         bExport.Click += (_, __) => IrExport();
-        _irRemote = Ui2.Entry(180);
+        _irRemote = Themed.Entry(180);
         _irRemote.Margin = new Padding(4, 8, 4, 0);
         row.Controls.AddRange(new Control[] { _irStart, _irStop, bClear, bExport, new Label { Text = "Remote:", AutoSize = true, ForeColor = Theme.Muted, Font = Theme.UIBold, Margin = new Padding(12, 11, 2, 0) }, _irRemote });
         _irStatus = new Label { Dock = DockStyle.Top, Height = 24, ForeColor = Theme.Warning, Font = Theme.Small, Padding = new Padding(2, 6, 0, 0), Text = IrIdleOff };

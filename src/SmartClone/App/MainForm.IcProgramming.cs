@@ -39,7 +39,7 @@ public partial class MainForm
         _bSize = AddBtn(left, "SIZE", "ghost", "▦", "Set chip size (EEPROM or Flash)", (_, _) => IcSizeDialog());
         _bDetect = AddBtn(left, "DETECT", "info", "⟳", "Auto-detect chip (F2)", (_, _) => IcDetect());
         _bManual = AddBtn(left, "MANUAL", "warning", "✎", "Manually select chip type & size (F3)", (_, _) => IcManualDialog());
-        left.Controls.Add(Ui2.Divider(26));
+        left.Controls.Add(Themed.Divider(26));
         _chipReadout = new Label
         {
             Text = "No chip yet — Detect or Manual",
@@ -54,7 +54,7 @@ public partial class MainForm
         readoutHost.Controls.Add(_chipReadout);
 
         // actions — right
-        right.Controls.Add(Ui2.Divider(26));
+        right.Controls.Add(Themed.Divider(26));
         _bRead = AddBtn(right, "READ", "success", "", "Read chip and save to file (Ctrl+R)", (_, _) => IcRead());
         _bLoad = AddBtn(right, "LOAD", "primary", "", "Pick a .bin file to load into the buffer", (_, _) => IcOpen());
         _bWrite = AddBtn(right, "WRITE", "warning", "", "Write the current buffer to the chip. Empty buffer → asks for a file (Ctrl+W)", (_, _) => IcWrite());

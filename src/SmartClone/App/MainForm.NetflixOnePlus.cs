@@ -271,7 +271,7 @@ public partial class MainForm : Form
     {
         var card = new Card("LOADDATA FOLDER", "flask", Theme.AccentHov, 10);
         card.Height = 116;
-        _opLib = Ui2.Entry(420, "");
+        _opLib = Themed.Entry(420, "");
         _opLib.Margin = new Padding(0, 4, 6, 0);
         var row = AdbRow(42, OpLbl("Folder"), _opLib,
             AdbBtn("Browse…", "ghost", OpBrowse, 0), AdbBtn("Scan", "accent", OpScan, 0));
@@ -308,7 +308,7 @@ public partial class MainForm : Form
     {
         var card = new Card("MIRROR + WRITE", "terminal", Theme.AccentHov, 10);
         card.Height = 196;
-        _opMirror = Ui2.Combo(200, false);
+        _opMirror = Themed.Combo(200, false);
         _opMirror.Margin = new Padding(0, 4, 0, 0);
         _opMirror.Items.AddRange(OpMirrorModes);
         _opMirror.SelectedIndex = 0;

@@ -78,7 +78,7 @@ public partial class MainForm
     private Card RmIdCard()
     {
         var c = new Card("PROJECT ID", "usb", Theme.AccentHov) { Height = 134 };
-        _rmId = Ui2.Entry(360, "");
+        _rmId = Themed.Entry(360, "");
         _rmId.Margin = new Padding(0, 4, 8, 0);
         _rmId.TextChanged += (_, _) => RmValidate();
         _rmValid = new Label { AutoSize = true, Font = Theme.UIBold, ForeColor = Theme.Muted, Margin = new Padding(0, 8, 0, 0) };
@@ -91,7 +91,7 @@ public partial class MainForm
     private Card RmListCard()
     {
         var c = new Card("MY PROJECT ID LIST", "flask", Theme.AccentHov) { Height = 274 };
-        _rmSearch = Ui2.Entry(300, "");
+        _rmSearch = Themed.Entry(300, "");
         _rmSearch.Margin = new Padding(0, 4, 8, 0);
         _rmSearch.TextChanged += (_, _) => RmFill();
         var row = AdbRow(42, RmLbl("Search"), _rmSearch,

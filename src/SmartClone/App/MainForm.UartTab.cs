@@ -25,10 +25,10 @@ public partial class MainForm : Form
         Func<string, Label> lb = t => new Label { Text = t, AutoSize = true, ForeColor = Theme.Muted,
                                                   Margin = new Padding(6, 9, 3, 0) };
         // The terminal rides the tool's own link, so the programmer and the terminal share it.
-        _uartPortBox = Ui2.Combo(136, false); _uartPortBox.Margin = new Padding(2, 5, 4, 0);
+        _uartPortBox = Themed.Combo(136, false); _uartPortBox.Margin = new Padding(2, 5, 4, 0);
         _uartPortBox.Items.Add("(programmer link)"); _uartPortBox.SelectedIndex = 0;
         new ToolTip().SetToolTip(_uartPortBox, "The terminal runs through the Smart Clone tool's own link");
-        _uartBaud   = Ui2.Combo(84, true);  _uartBaud.Margin = new Padding(2, 5, 4, 0);
+        _uartBaud   = Themed.Combo(84, true);  _uartBaud.Margin = new Padding(2, 5, 4, 0);
         _uartBaud.Items.AddRange(new object[]{"9600", "19200", "38400", "57600", "115200", "230400", "460800", "921600"});
         _uartBaud.Text = _settings.Get("last_baud", "115200");
         _uartOpenBtn = new ToolButton { Text = "OPEN", Icon = "◉", Kind = "success", Font = Theme.BtnSm, Width = 74 };
@@ -36,7 +36,7 @@ public partial class MainForm : Form
         _uartLed = new StatusLed(10) { Margin = new Padding(6, 12, 2, 0) };
         _uartStatus = new Label { Text = "CLOSED", ForeColor = Theme.Error, Font = Theme.BtnSm, AutoSize = true,
                                   Margin = new Padding(0, 10, 6, 0) };
-        _uartLineEnd = Ui2.Combo(62, false); _uartLineEnd.Margin = new Padding(2, 5, 4, 0);
+        _uartLineEnd = Themed.Combo(62, false); _uartLineEnd.Margin = new Padding(2, 5, 4, 0);
         _uartLineEnd.Items.AddRange(new object[]{"CR", "LF", "CRLF", "None"});
         _uartLineEnd.SelectedItem = _settings.Get("uart_lineend", "CR");
         if (_uartLineEnd.SelectedIndex < 0) _uartLineEnd.SelectedIndex = 0;
@@ -88,7 +88,7 @@ public partial class MainForm : Form
         usbFileRecovery.Click += (_, __) => ShowUsbFileRecovery();
 
         var autoRow = new BoxPanel { BackColor = Theme.Overlay, Width = 272, Height = 104, Margin = new Padding(0, 0, 0, 8) };
-        _uartAutoCatch = Ui2.Check("Auto-catch autoboot", _settings.GetBool("uart_autocatch", false));
+        _uartAutoCatch = Themed.Check("Auto-catch autoboot", _settings.GetBool("uart_autocatch", false));
         _uartAutoCatch.Location = new Point(8, 6);
         _uartAutoCatch.CheckedChanged += (_, __) => _settings.Set("uart_autocatch", _uartAutoCatch.Checked ? "1" : "0");
         autoRow.Controls.Add(_uartAutoCatch);
@@ -96,7 +96,7 @@ public partial class MainForm : Form
             Font = Theme.F("Segoe UI", 8.5f), ForeColor = Theme.FgDim, Location = new Point(10, 24), Size = new Size(256, 76), BackColor = Theme.Overlay });
 
         // command sets: the built-in panels first, then one per chipset
-        _uartSet = Ui2.Combo(272, false);
+        _uartSet = Themed.Combo(272, false);
         _uartSet.MaxDropDownItems = 16;
         _uartSet.Items.Add("Recovery"); _uartSet.Items.Add("⬍ Partition R/W"); _uartSet.Items.Add("🖼 Change Logo"); _uartSet.Items.Add("🔄 Screen Rotate"); _uartSet.Items.Add("🛡 vbmeta Rescue"); _uartSet.Items.Add("🩺 eMMC Health");
         foreach (var c in UartCmds.ChipsetOrder) _uartSet.Items.Add(c);
@@ -106,7 +106,7 @@ public partial class MainForm : Form
             Font = Theme.F("Segoe UI", 8.5f), ForeColor = Theme.FgDim, Margin = new Padding(0, 2, 0, 2) };
 
         _uartFilterRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 2, 0, 4) };
-        _uartFilter = Ui2.Entry(248);
+        _uartFilter = Themed.Entry(248);
         _uartFilter.TextChanged += (_, __) => UartRenderCmds();
         _uartFilterRow.Controls.Add(new Label { Text = "🔍", AutoSize = true, ForeColor = Theme.FgDim, Margin = new Padding(0, 3, 2, 0) });
         _uartFilterRow.Controls.Add(_uartFilter);
@@ -159,7 +159,7 @@ public partial class MainForm : Form
                                   Font = Theme.Mono, BorderStyle = BorderStyle.None, DetectUrls = false, HideSelection = false,
                                   WordWrap = true };
         _term.KeyDown += (_, e) => { if (e.Control && e.KeyCode == Keys.A) { _term.SelectAll(); e.Handled = true; } };
-        var ctx = Ui2.Menu();
+        var ctx = Themed.Menu();
         ctx.Items.Add("Copy selection", null, (_, __) => { if (_term.SelectionLength > 0) Clipboard.SetText(_term.SelectedText); });
         ctx.Items.Add("Copy all", null, (_, __) => { if (_term.TextLength > 0) Clipboard.SetText(_term.Text); });
         ctx.Items.Add("Save log…", null, (_, __) => UartSaveLog());

@@ -61,7 +61,7 @@ public partial class MainForm
     private Card UsbSourceCard()
     {
         var c = new Card("CONFIG LIBRARY", "flask", Theme.AccentHov, 10) { Height = 116 };
-        _usbLib = Ui2.Entry(420, _settings.Get("usb_lib", UsbDefaultLib));
+        _usbLib = Themed.Entry(420, _settings.Get("usb_lib", UsbDefaultLib));
         _usbLib.Margin = new Padding(0, 4, 6, 0);
         var row = AdbRow(42, UsbLbl("Folder"), _usbLib,
             AdbBtn("Browse…", "ghost", UsbBrowseLib),
@@ -74,9 +74,9 @@ public partial class MainForm
     private Card UsbBuildCard()
     {
         var c = new Card("PANEL + REMOTE", "usb", Theme.AccentHov, 10) { Height = 188 };
-        _usbPanel = Ui2.Combo(400);
+        _usbPanel = Themed.Combo(400);
         _usbPanel.Margin = new Padding(0, 4, 0, 0);
-        _usbRemote = Ui2.Combo(320);
+        _usbRemote = Themed.Combo(320);
         _usbRemote.Margin = new Padding(0, 4, 0, 0);
         _usbBuildBtn = AdbBtn("BUILD TO USB…", "primary", UsbBuild, 0);
         _usbBuildBtn.Height = 36;

@@ -49,7 +49,7 @@ namespace SmartClone.App
             slotRow.Controls.Add(_vbmSlot);
             flow.Controls.Add(slotRow);
 
-            _vbmAlsoB = Ui2.Check("Also write the other slot", false);
+            _vbmAlsoB = Themed.Check("Also write the other slot", false);
             _vbmAlsoB.Margin = new Padding(0, 4, 0, 0);
             new ToolTip().SetToolTip(_vbmAlsoB, "Write the same vbmeta to both vbmeta_a and vbmeta_b");
             flow.Controls.Add(_vbmAlsoB);

@@ -375,7 +375,7 @@ public partial class MainForm
 
     private bool WsYesNo(string title, string msg) { return MessageBox.Show(this, msg, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; }
 
-    private static ComboBox WebCombo(int width) { ComboBox c = Ui2.Combo(width, false); c.Font = Theme.UI; return c; }
+    private static ComboBox WebCombo(int width) { ComboBox c = Themed.Combo(width, false); c.Font = Theme.UI; return c; }
 
     private static TextBox WebBox() { return new TextBox { Width = 220, BackColor = Theme.Overlay, ForeColor = Theme.Fg, BorderStyle = BorderStyle.FixedSingle, Font = Theme.UI }; }
 }

@@ -34,12 +34,12 @@ namespace SmartClone.App
             _brand = History("tv_brand"); row("TV brand", _brand);
             _model = History("tv_model"); row("Model", _model);
             _board = History("board_id"); row("Board / chassis", _board);
-            _symptom = Ui2.Combo(356, false); _symptom.Items.AddRange(UartSessionRecorder.Symptoms); row("Symptom", _symptom);
-            _outcome = Ui2.Combo(356, false); _outcome.Items.AddRange(OutcomeLabels); _outcome.SelectedIndex = 2; row("Result", _outcome);
-            _fix = Ui2.Combo(356, false); _fix.Items.AddRange(UartSessionRecorder.Fixes); row("Fix / action", _fix);
+            _symptom = Themed.Combo(356, false); _symptom.Items.AddRange(UartSessionRecorder.Symptoms); row("Symptom", _symptom);
+            _outcome = Themed.Combo(356, false); _outcome.Items.AddRange(OutcomeLabels); _outcome.SelectedIndex = 2; row("Result", _outcome);
+            _fix = Themed.Combo(356, false); _fix.Items.AddRange(UartSessionRecorder.Fixes); row("Fix / action", _fix);
             _notes = new TextBox { Width = 356, Height = 64, Multiline = true, BackColor = Theme.HexBg, ForeColor = Theme.Fg, BorderStyle = BorderStyle.FixedSingle };
             row("Notes", _notes);
-            DontAsk = Ui2.Check("Don't ask after every UART session", false);
+            DontAsk = Themed.Check("Don't ask after every UART session", false);
             DontAsk.Location = new Point(142, y); pad.Controls.Add(DontAsk);
             var btns = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 54, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 8, 14, 0), BackColor = Theme.Bg };
             var save = new ToolButton { Text = "SAVE", Kind = "primary", Width = 110 };
@@ -52,7 +52,7 @@ namespace SmartClone.App
         }
         ComboBox History(string field)
         {
-            var c = Ui2.Combo(356, true);
+            var c = Themed.Combo(356, true);
             var vals = UartSessionRecorder.RecentValues(_dir, field, 200);
             c.Items.AddRange(vals.ToArray());
             c.AutoCompleteMode = AutoCompleteMode.SuggestAppend; c.AutoCompleteSource = AutoCompleteSource.ListItems;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace SmartClone.App;
 
 /// <summary>Factory helpers for controls styled with the shared dark theme.</summary>
-public static class Ui2
+public static class Themed
 {
     [DllImport("uxtheme.dll", CharSet = CharSet.Unicode)]
     private static extern int SetWindowTheme(nint hWnd, string app, string idList);
