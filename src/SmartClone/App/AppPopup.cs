@@ -31,7 +31,7 @@ public static class AppPopup
                 if (link.Length == 0) AppDialog.Info(owner, S("title"), S("body"));
                 else if (AppDialog.Confirm(owner, S("title"), S("body"), "Open") == DialogResult.Yes) openLink(link);
             }
-            try { owner.BeginInvoke((Action)Show); } catch { }
+            try { owner.BeginInvoke(Show); } catch { }
         });
     }
 }

@@ -44,7 +44,7 @@ public class IconButton : Control
         if (Primary)
         {
             var fill = !Enabled ? Theme.Overlay : _press ? Clr.Darken(Theme.Accent, .12) : _hover ? Theme.AccentHov : Theme.Accent;
-            using (var b = new SolidBrush((Color)fill)) g.FillEllipse(b, r);
+            using (var b = new SolidBrush(fill)) g.FillEllipse(b, r);
             fg = Enabled ? Theme.AccentInk : Theme.FgDim;
         }
         else

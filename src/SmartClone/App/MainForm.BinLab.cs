@@ -330,7 +330,7 @@ public partial class MainForm
 
     private static TreeNode FbNode(string name, long ino, int type)
     {
-        var n = new TreeNode(type == 2 ? "📁 " + name : name) { Tag = new[] { ino, (long)type }, Name = name };
+        var n = new TreeNode(type == 2 ? "📁 " + name : name) { Tag = new[] { ino, type }, Name = name };
         if (type == 2) n.Nodes.Add(new TreeNode("…"));
         return n;
     }

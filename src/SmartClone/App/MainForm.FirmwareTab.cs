@@ -343,7 +343,7 @@ namespace SmartClone.App
             _ = System.Threading.Tasks.Task.Run(() =>
             {
                 // already installed in the driver store? then there's nothing to do
-                if (!force && Stm32Flasher.DfuDriverInstalled()) return new object[] { true, (string?)null, true };
+                if (!force && Stm32Flasher.DfuDriverInstalled()) return new object[] { true, null, true };
                 if (inf == null) return new object[] { false, "No USB driver files next to the engine — use FIX ENGINE → DOWNLOAD ENGINE", false };
                 var ok = Stm32Flasher.InstallDfuDriver(inf, out var why);
                 return new object[] { ok, why, false };

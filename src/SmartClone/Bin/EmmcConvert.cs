@@ -345,7 +345,7 @@ namespace SmartClone.Bin
                         while (left > 0)
                         {
                             if (cancel != null && cancel()) throw new OperationCanceledException();
-                            int n = i.Read(buf, 0, (int)Math.Min((long)buf.Length, left));
+                            int n = i.Read(buf, 0, (int)Math.Min(buf.Length, left));
                             if (n <= 0) throw new IOException(Path.GetFileName(s.Path) + " ended early.");
                             o.Write(buf, 0, n); left -= n; done += n;
                             if (progress != null) progress(done, total, Path.GetFileName(j.To));

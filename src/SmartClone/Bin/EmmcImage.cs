@@ -681,7 +681,7 @@ namespace SmartClone.Bin
             if (b.Length < 152) return false;
             foreach (int cntOff in new[] { 16, 18, 20 })
             {
-                long idx = cntOff == 18 ? Bs.U16(b, 18) : (long)Bs.U32(b, cntOff);
+                long idx = cntOff == 18 ? Bs.U16(b, 18) : Bs.U32(b, cntOff);
                 if (idx <= 0 || idx > 120) continue;
                 foreach (int arr in new[] { 24, 32 })
                 {
@@ -744,7 +744,7 @@ namespace SmartClone.Bin
             if (!txt.Contains("mtdparts")) return false;
             var mm = RkEntry.Matches(txt);
             if (mm.Count == 0) return false;
-            long diskSec = (long)(FileSize / 512);
+            long diskSec = FileSize / 512;
             var parts = new List<BsPart>();
             foreach (Match m in mm)
             {

@@ -284,7 +284,7 @@ public sealed class ExtFs
                 long lb = e[0], pb = e[1], ln = e[2];
                 while (cur < lb && left > 0)
                 {
-                    int n = (int)Math.Min((long)Bs, left);
+                    int n = (int)Math.Min(Bs, left);
                     yield return new byte[n];
                     left -= n;
                     cur++;
@@ -295,7 +295,7 @@ public sealed class ExtFs
                     {
                         break;
                     }
-                    int n = (int)Math.Min((long)Bs, left);
+                    int n = (int)Math.Min(Bs, left);
                     yield return pb >= 0 ? _read((pb + k) * Bs, n) : new byte[n];
                     left -= n;
                     cur++;
@@ -311,7 +311,7 @@ public sealed class ExtFs
                 {
                     break;
                 }
-                int n = (int)Math.Min((long)Bs, left);
+                int n = (int)Math.Min(Bs, left);
                 yield return b != 0 ? _read(b * Bs, n) : new byte[n];
                 left -= n;
             }
@@ -319,7 +319,7 @@ public sealed class ExtFs
 
         while (left > 0)
         {
-            int n = (int)Math.Min((long)Bs, left);
+            int n = (int)Math.Min(Bs, left);
             yield return new byte[n];
             left -= n;
         }

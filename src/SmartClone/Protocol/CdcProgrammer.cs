@@ -517,7 +517,7 @@ public class CdcProgrammer
         while (pos < size)
         {
             CheckCancel();
-            int len = (int)Math.Min((long)chunk, size - pos);
+            int len = (int)Math.Min(chunk, size - pos);
             byte[] data = FlashRead(pos, len, resetInput);
             resetInput = false;
             if (data == null)
@@ -527,7 +527,7 @@ public class CdcProgrammer
                     chunk = 256;
                     _flashReadChunk = 256;
                 }
-                data = FlashRead(pos, (int)Math.Min((long)chunk, size - pos), true);
+                data = FlashRead(pos, (int)Math.Min(chunk, size - pos), true);
                 if (data == null)
                     return null;
             }
