@@ -266,6 +266,12 @@ public class DeviceJobTests : IDisposable
         {
             Call(f, "EmRead");
             Assert.True(Until(() => Get<FlatBar>(f, "_emBar").Value > 0));
+            Call(f, "HxOpen", Put("edit.bin", new byte[4]));
+            Get<SmartClone.Hex.HexDoc>(f, "HxDoc").SetBytes(0, new byte[] { 1 });
+            using (Answer("Yes", "Cancel")) f.Close();                // close anyway, then stay for the unsaved edit
+            int at = Get<FlatBar>(f, "_emBar").Value;
+            Assert.True(Until(() => Get<FlatBar>(f, "_emBar").Value > at), "the read was cancelled");
+            Call(f, "ShowPage", "EMMC");
             Get<ToolButton>(f, "_emCancel").PerformClick();
             Assert.True(Idle(f));
         }

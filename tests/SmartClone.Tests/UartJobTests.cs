@@ -99,6 +99,16 @@ public class UartJobTests
         Assert.True(Until(() => !Get<bool>(f, "_uartHold") && keys[0].Enabled));
         Assert.Equal("● CONSOLE READY", Get<Label>(f, "_uartConsoleLed").Text);
 
+        string hex = Path.Combine(Path.GetTempPath(), "uart-" + Guid.NewGuid().ToString("N") + ".bin");
+        File.WriteAllBytes(hex, new byte[4]);
+        Call(f, "HxOpen", hex);
+        Get<SmartClone.Hex.HexDoc>(f, "HxDoc").SetBytes(0, new byte[] { 1 });
+        Answering(f, d => Click(d, "Cancel"), () => f.Close());      // unsaved edits: the user stays
+        Assert.True(Get<bool>(f, "_uartOpen") && Get<object>(f, "_uartRec") != null);
+        Assert.Equal("OPEN", Get<Label>(f, "_uartStatus").Text);
+        Answering(f, d => Click(d, "No"), () => Call(f, "HxClose", 0));
+        File.Delete(hex);
+
         term.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text.Contains("local echo")).Checked = true;
         Get<TextBox>(f, "_uartSend").Text = "echo all done\nprintenv nosuch";
         Call(f, "UartSendBox");

@@ -104,15 +104,16 @@ namespace SmartClone.App {
         }
 
         void OnClosing(object sender, FormClosingEventArgs e) {
+            bool busy = _opRunning || _fwRunning || _emBusy || _bsBusy || _nfBusy || _ecBusy;
+            if (busy) {
+                if (MessageBox.Show(this, "An operation is still running. Close anyway?", "EDIO Repair Hub",
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { e.Cancel = true; return; }
+            }
+            if (!HxCanExit()) { e.Cancel = true; return; }
+            if (busy) _prog.Cancel();
             if (_uartOpen) { _uartOpen = false; _uartHold = false; }
             UartEndRecording("app_exit", false);
             if (_irRunning) _irRunning = false;
-            if (_opRunning || _fwRunning || _emBusy || _bsBusy || _nfBusy || _ecBusy) {
-                if (MessageBox.Show(this, "An operation is still running. Close anyway?", "EDIO Repair Hub",
-                        MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { e.Cancel = true; return; }
-                _prog.Cancel();
-            }
-            if (!HxCanExit()) { e.Cancel = true; return; }
             _scanTimer.Stop();
             try { _prog.Disconnect(); } catch { }
             if (!_replacingForTheme) SimTracker.EndNow(5000);     // flush this session's simulation time
