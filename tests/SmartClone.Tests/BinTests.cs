@@ -278,11 +278,20 @@ public class BinTests : IDisposable
         return ms.ToArray();
     }
 
-    [Fact]
-    public void AmlLogo_ReplacesTheBootupItemOfAnAmlResImage()
+    /// <summary>An 8-bit BMP in black, its palette black, red, green, blue.</summary>
+    static byte[] Bmp8(int w, int h)
     {
-        var items = new[] { ("logo", Bmp(8, 4, Color.Blue)), ("bootup", Bmp(8, 4, Color.Green)) };
-        var d = new byte[1024];
+        int off = 54 + 256 * 4;
+        var b = new byte[off + (w + 3 & ~3) * h];
+        b[0] = (byte)'B'; b[1] = (byte)'M';
+        foreach (var (o, v, n) in new[] { (2, b.Length, 4), (10, off, 4), (14, 40, 4), (18, w, 4), (22, h, 4), (26, 1, 2), (28, 8, 2) }) Put(b, o, v, n);
+        new byte[] { 0, 0, 255, 0, 0, 255, 0, 0, 255 }.CopyTo(b, 58);
+        return b;
+    }
+
+    static byte[] AmlRes(params (string, byte[])[] items)
+    {
+        var d = new byte[4096];
         Encoding.ASCII.GetBytes("AML_RES!").CopyTo(d, 8);
         Put(d, 20, items.Length, 4); Put(d, 24, 16, 4);
         for (int i = 0, off = 256; i < items.Length; off += items[i].Item2.Length + 15 & ~15, i++)
@@ -291,6 +300,14 @@ public class BinTests : IDisposable
             Encoding.ASCII.GetBytes(items[i].Item1).CopyTo(d, 64 + 64 * i + 32);
             items[i].Item2.CopyTo(d, off);
         }
+        return d;
+    }
+
+    [Fact]
+    public void AmlLogo_ReplacesTheBootupItemOfAnAmlResImage()
+    {
+        var items = new[] { ("logo", Bmp(8, 4, Color.Blue)), ("bootup", Bmp(8, 4, Color.Green)) };
+        var d = AmlRes(items);
         var png = Path.Combine(_dir, "red.png");
         using (var b = new Bitmap(16, 8)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(png, ImageFormat.Png); }
 
@@ -304,5 +321,10 @@ public class BinTests : IDisposable
             Assert.Equal((8, 4, Color.Red.ToArgb()), (bmp.Width, bmp.Height, bmp.GetPixel(4, 2).ToArgb()));
         Assert.Equal(Bs.Crc32(Bs.Slice(outd, 4, outd.Length - 4)), BitConverter.ToUInt32(outd, 0));
         Assert.Throws<Exception>(() => AmlLogo.ReplaceImage(new byte[128], png));
+
+        var d8 = AmlRes(("bootup", Bmp8(8, 4)));      // an 8-bit logo takes the nearest colours of its own palette
+        var out8 = AmlLogo.ReplaceImage(d8, png);
+        using (var bmp = AmlLogo.GetItemImage(out8, AmlLogo.Parse(out8)[0]))
+            Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(4, 2).ToArgb());
     }
 }

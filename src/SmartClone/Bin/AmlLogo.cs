@@ -251,13 +251,34 @@ namespace SmartClone.Bin
                 int rowBytes = ((w * bits + 31) / 32) * 4;
                 byte[] outPix = new byte[offsetPix + rowBytes * h];
                 Array.Copy(origBmp, 0, outPix, 0, offsetPix);
+                // 1/4/8-bit logos keep their palette: each composed pixel takes the nearest palette colour
+                int pal = 14 + BitConverter.ToInt32(origBmp, 14), colours = Math.Min(1 << Math.Min((int)bits, 8), (offsetPix - pal) / 4);
+                Dictionary<int, int> nearest = new Dictionary<int, int>();
                 for (int row = 0; row < h; row++)
                 {
                     int srcRow = bottomUp ? (h - 1 - row) : row;
-                    Array.Copy(src, srcRow * stride, outPix, offsetPix + row * rowBytes, rowBytes);
+                    if (bits > 8) Array.Copy(src, srcRow * stride, outPix, offsetPix + row * rowBytes, rowBytes);
+                    else for (int x = 0, p = srcRow * stride; x < w; x++, p += 3)
+                    {
+                        int rgb = src[p] | src[p + 1] << 8 | src[p + 2] << 16;
+                        if (!nearest.TryGetValue(rgb, out int idx)) nearest[rgb] = idx = NearestColour(origBmp, pal, colours, src, p);
+                        outPix[offsetPix + row * rowBytes + x * bits / 8] |= (byte)(idx << (8 - bits - x * bits % 8));
+                    }
                 }
                 return outPix;
             }
+        }
+
+        static int NearestColour(byte[] bmp, int pal, int colours, byte[] bgr, int p)
+        {
+            int best = 0, bestDist = int.MaxValue;
+            for (int i = 0; i < colours; i++)
+            {
+                int db = bmp[pal + 4 * i] - bgr[p], dg = bmp[pal + 4 * i + 1] - bgr[p + 1], dr = bmp[pal + 4 * i + 2] - bgr[p + 2];
+                int dist = db * db + dg * dg + dr * dr;
+                if (dist < bestDist) { bestDist = dist; best = i; }
+            }
+            return best;
         }
 
         static byte[] Gunzip(byte[] g)
