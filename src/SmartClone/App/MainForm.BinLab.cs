@@ -373,7 +373,7 @@ public partial class MainForm
         {
             using var dlg = new FolderBrowserDialog { Description = "Extract '" + node.Name + "' into folder" };
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
-            dest = Path.Combine(dlg.SelectedPath, node.Parent == null ? Bs.Safe(_fbPart.Name) : node.Name);
+            dest = Path.Combine(dlg.SelectedPath, node.Parent == null ? Bs.Safe(_fbPart.Name) : string.Join("_", node.Name.Split(Path.GetInvalidFileNameChars())));
         }
         else
         {
@@ -397,7 +397,8 @@ public partial class MainForm
         if (!ExtFs.IsDir(raw)) return 0;
         Directory.CreateDirectory(dest);
         int n = 0;
-        foreach (var e in _fbFs.ListDir(ino)) n += FbWrite(e.Inode, Path.Combine(dest, e.Name));
+        // an entry name is one name: a separator in it must not lead out of the folder
+        foreach (var e in _fbFs.ListDir(ino)) n += FbWrite(e.Inode, Path.Combine(dest, string.Join("_", e.Name.Split(Path.GetInvalidFileNameChars()))));
         return n;
     }
 
